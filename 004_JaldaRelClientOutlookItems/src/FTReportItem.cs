@@ -1,0 +1,16 @@
+using Microsoft.Win32;
+using Redemption;
+using JaldaRel.Log;
+using JaldaRel.Subscriptions;
+using JaldaRel.Client.OutlookItems.CdoConstants;
+
+namespace JaldaRel.Client.OutlookItems
+{
+    public class FTReportItem : FTMailItem
+    {
+        public FTReportItem(IRDOReportItem outlookItem)
+            : base(outlookItem)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace JaldaRel.Client.Synchronization
+{
+    public enum FTChangeTrackingStage
+    {
+        ProcessingDeletes,
+        ProcessingInserts,
+        ProcessingUpdates,
+    }
+}

@@ -1,0 +1,10 @@
+namespace JaldaRel.Client.Synchronization
+{
+    public enum FTSyncOption
+    {
+        AllFolders,
+        FolderGroup,
+        SingleFolder,
+        Scheduled,
+    }
+}

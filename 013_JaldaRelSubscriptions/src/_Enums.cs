@@ -1,0 +1,26 @@
+namespace JaldaRel.Subscriptions
+{       
+    [System.Serializable]
+    public enum FTAuthenticationMode
+    {
+        None,
+        Forms,
+        Windows
+    }
+
+    [System.Serializable]
+    public enum FTFilterOperator
+    {
+        Equals,
+        NotEquals,
+        Greater,
+        GreaterOrEquals,
+        Less,
+        LessOrEquals,
+        Like,
+        NotLike,
+        IsNull,
+        IsNotNull
+    }
+         
+}
