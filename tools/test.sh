@@ -1,0 +1,8 @@
+#!/bin/bash
+# Builds everything and runs every test (windows under Xvfb).
+set -e
+cd "$(dirname "$0")/.."
+bash tools/setup.sh
+export MONO_IOMAP=all
+dotnet build DraraNia.sln
+xvfb-run -a dotnet test tests/DraraNia.Tests.csproj --no-build
