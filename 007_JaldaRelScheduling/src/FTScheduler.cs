@@ -31,7 +31,7 @@ namespace JaldaRel.Scheduling
             FTSchedule currSchedule = null;
             foreach (FTSchedule sch in Schedules)
             {
-                if (sch != currentSchedule && sch.Days.Contains(dw) && sch.StartTime.TimeOfDay <= dt.TimeOfDay && dt.TimeOfDay < sch.EndTime.TimeOfDay
+                if (sch.Days.Contains(dw) && sch.StartTime.TimeOfDay <= dt.TimeOfDay && dt.TimeOfDay < sch.EndTime.TimeOfDay
                     && sch.NextStartTime < tmpNextStart)
                 {
                     tmpNextStart = sch.NextStartTime;

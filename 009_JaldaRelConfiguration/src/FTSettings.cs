@@ -121,7 +121,7 @@ namespace JaldaRel.Configuration
         if (!batchSize.HasValue)
         {
           batchSize = GetIntValue("BatchSize");
-          if ((batchSize == null) || (batchSize < 0))
+          if ((batchSize == null) || (batchSize <= 0))
             batchSize = 10;
         }
         return batchSize.Value;
@@ -237,7 +237,7 @@ namespace JaldaRel.Configuration
 
         string allExePath = Application.ExecutablePath;
         userFolder = Application.UserAppDataPath;
-        userFolder = userFolder.Substring(0, userFolder.LastIndexOf('\\')); // user folder
+        userFolder = userFolder.Substring(0, userFolder.LastIndexOf(Path.DirectorySeparatorChar)); // user folder
         userFolder = userFolder.Replace("Northwind Labs", "Northwind");
         // configuration file is in subfolder
         exePath = Path.Combine(appConfigurationPath_DefaultValue, Path.GetFileName(allExePath) + ".config");
@@ -269,6 +269,7 @@ namespace JaldaRel.Configuration
         AppConfigurationFilePath = exePath;
         AppDataFolder = appDataPath;
         AppLogFolder = appLogPath;
+        AppRegistryPath = @"Software\" + Application.CompanyName + @"\" + Application.ProductName;
       }
     }
 
