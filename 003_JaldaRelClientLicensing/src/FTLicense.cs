@@ -21,7 +21,10 @@ namespace JaldaRel.Client.Licensing
             ProfessionalCorporate = 31,
             StandardCorporate = 32,
             Undefined = -1,
-            Expired = -999
+            Expired = -999,
+            NoLicense = 0,
+            // no licence, the user chose to continue in FormNoLicense
+            CorporateTryDown = 30
         }
 
         private String appGuid;

@@ -458,7 +458,7 @@ namespace JaldaRel.Client.Licensing
           }
           updateCmd.AddParameter("@CRC", DbType.Binary, crc.Length, crc);
           updateCmd.AddParameter("@MaxWorkedVersion", DbType.String, maxWorkedVersion.Length, maxWorkedVersion);
-          updateCmd.AddParameter("@LicCountUsed", DbType.Int32, license.LicCountUsed);
+          updateCmd.AddParameter("@LicCountUsed", DbType.Int32, (object)license.LicCountUsed);
           object retVal = updateCmd.ExecuteScalar();
           int count = Convert.ToInt32(retVal);
           if (count <= 0)

@@ -5,7 +5,10 @@ namespace JaldaRel.Subscriptions
     {
         None,
         Forms,
-        Windows
+        Windows,
+        Custom,
+        Server,
+        Database
     }
 
     [System.Serializable]

@@ -35,7 +35,7 @@ namespace DraraNia
 	    {
 		    get
 		    { 
-			    return FTLicense.LicenseType.Error;
+			    return FTLicense.LicenseType.Undefined;
 		    }
 	    }
 	    
@@ -76,7 +76,7 @@ namespace DraraNia
         {
             FTLicense license = new FTLicense();
 
-            if (LicenseType == FTLicense.LicenseType.Professional)
+            if (LicenseType == FTLicense.LicenseType.ProfessionalCorporate)
             {
                 if (subscription != null)
                 {

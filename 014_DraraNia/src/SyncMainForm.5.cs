@@ -673,7 +673,7 @@ namespace DraraNia
 
                 profcorporateLicenseManager = null;
 
-                if (licenseType != FTLicense.LicenseType.CorporateTryDown && licenseType != FTLicense.LicenseType.CorporateProductive)
+                if (licenseType != FTLicense.LicenseType.CorporateTryDown && licenseType != FTLicense.LicenseType.ProfessionalCorporate)
                 {
                     if (subscriptionItem.Subscription != null)
                     {

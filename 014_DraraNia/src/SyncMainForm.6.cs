@@ -187,7 +187,7 @@ namespace DraraNia
                 if (syncParameters == null)
                     return;
 
-                FTLicense.LicenseType licenseType = FTLicense.LicenseType.Invalid;
+                FTLicense.LicenseType licenseType = FTLicense.LicenseType.Undefined;
                 if (checkGold)
                 {
                     using (IFTClientLicenseProvider clientLicenseProvider = CreateClientLicenseProvider(null, "", FTSyncOption.CheckoutAllSubscriptions))
@@ -317,8 +317,8 @@ namespace DraraNia
                                     }
                                 }
                                 syncAgent.FTException = null;
-                                if (checkGold && licenseType == FTLicense.LicenseType.Gold)
-                                    licenseType = FTLicense.LicenseType.Invalid;
+                                if (checkGold && licenseType == FTLicense.LicenseType.ProfessionalPrivate)
+                                    licenseType = FTLicense.LicenseType.Undefined;
                             }
                             e.Cancel = false;
                             e.Result = null;
