@@ -121,7 +121,7 @@ namespace JaldaRel.Client.OutlookProvider
                     string realName = store.GetDefaultFolder(idf).Name;
                     folderName = folderName.Replace(String.Format("{{{0}}}", defaultFolderName), realName);
                     subscriptionItem.FolderName = folderName;
-                    subscriptionItem.FolderType = store.GetDefaultFolder(idf).DefaultMessageClass;
+                    subscriptionItem.FolderType = Convert.ToString(store.GetDefaultFolder(idf).Fields[0x3613001E]); // PR_CONTAINER_CLASS, as CreateFolder passes it to Folders.Add
 
                     return true;
                 }
