@@ -110,6 +110,9 @@ namespace Redemption
 		{
 			DateTime now = DateTime.UtcNow;
 			now = now.AddTicks(-(now.Ticks % TimeSpan.TicksPerMillisecond));
+			object last = Get(Props.Key("LastModificationTime"));
+			if (last != null && now <= (DateTime)last)
+				now = ((DateTime)last).AddMilliseconds(1); // every save moves the time on
 			if (Get(Props.Key("CreationTime")) == null)
 				Put("CreationTime", now);
 			Put("LastModificationTime", now);

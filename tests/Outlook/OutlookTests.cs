@@ -27,6 +27,7 @@ namespace DraraNia.Tests.Outlook
 		public void Dispose()
 		{
 			session.Dispose();
+			Environment.SetEnvironmentVariable("DRARANIA_OUTLOOK_STORE", null);
 			Directory.Delete(store, true);
 		}
 
