@@ -22,7 +22,7 @@ if [ "$1" = stop ]; then
 fi
 if get FTSubscriptionProviderService.asmx 2>/dev/null; then exit 0; fi
 [ -f "$SITE/bin/WebServiceHost.exe" ] || dotnet build stubs/WebServiceHost/WebServiceHost.csproj
-(cd "$DIR" && setsid nohup mono "$SITE/bin/WebServiceHost.exe" "$PORT" "$SITE" >>"$DIR/host.log" 2>&1 </dev/null & echo $! >"$DIR/host.pid")
+(cd "$DIR"; nohup mono "$SITE/bin/WebServiceHost.exe" "$PORT" "$SITE" >>"$DIR/host.log" 2>&1 </dev/null & echo $! >"$DIR/host.pid")
 # the first requests compile the services and their help pages
 for i in $(seq 1 60); do get FTSubscriptionProviderService.asmx 2>/dev/null && break; sleep 1; done
 for f in "$SITE"/*.asmx; do get "$(basename "$f")" || { echo "web services: $(basename "$f") does not answer, see $DIR/host.log" >&2; exit 1; }; done
