@@ -61,7 +61,7 @@ namespace JaldaRel.Server.Synchronization
             quotePrefix = commandBuilder.QuotePrefix;
             quoteSuffix = commandBuilder.QuoteSuffix;
 
-            if (DbClient == FTDbClient.SQLServer)
+            if (DbClient == FTDbClient.SqlServer)
             {
                 this.rowCountString = string.Format(this.rowCountString, BatchSize);
                 this.rowCountStringMySql = "";
@@ -1103,7 +1103,7 @@ namespace JaldaRel.Server.Synchronization
                             if (stringBuilderV.Length > 0) {
                                 stringBuilderV.Append(",");
                             }
-                            stringBuilderV.Append("GETUTCDATE()");
+                            stringBuilderV.Append(getUtcDateString);
                         }
                     }
                 }
@@ -1146,7 +1146,7 @@ namespace JaldaRel.Server.Synchronization
                             if (stringBuilderV.Length > 0) {
                                 stringBuilderV.Append(",");
                             }
-                            stringBuilderV.Append("GETUTCDATE()");
+                            stringBuilderV.Append(getUtcDateString);
                         }
                     }
                 }
@@ -1179,7 +1179,7 @@ namespace JaldaRel.Server.Synchronization
             stringBuilder.Append(" VALUES (").Append(stringBuilderV.ToString()).Append(")");
 
             // Si tenemos columna identity, mandamos algo para que sea retornado
-            if (DbClient == FTDbClient.SQLServer && !string.IsNullOrEmpty(IdentityColumnName)) {
+            if (DbClient == FTDbClient.SqlServer && !string.IsNullOrEmpty(IdentityColumnName)) {
                 string identityParam = ParameterName(IdentityColumnName);
                 stringBuilder.Append("; SELECT ").Append(identityParam).Append($" = {identityString};");
 
@@ -1291,7 +1291,7 @@ namespace JaldaRel.Server.Synchronization
                             if (stringBuilder.Length > 0) {
                                 stringBuilder.Append(",");
                             }
-                            stringBuilder.Append(QuoteColumnName(columna)).Append(" = ").Append("GETUTCDATE()");
+                            stringBuilder.Append(QuoteColumnName(columna)).Append(" = ").Append(getUtcDateString);
                         }
                     }
                 }
@@ -1463,7 +1463,7 @@ namespace JaldaRel.Server.Synchronization
             if (takeNumber == 0) {
                 string param = ParameterName("sync_new_received_anchor");
                 if (typeAnchor == typeof(DateTime)) {
-                    if (DbClient == FTDbClient.SQLServer) {
+                    if (DbClient == FTDbClient.SqlServer) {
                         selectNewAnchorCommand.CommandText = $"SELECT {param} = {getUtcDateString}";
                         selectNewAnchorCommand.AddParameter(param, DbType.DateTime).Direction = ParameterDirection.Output;
                     }
@@ -1472,7 +1472,7 @@ namespace JaldaRel.Server.Synchronization
                     }
                 }
                 else if (typeAnchor == typeof(Byte[])) { // Timestamp
-                    if (DbClient == FTDbClient.SQLServer) {
+                    if (DbClient == FTDbClient.SqlServer) {
                         selectNewAnchorCommand.CommandText = string.Format("SELECT {0} = min_active_rowversion() - 1", param);
                     }
                     else {
@@ -1481,7 +1481,7 @@ namespace JaldaRel.Server.Synchronization
                     selectNewAnchorCommand.AddParameter(param, DbType.Binary, 8).Direction = ParameterDirection.Output;
                 }
                 else if (typeAnchor == typeof(Int32) || typeAnchor == typeof(Int64)) {
-                    if (DbClient == FTDbClient.SQLServer) {
+                    if (DbClient == FTDbClient.SqlServer) {
                         selectNewAnchorCommand.CommandText = string.Format($"SELECT {param} = MAX({qAnchorCreated}) FROM {qTableName}");
                         selectNewAnchorCommand.AddParameter(param, typeAnchor, sizeof(Int64)).Direction = ParameterDirection.Output;
                     }
@@ -1668,7 +1668,7 @@ namespace JaldaRel.Server.Synchronization
             var select_Anchor_Table = "SELECT {0} Anchor FROM ({1}) AS A ORDER BY Anchor ASC {2}";
             select_Anchor_Table = string.Format(select_Anchor_Table, rowCountString, stringBuilder_Tracking.ToString(), rowCountStringMySql);
 
-            if (DbClient == FTDbClient.SQLServer) {
+            if (DbClient == FTDbClient.SqlServer) {
                 var select_Anchor_Take = "SELECT {0} = {3}, {1} = {4}, {2} = CASE WHEN ({3} < {4}) THEN ({6}) / {5} + 1 ELSE 1 END FROM ({7}) AS Anchors";
                 select_Anchor_Take = string.Format(select_Anchor_Take,
                 ParameterName("sync_max_received_anchor"),
@@ -1682,7 +1682,7 @@ namespace JaldaRel.Server.Synchronization
                 selectNewAnchorCommand.CommandText = select_Anchor_Take;
             }
             else {
-                var select_Anchor_Take = "SELECT {3} AS {0}, {4} AS {1}, CASE WHEN ({3} < {4}) THEN ({6}) / {5} + 1 ELSE 1 END AS {2} FROM ({7}) AS Anchors";
+                var select_Anchor_Take = "SELECT {3} AS {0}, {4} AS {1}, CASE WHEN ({3} < {4}) THEN FLOOR(({6}) / {5}) + 1 ELSE 1 END AS {2} FROM ({7}) AS Anchors";
                 select_Anchor_Take = string.Format(select_Anchor_Take,
                 "sync_max_received_anchor",
                 "sync_new_received_anchor",
