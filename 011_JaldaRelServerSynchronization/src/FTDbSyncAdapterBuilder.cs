@@ -1179,9 +1179,9 @@ namespace JaldaRel.Server.Synchronization
             stringBuilder.Append(" VALUES (").Append(stringBuilderV.ToString()).Append(")");
 
             // Si tenemos columna identity, mandamos algo para que sea retornado
-            if (DbClient == FTDbClient.SqlServer && !string.IsNullOrEmpty(IdentityColumnName)) {
+            if ((DbClient == FTDbClient.SqlServer || DbClient == FTDbClient.MySql) && !string.IsNullOrEmpty(IdentityColumnName)) {
                 string identityParam = ParameterName(IdentityColumnName);
-                stringBuilder.Append("; SELECT ").Append(identityParam).Append($" = {identityString};");
+                stringBuilder.Append("; SELECT ").Append(DbClient == FTDbClient.MySql ? $"{identityString} AS {QuoteColumnName(IdentityColumnName)};" : $"{identityParam} = {identityString};");
 
                 DbParameter identityParameter = insertCommand.CreateParameter();
                 identityParameter.ParameterName = identityParam;

@@ -109,6 +109,7 @@ namespace Microsoft.Synchronization.Data.Server
   /// column mappings), otherwise from the session values sync_client_id, sync_originator_id,
   /// sync_last_received_anchor, sync_new_received_anchor, sync_batch_size, sync_batch_count,
   /// sync_force_write and the session's SyncParameters; other parameters keep their value.
+  /// What an apply command returns (its first record, or output parameters) goes back into the applied row.
   /// SelectNewAnchorCommand gives sync_new_received_anchor, sync_max_received_anchor and sync_batch_count as
   /// output parameters or as columns of its first row.
   /// </summary>
@@ -350,13 +351,23 @@ namespace Microsoft.Synchronization.Data.Server
           else
           {
             Bind(command, values, adapter, row);
-            if (command.ExecuteNonQuery() <= 0) error = "No row was changed.";
-            else
+            Dictionary<string, object> returned = new Dictionary<string, object>();
+            int changed;
+            using (IDataReader reader = command.ExecuteReader())
             {
-              foreach (IDataParameter parameter in command.Parameters)
-                if (parameter.Direction != ParameterDirection.Input && !string.IsNullOrEmpty(parameter.SourceColumn) && table.Columns.Contains(adapter.ClientColumn(parameter.SourceColumn)))
-                  row[adapter.ClientColumn(parameter.SourceColumn)] = parameter.Value;
+              if (reader.Read())
+                for (int i = 0; i < reader.FieldCount; i++) returned[reader.GetName(i)] = reader.GetValue(i);
+              reader.Close();
+              changed = reader.RecordsAffected;
             }
+            foreach (IDataParameter parameter in command.Parameters)
+              if (parameter.Direction != ParameterDirection.Input && parameter.Value != null && !(parameter.Value is DBNull))
+                returned[string.IsNullOrEmpty(parameter.SourceColumn) ? Name(parameter.ParameterName) : parameter.SourceColumn] = parameter.Value;
+            if (changed <= 0) error = "No row was changed.";
+            else
+              foreach (KeyValuePair<string, object> value in returned)
+                if (table.Columns.Contains(adapter.ClientColumn(value.Key)))
+                  row[adapter.ClientColumn(value.Key)] = value.Value;
           }
         }
         catch (Exception e)

@@ -174,6 +174,7 @@ namespace DraraNia.Tests.Server
             int deleted = Insert("Deleted", tag, old);
             using (FTDbServerSyncProvider provider = Provider(0)) {
                 DataTable table = provider.GetSchema(new Collection<string> { "Contacts" }, null).SchemaDataSet.Tables["Contacts"].Clone();
+                table.PrimaryKey = null;
                 foreach (DataColumn column in table.Columns) {
                     column.AllowDBNull = true;
                     column.AutoIncrement = false;
@@ -195,7 +196,8 @@ namespace DraraNia.Tests.Server
                 Assert.Same(context, applied);
                 Assert.Equal(3, context.GroupProgress.TablesProgress[0].ChangesApplied);
                 Assert.Equal(new object[] { "Changed" }, Sql("SELECT LastName FROM Contacts WHERE ID = @p0 AND ClientID = @p1", updated, TagGuid));
-                Assert.Equal(new object[] { 1L }, Sql("SELECT COUNT(*) FROM Contacts WHERE FirstName = 'Inserted' AND CompanyName = @p0 AND ClientID = @p1 AND AnchorCreated = AnchorUpdated", tag, TagGuid));
+                Assert.Equal(new object[] { applied.DataSet.Tables[0].GetChanges(DataRowState.Added).Rows[0]["ServerID"] },
+                    Sql("SELECT ID FROM Contacts WHERE FirstName = 'Inserted' AND CompanyName = @p0 AND ClientID = @p1 AND AnchorCreated = AnchorUpdated", tag, TagGuid));
                 Assert.Empty(Sql("SELECT ID FROM Contacts WHERE ID = @p0", deleted));
                 Assert.Equal(new object[] { deleted }, Sql("SELECT ID FROM Contacts_Tombstone WHERE ID = @p0 AND ClientID = @p1", deleted, TagGuid));
             }
