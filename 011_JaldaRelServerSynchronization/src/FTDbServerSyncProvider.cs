@@ -112,38 +112,50 @@ namespace JaldaRel.Server.Synchronization
         public override SyncContext GetChanges(SyncGroupMetadata groupMetadata, SyncSession syncSession)
         {
             Prepare();
-            SetSession(groupMetadata, syncSession);
-            if (groupMetadata.BatchCount == 0) {
-                sessionLowerAnchor = FromAnchor(groupMetadata.TablesMetadata[0].LastReceivedAnchor);
-                sessionUpperAnchor = minAnchor is DateTime ? utcDateCommand.ExecuteScalar() : maxAnchor;
-            }
-            SetParameter(syncSession, FTSyncSession.FT_SessionLowerAnchor, sessionLowerAnchor);
-            SetParameter(syncSession, FTSyncSession.FT_SessionUpperAnchor, sessionUpperAnchor);
-
-            FTSyncContext context = new FTSyncContext(base.GetChanges(groupMetadata, syncSession));
-            context.RowCount = context.GroupProgress.TotalChanges;
-            if (BatchSize > 0) {
-                foreach (DbParameter parameter in rowCountCommand.Parameters) {
-                    string name = parameter.ParameterName.Substring(builder.ParameterPrefix.Length);
-                    SyncParameter value = syncSession.SyncParameters[name] ?? syncSession.SyncParameters[parameter.ParameterName];
-                    if (name == "sync_client_id") {
-                        parameter.Value = syncSession.ClientId;
-                    }
-                    else if (value != null) {
-                        parameter.Value = value.Value ?? DBNull.Value;
-                    }
+            bool open = Open();
+            try {
+                SetSession(groupMetadata, syncSession);
+                if (groupMetadata.BatchCount == 0) {
+                    sessionLowerAnchor = FromAnchor(groupMetadata.TablesMetadata[0].LastReceivedAnchor);
+                    sessionUpperAnchor = minAnchor is DateTime ? utcDateCommand.ExecuteScalar() : maxAnchor;
                 }
-                context.RowCount = Convert.ToInt32(rowCountCommand.ExecuteScalar());
+                SetParameter(syncSession, FTSyncSession.FT_SessionLowerAnchor, sessionLowerAnchor);
+                SetParameter(syncSession, FTSyncSession.FT_SessionUpperAnchor, sessionUpperAnchor);
+
+                FTSyncContext context = new FTSyncContext(base.GetChanges(groupMetadata, syncSession));
+                context.RowCount = context.GroupProgress.TotalChanges;
+                if (BatchSize > 0) {
+                    foreach (DbParameter parameter in rowCountCommand.Parameters) {
+                        string name = parameter.ParameterName.Substring(builder.ParameterPrefix.Length);
+                        SyncParameter value = syncSession.SyncParameters[name] ?? syncSession.SyncParameters[parameter.ParameterName];
+                        if (name == "sync_client_id") {
+                            parameter.Value = syncSession.ClientId;
+                        }
+                        else if (value != null) {
+                            parameter.Value = value.Value ?? DBNull.Value;
+                        }
+                    }
+                    context.RowCount = Convert.ToInt32(rowCountCommand.ExecuteScalar());
+                }
+                this.rowCount = context.RowCount;
+                return context;
             }
-            this.rowCount = context.RowCount;
-            return context;
+            finally {
+                Close(open);
+            }
         }
 
         public override SyncContext ApplyChanges(SyncGroupMetadata groupMetadata, DataSet dataSet, SyncSession syncSession)
         {
             Prepare();
-            SetSession(groupMetadata, syncSession);
-            return base.ApplyChanges(groupMetadata, dataSet, syncSession);
+            bool open = Open();
+            try {
+                SetSession(groupMetadata, syncSession);
+                return base.ApplyChanges(groupMetadata, dataSet, syncSession);
+            }
+            finally {
+                Close(open);
+            }
         }
 
         public override void Dispose()
@@ -189,6 +201,23 @@ namespace JaldaRel.Server.Synchronization
             else {
                 minAnchor = Convert.ChangeType(0, anchorType);
                 maxAnchor = anchorType.GetField("MaxValue").GetValue(null);
+            }
+        }
+
+        // The provider keeps the connection open around its own commands and the base class's work.
+        private bool Open()
+        {
+            if (Connection.State == ConnectionState.Open) {
+                return false;
+            }
+            Connection.Open();
+            return true;
+        }
+
+        private void Close(bool open)
+        {
+            if (open) {
+                Connection.Close();
             }
         }
 

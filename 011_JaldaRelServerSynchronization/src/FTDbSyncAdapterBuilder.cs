@@ -1421,7 +1421,7 @@ namespace JaldaRel.Server.Synchronization
             if (subscriptionItem.Authentication != FTAuthenticationMode.None ||
             subscriptionItem.WebServiceAuthentication != FTAuthenticationMode.None) {
 
-                var sqlSelect = "SELECT {0} = {1};";
+                var sqlSelect = DbClient == FTDbClient.SqlServer ? "SELECT {0} = {1};" : "SELECT {1} AS sync_originator_id;";
                 sqlSelect = string.Format(sqlSelect, ParameterName("sync_originator_id"), ParameterName("FT_SyncUserID"));
                 selectClientIdCommand = Connection.CreateCommand(sqlSelect);
                 selectClientIdCommand.CommandType = CommandType.Text;

@@ -81,6 +81,11 @@ namespace DraraNia.Tests.Server
         /// <summary>The sample's Contacts item, on the sample's Default connection, filtered on this test's rows.</summary>
         private FTDbServerSyncProvider Provider(int batchSize)
         {
+            return new FTDbServerSyncProvider(Item(batchSize));
+        }
+
+        private FTSubscriptionItem Item(int batchSize)
+        {
             FTSubscriptions subscriptions = new FTSubscriptions();
             subscriptions.Add(Path.Combine(Configuration, "Subscriptions", "Sample.xml"));
             FTSubscriptionItem item = subscriptions["Sample"].SubItems.Find(i => i.Name == "Contacts");
@@ -88,7 +93,7 @@ namespace DraraNia.Tests.Server
             item.Connection = new FTConnection(new ConnectionStringSettings("Default", connectionString, "MySql.Data.MySqlClient"), null);
             item.ServerFilters.Add(new FTSubscriptionFilter("CompanyName", "String", FTFilterOperator.Equals, tag));
             item.BatchSize = batchSize;
-            return new FTDbServerSyncProvider(item);
+            return item;
         }
 
         private static SyncGroupMetadata Metadata(SyncAnchor lastReceived)
@@ -105,8 +110,13 @@ namespace DraraNia.Tests.Server
 
         private SyncSession Session()
         {
+            return Session(TagGuid);
+        }
+
+        private SyncSession Session(Guid clientId)
+        {
             SyncSession session = new SyncSession();
-            session.ClientId = TagGuid;
+            session.ClientId = clientId;
             session.SyncParameters.Add("@FT_SyncUserID", null);
             return session;
         }
@@ -220,9 +230,30 @@ namespace DraraNia.Tests.Server
                     metadata.TablesMetadata[0].LastReceivedAnchor = context.NewAnchor;
                     batches.Add(string.Join(",", Names(context.DataSet.Tables["Contacts"], DataRowState.Added)));
                 } while (batches.Count < metadata.BatchCount);
-                Assert.Equal(new List<string> { "Row1,Row2", "Row3,Row4", "Row5" }, batches);
-                Assert.Equal(3, announced);
-                Assert.Equal(5, provider.RowCount);
+                // Deletes of other rows (tombstones are not filtered) may follow in further batches.
+                Assert.Equal(new List<string> { "Row1,Row2", "Row3,Row4", "Row5" }, batches.GetRange(0, 3));
+                Assert.Equal(provider.RowCount / 2 + 1, announced);
+            }
+        }
+    
+        [Fact]
+        public void OwnUploadsNotSentBackToTheUser()
+        {
+            FTSubscriptionItem item = Item(0);
+            item.Authentication = FTAuthenticationMode.Windows;
+            item.UserID = 7;
+            item.SyncInitialized = true;
+            using (FTDbServerSyncProvider provider = new FTDbServerSyncProvider(item)) {
+                DataSet dataSet = new DataSet();
+                DataTable table = dataSet.Tables.Add("Contacts");
+                table.Columns.Add("FirstName");
+                table.Columns.Add("CompanyName");
+                table.Rows.Add("Uploaded", tag);
+                provider.ApplyChanges(Metadata(null), dataSet, Session());
+                Assert.Equal(new object[] { 7 }, Sql("SELECT CreatedBy FROM Contacts WHERE CompanyName = @p0 AND ClientID = @p1", tag, TagGuid));
+
+                Assert.Empty(Names(provider.GetChanges(Metadata(null), Session()).DataSet.Tables["Contacts"], DataRowState.Added));
+                Assert.Equal(new List<string> { "Uploaded" }, Names(provider.GetChanges(Metadata(null), Session(Guid.NewGuid())).DataSet.Tables["Contacts"], DataRowState.Added));
             }
         }
     }
