@@ -1095,6 +1095,13 @@ namespace JaldaRel.Client.Synchronization
 
 			return result;
 		} // GetItemHashCode()
+		/// <summary>
+		/// Получает значение HashCode для элемента, прочитанного без результирующего набора.
+		/// </summary>
+		internal int GetItemHashCode(FTMailItem outlookItem, FTSubscriptionItem subscriptionItem)
+		{
+			return GetItemHashCode(null, new List<string>(), outlookItem, subscriptionItem, null);
+		}
 		#endregion Support Methods
 	} // class FTChangeTracking
 }

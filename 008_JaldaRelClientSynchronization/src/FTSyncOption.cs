@@ -6,5 +6,6 @@ namespace JaldaRel.Client.Synchronization
         FolderGroup,
         SingleFolder,
         Scheduled,
+        User,
     }
 }

@@ -51,7 +51,7 @@ namespace DraraNia
         /// </summary>
         private FTDbServerSyncProviderService.FTDbServerSyncProviderService serviceProxy;       //! Jaldarel sync provider
         /// <summary>
-        /// Decides whether messages and the login dialog may appear. In Unattended mode
+        /// Decides whether messages and the login dialog may appear. In Scheduled mode
         /// AuthenticateUser never shows any user interface and returns null where it would
         /// otherwise ask.
         /// </summary>
@@ -227,9 +227,9 @@ namespace DraraNia
                         catch (Exception)
                         {
                             // Credential file could not be read, user needs to enter it manually
-                            if (this.syncOption != FTSyncOption.Unattended)
+                            if (this.syncOption != FTSyncOption.Scheduled)
                             {
-                                // Shown only when a user can answer it. In Unattended mode the
+                                // Shown only when a user can answer it. In Scheduled mode the
                                 // failure is silent.
                                 MessageBox.Show(Properties.Resources.msgUserNotAuthenticated);
                             }
@@ -237,7 +237,7 @@ namespace DraraNia
                             return null;
                         }
                     }
-                    else if (this.syncOption == FTSyncOption.Unattended)
+                    else if (this.syncOption == FTSyncOption.Scheduled)
                     {
                         // With no saved file, an unattended run cannot obtain credentials, so it
                         // returns null instead of opening a dialog.
@@ -295,7 +295,7 @@ namespace DraraNia
                                 }
                                 catch (Exception ex)
                                 {
-                                    if (this.syncOption != FTSyncOption.Unattended)
+                                    if (this.syncOption != FTSyncOption.Scheduled)
                                     {
                                         MessageBox.Show("AuthenticateUser: " + ex.Message);
                                         return null;

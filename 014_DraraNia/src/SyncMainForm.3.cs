@@ -46,7 +46,7 @@ namespace DraraNia
         private void mnuSynchronizeAllGroups_Click(object sender, EventArgs e)
         {
             Refresh();
-            StartSynchronization(new FTSyncParameters(0, FTSyncOption.SyncAllActiveGroups));
+            StartSynchronization(new FTSyncParameters(0, FTSyncOption.AllFolders));
         }
 
         private void mnuDraraNiaHelp_Click(object sender, EventArgs e)
@@ -270,7 +270,7 @@ namespace DraraNia
         private void btnSync_Click(object sender, EventArgs e)
         {
             Refresh();
-            StartSynchronization(new FTSyncParameters(0, FTSyncOption.SyncAllActiveGroups));
+            StartSynchronization(new FTSyncParameters(0, FTSyncOption.AllFolders));
         }
 
         private void btnStop_Click(object sender, EventArgs e)
@@ -776,8 +776,7 @@ namespace DraraNia
 
             switch (parameters.SyncOption)
             {
-                case FTSyncOption.SyncAllActiveGroups:
-                case FTSyncOption.SyncAllGroups:
+                case FTSyncOption.AllFolders:
                     folderList.ClearStatuses();
                     foreach (FTSubscription subscription in subscriptions.Values)
                     {
@@ -787,14 +786,14 @@ namespace DraraNia
                         }
                     }
                     break;
-                case FTSyncOption.SyncOnlyOneGroup:
+                case FTSyncOption.FolderGroup:
                     FTSubscription currentSubscription = subscriptions[parameters.SubscriptionName];
                     foreach (FTSubscriptionItem item in currentSubscription.SubItems)
                     {
                         item.Synchronized = false;
                     }
                     break;
-                case FTSyncOption.SyncOnlyOneFolder:
+                case FTSyncOption.SingleFolder:
                     parameters.SubscriptionItem.Synchronized = false;
                     break;
             }
@@ -830,7 +829,7 @@ namespace DraraNia
             {
                 if (localProvider.ResetFolder(subscriptionItem))
                 {
-                    FTSyncParameters parameters = new FTSyncParameters(folderID, FTSyncOption.SyncOnlyOneFolder);
+                    FTSyncParameters parameters = new FTSyncParameters(folderID, FTSyncOption.SingleFolder);
                     parameters.SubscriptionItem = subscriptionItem;
                     StartSynchronization(parameters);
                 }

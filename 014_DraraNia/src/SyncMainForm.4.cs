@@ -44,7 +44,7 @@ namespace DraraNia
 				foreach (FTSubscriptionItem subscriptionItem in subscription.SubItems)
 					localProvider.ResetFolder(subscriptionItem);
 
-				FTSyncParameters pars = new FTSyncParameters(0, FTSyncOption.ReSynchronizeGroup);
+				FTSyncParameters pars = new FTSyncParameters(0, FTSyncOption.FolderGroup);
                 pars.SubscriptionName = subscription.Name;
 				StartSynchronization(pars);
 			}
@@ -63,7 +63,7 @@ namespace DraraNia
 			
 			if (localProvider.ResetFolder(subItem))
 			{
-				FTSyncParameters syncParams = new FTSyncParameters(subItem.FolderID, FTSyncOption.ReSynchronizeFolder);
+				FTSyncParameters syncParams = new FTSyncParameters(subItem.FolderID, FTSyncOption.SingleFolder);
 				syncParams.SubscriptionItem = subItem;
 				StartSynchronization(syncParams);
 			}
@@ -82,7 +82,7 @@ namespace DraraNia
 				System.Threading.Thread.Sleep(1000);
 				Application.DoEvents();
 
-				return syncAgent.FTSyncState == FTSyncState.Canceled;
+				return syncAgent.FTSyncState == FTSyncState.Stopped;
 			}
 			else
 			{

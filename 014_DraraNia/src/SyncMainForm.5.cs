@@ -124,7 +124,7 @@ namespace DraraNia
                     if (string.IsNullOrEmpty(credentials))
                     {
                         msg = string.Format(Properties.Resources.msgCredentialsFileNotFound, subscriptionItem.Description);
-                        if (syncOption != FTSyncOption.Startup)
+                        if (syncOption != FTSyncOption.Scheduled)
                         {
                             MessageBox.Show(msg);
                         }
@@ -145,7 +145,7 @@ namespace DraraNia
                         if (!File.Exists(path))
                         { 
                             msg = string.Format(Properties.Resources.msgCredentialsFileNotFound, path);
-                            if (syncOption != FTSyncOption.Startup)
+                            if (syncOption != FTSyncOption.Scheduled)
                             {
                                 MessageBox.Show(msg);
                             }
@@ -184,7 +184,7 @@ namespace DraraNia
                             {
                                 string exceptionMsg = "FTAuthentication: " + ex.Message;
 
-                                if (syncOption != FTSyncOption.Startup)
+                                if (syncOption != FTSyncOption.Scheduled)
                                 {
                                     MessageBox.Show(exceptionMsg);
                                 }
@@ -243,7 +243,7 @@ namespace DraraNia
                                 catch (Exception)
                                 {
                                     string msg = Properties.Resources.msgUserNotAuthenticated;
-                                    if (syncOption != FTSyncOption.Startup)
+                                    if (syncOption != FTSyncOption.Scheduled)
                                     {
                                         MessageBox.Show(msg);
                                     }
@@ -255,7 +255,7 @@ namespace DraraNia
                             }
                             else
                             {
-                                if (syncOption == FTSyncOption.Startup)
+                                if (syncOption == FTSyncOption.Scheduled)
                                 {
                                     string msg = Properties.Resources.msgUserNotAuthenticated;
 
@@ -315,7 +315,7 @@ namespace DraraNia
                                                 catch (Exception ex)
                                                 {
                                                     string exceptionMsg = "FTAuthentication: " + ex.Message;
-                                                    if (syncOption != FTSyncOption.Startup)
+                                                    if (syncOption != FTSyncOption.Scheduled)
                                                     {
                                                         MessageBox.Show(exceptionMsg);
                                                     }
@@ -364,7 +364,7 @@ namespace DraraNia
 
                     if (userID == null)
                     {
-                        if (syncOption != FTSyncOption.Startup && syncOption == FTSyncOption.User)
+                        if (syncOption != FTSyncOption.Scheduled && syncOption == FTSyncOption.User)
                         {
                             // 1.1.2.9 Task 858: Fix several problems regarding the general administration
                             MessageBox.Show(Properties.Resources.msgUserNotAuthenticated);
@@ -376,7 +376,7 @@ namespace DraraNia
 
                             syncAgent.FTException = new FTException(Properties.Resources.msgUserNotAuthenticated);
 
-                            syncAgent.FTSyncState = FTSyncState.TerminatedDueToErrors;
+                            syncAgent.FTSyncState = FTSyncState.Failed;
                         }
                         return false;
                     }
@@ -431,7 +431,7 @@ namespace DraraNia
                                 {
                                     string msg = Properties.Resources.msgUserNotAuthenticated;
 
-                                    if (syncOption != FTSyncOption.Startup)
+                                    if (syncOption != FTSyncOption.Scheduled)
                                     {
                                         MessageBox.Show(msg);
                                     }
@@ -443,7 +443,7 @@ namespace DraraNia
                             }
                             else
                             {
-                                if (syncOption == FTSyncOption.Startup)
+                                if (syncOption == FTSyncOption.Scheduled)
                                 {
                                     string msg = Properties.Resources.msgUserNotAuthenticated;
 
@@ -504,7 +504,7 @@ namespace DraraNia
                                                 {
                                                     string exceptionMsg = "FTAuthentication: " + ex.Message;
 
-                                                    if (syncOption != FTSyncOption.Startup)
+                                                    if (syncOption != FTSyncOption.Scheduled)
                                                     {
                                                         MessageBox.Show(exceptionMsg);
                                                     }
@@ -553,7 +553,7 @@ namespace DraraNia
 
                     if (userID == null)
                     {
-                        if (syncOption != FTSyncOption.Startup && syncOption == FTSyncOption.User)
+                        if (syncOption != FTSyncOption.Scheduled && syncOption == FTSyncOption.User)
                         {
                             // 1.1.2.9 Task 858: Fix several problems regarding the general administration
                             MessageBox.Show(Properties.Resources.msgUserNotAuthenticated);
@@ -565,7 +565,7 @@ namespace DraraNia
 
                             syncAgent.FTException = new FTException(Properties.Resources.msgUserNotAuthenticated);
                             
-                            syncAgent.FTSyncState = FTSyncState.TerminatedDueToErrors;
+                            syncAgent.FTSyncState = FTSyncState.Failed;
                         }
                         return false;
                     }
@@ -720,10 +720,10 @@ namespace DraraNia
                                 }
                                 catch
                                 {
-                                    this.syncAgent.FTSyncState = FTSyncState.TerminatedDueToErrors;
+                                    this.syncAgent.FTSyncState = FTSyncState.Failed;
                                     this.syncAgent.FTException = new FTException(Properties.Resources.msgCannotConnectServer);
 
-                                    if (syncOption != FTSyncOption.Startup || this.firstSynchronization)
+                                    if (syncOption != FTSyncOption.Scheduled || this.firstSynchronization)
                                     {
                                         ShowBalloonError(Properties.Resources.txtBalloonTitleSyncFailed,
                                             string.Format(Properties.Resources.txtBalloonBodySyncFailed, subscriptionItem.FolderName),
@@ -737,7 +737,7 @@ namespace DraraNia
 
                     if (licenseType == FTLicense.LicenseType.NoLicense || licenseType == FTLicense.LicenseType.Undefined)
                     {
-                        if (syncOption != FTSyncOption.Startup)
+                        if (syncOption != FTSyncOption.Scheduled)
                         {
                             string msgInsertion = string.Empty;
                             if (subscriptionItem.Subscription != null && !string.IsNullOrEmpty(subscriptionItem.Subscription.Description))

@@ -146,13 +146,13 @@ namespace DraraNia
                 string message = null;
                 switch (e.TrackingStage)
                 {
-                    case FTChangeTrackingStage.Deletes:
+                    case FTChangeTrackingStage.ProcessingDeletes:
                         message = Properties.Resources.progressAnalyzingClientDeletes;
                         break;
-                    case FTChangeTrackingStage.Inserts:
+                    case FTChangeTrackingStage.ProcessingInserts:
                         message = Properties.Resources.progressAnalyzingClientInserts;
                         break;
-                    case FTChangeTrackingStage.Updates:
+                    case FTChangeTrackingStage.ProcessingUpdates:
                         message = Properties.Resources.progressAnalyzingClientUpdates;
                         break;
                 }
@@ -190,7 +190,7 @@ namespace DraraNia
                 FTLicense.LicenseType licenseType = FTLicense.LicenseType.Undefined;
                 if (checkGold)
                 {
-                    using (IFTClientLicenseProvider clientLicenseProvider = CreateClientLicenseProvider(null, "", FTSyncOption.CheckoutAllSubscriptions))
+                    using (IFTClientLicenseProvider clientLicenseProvider = CreateClientLicenseProvider(null, "", FTSyncOption.AllFolders))
                     {
                         if (clientLicenseProvider == null)
                         {
@@ -208,11 +208,11 @@ namespace DraraNia
                     ((FTDbServerSyncProvider)syncAgent.RemoteProvider).CancellationPending = false;
                 switch (syncParameters.SyncOption)
                 {
-                    case FTSyncOption.StopStartSubscription:
-                    case FTSyncOption.CheckoutSubscription:
+                    case FTSyncOption.SingleFolder:
+                    case FTSyncOption.Scheduled:
                         {
                             FTSubscriptionItem subscriptionItem = syncParameters.SubscriptionItem;
-                            if (syncParameters.SyncOption == FTSyncOption.CheckoutSubscription && !subscriptionItem.Enabled)
+                            if (syncParameters.SyncOption == FTSyncOption.Scheduled && !subscriptionItem.Enabled)
                             {
                                 e.Cancel = true;
                                 e.Result = null;
@@ -238,7 +238,7 @@ namespace DraraNia
                             e.Result = syncParameters;
                             return;
                         }
-                    case FTSyncOption.CheckoutSubscriptions:
+                    case FTSyncOption.FolderGroup:
                         {
                             FTSubscription subscription = subscriptions[syncParameters.SubscriptionName];
                             foreach (FTSubscriptionItem subscriptionItem in subscription.SubItems)
@@ -277,7 +277,7 @@ namespace DraraNia
                             e.Result = null;
                             break;
                         }
-                    case FTSyncOption.CheckoutAllSubscriptions:
+                    case FTSyncOption.AllFolders:
                         {
                             foreach (FTSubscription subscription in subscriptions.Values)
                             {
@@ -386,7 +386,7 @@ namespace DraraNia
 
                         FTSyncParameters syncParameters = syncAgent.Argument as FTSyncParameters;
                         if (syncAgent.FTSyncState == FTSyncState.Failed && syncParameters != null
-                            && syncParameters.SyncOption != FTSyncOption.CheckoutSubscription)
+                            && syncParameters.SyncOption != FTSyncOption.Scheduled)
                         {
                             string balloonMessage = errorMessage;
                             if (balloonMessage == Properties.Resources.progressSynchronizationFailed
@@ -424,9 +424,9 @@ namespace DraraNia
                     pendingAction = null;
                     pendingActionArgs = null;
                     return;
-                case FTSyncState.Idle:
+                case FTSyncState.No:
                     break;
-                case FTSyncState.Synchronized:
+                case FTSyncState.Succeeded:
                 default:
                     if (listItem != null)
                     {
@@ -460,10 +460,10 @@ namespace DraraNia
                 {
                     switch (nextParameters.SyncOption)
                     {
-                        case FTSyncOption.StopStartSubscription:
-                        case FTSyncOption.CheckoutSubscription:
+                        case FTSyncOption.SingleFolder:
+                        case FTSyncOption.Scheduled:
                             break;
-                        case FTSyncOption.CheckoutSubscriptions:
+                        case FTSyncOption.FolderGroup:
                             {
                                 FTSubscription subscription = subscriptions[nextParameters.SubscriptionName];
                                 foreach (FTSubscriptionItem item in subscription.SubItems)
@@ -478,7 +478,7 @@ namespace DraraNia
                                 }
                                 break;
                             }
-                        case FTSyncOption.CheckoutAllSubscriptions:
+                        case FTSyncOption.AllFolders:
                             foreach (FTSubscription subscription in subscriptions.Values)
                             {
                                 if (!subscription.Enabled)
@@ -517,7 +517,7 @@ namespace DraraNia
             }
             else
             {
-                FTSyncParameters checkoutParameters = new FTSyncParameters(0, FTSyncOption.CheckoutSubscription);
+                FTSyncParameters checkoutParameters = new FTSyncParameters(0, FTSyncOption.Scheduled);
                 syncAgent.StartSynchronization(checkoutParameters);
             }
         }
@@ -650,11 +650,11 @@ namespace DraraNia
                     message = Properties.Resources.progressApplyingServerInserts;
                 else if (e.SyncStage == SyncStage.ApplyingUpdates && e.TableProgress.Updates > 0)
                     message = Properties.Resources.progressApplyingServerUpdates;
-                else if (e.SyncStage == SyncStage.EnumeratingDeletes && e.TableProgress.Deletes > 0)
+                else if (e.SyncStage == SyncStage.GettingDeletes && e.TableProgress.Deletes > 0)
                     message = Properties.Resources.progressGettingServerDeletes;
-                else if (e.SyncStage == SyncStage.EnumeratingInserts && e.TableProgress.Inserts > 0)
+                else if (e.SyncStage == SyncStage.GettingInserts && e.TableProgress.Inserts > 0)
                     message = Properties.Resources.progressGettingServerInserts;
-                else if (e.SyncStage == SyncStage.EnumeratingUpdates && e.TableProgress.Updates > 0)
+                else if (e.SyncStage == SyncStage.GettingUpdates && e.TableProgress.Updates > 0)
                     message = Properties.Resources.progressGettingServerUpdates;
                 else if (e.SyncStage == SyncStage.DownloadingChanges)
                     message = Properties.Resources.progressDownloadingServerChanges;

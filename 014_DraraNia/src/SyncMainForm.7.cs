@@ -213,9 +213,9 @@ namespace DraraNia
 			catch (System.Exception e)
 			{
 				syncAgent.FTException = new JaldaRel.Exceptions.FTException(DraraNia.Properties.Resources.msgCannotConnectServer, e);
-				syncAgent.FTSyncState = JaldaRel.Client.Synchronization.FTSyncState.Error;
+				syncAgent.FTSyncState = JaldaRel.Client.Synchronization.FTSyncState.Failed;
 
-				if ((syncOption != JaldaRel.Client.Synchronization.FTSyncOption.SynchronizeAtTimer) || this.firstSynchronization)
+				if ((syncOption != JaldaRel.Client.Synchronization.FTSyncOption.Scheduled) || this.firstSynchronization)
 				{
 					ShowBalloonError(DraraNia.Properties.Resources.txtBalloonTitleSyncFailed, string.Format(DraraNia.Properties.Resources.txtBalloonBodySyncFailed, subscriptionItem.FolderName), DraraNia.Properties.Resources.msgCannotConnectServer);
 				}
@@ -266,9 +266,9 @@ namespace DraraNia
 			catch (System.Exception e)
 			{
 				syncAgent.FTException = new JaldaRel.Exceptions.FTException(DraraNia.Properties.Resources.msgCannotConnectServer, e);
-				syncAgent.FTSyncState = JaldaRel.Client.Synchronization.FTSyncState.Error;
+				syncAgent.FTSyncState = JaldaRel.Client.Synchronization.FTSyncState.Failed;
 
-				if ((syncOption != JaldaRel.Client.Synchronization.FTSyncOption.SynchronizeAtTimer) || this.firstSynchronization)
+				if ((syncOption != JaldaRel.Client.Synchronization.FTSyncOption.Scheduled) || this.firstSynchronization)
 				{
 					ShowBalloonError(DraraNia.Properties.Resources.txtBalloonTitleSyncFailed, string.Format(DraraNia.Properties.Resources.txtBalloonBodySyncFailed, folderName), DraraNia.Properties.Resources.msgCannotConnectServer);
 				}
