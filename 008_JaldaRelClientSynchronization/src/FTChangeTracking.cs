@@ -154,6 +154,7 @@ namespace JaldaRel.Client.Synchronization
 				catch (Exception ex)
 				{
 					FTLog.Error("MapiTable.ExecSQL: " + ex.Message);
+					return;
 				}
 
 				try

@@ -500,49 +500,55 @@ namespace JaldaRel.Client.Synchronization
 		}
 
 		/// <summary>
-		/// Gives the keys the server assigned to uploaded inserts (the applied rows, with their EntryID) to the local
-		/// rows and the Outlook items.
+		/// Gives the keys the server assigned to uploaded inserts (the applied rows, with their EntryID) to the Outlook
+		/// items and the local rows. Like any server change, this is no local change to upload.
 		/// </summary>
 		public void UpdatePrimaryKey(DataTable addedRows)
 		{
 			if (addedRows == null || !addedRows.Columns.Contains(EntryID_ColName))
 				return;
 			List<string> keys = GetClientPKColumns();
+			keys.RemoveAll(key => !addedRows.Columns.Contains(key));
+			DataTable table = new DataTable(addedRows.TableName);
+			table.Columns.Add(EntryID_ColName, typeof(string));
+			table.Columns.Add(DateModified_ColName, typeof(DateTime));
+			foreach (string key in keys)
+				table.Columns.Add(key, addedRows.Columns[key].DataType);
 			FTFolder folder = new FTFolder(GetFolder());
 			foreach (DataRow row in addedRows.Rows)
 			{
-				List<object> parameters = new List<object>();
-				string set = "";
+				DataRow local = table.Rows.Add(row[EntryID_ColName]);
+				foreach (string key in keys)
+					local[key] = row[key];
+				FTMailItem outlookItem = folder.FindItem(String.Format("EntryID = '{0}'", row[EntryID_ColName]));
+				if (outlookItem == null)
+				{
+					table.Rows.Remove(local);
+					continue;
+				}
 				foreach (string key in keys)
 				{
-					if (!addedRows.Columns.Contains(key) || row.IsNull(key))
+					if (row.IsNull(key) || outlookItem.SetValue(key, row[key]))
 						continue;
-					set += (set.Length > 0 ? ", " : "") + String.Format("[{0}] = @k{1}", key, parameters.Count / 2);
-					parameters.Add("@k" + parameters.Count / 2);
-					parameters.Add(row[key]);
+					IRDOUserProperty property = outlookItem.UserProperties.Find(key, true);
+					if (property == null)
+						property = outlookItem.UserProperties.Add(key, rdoUserPropertyType.olText, true, null);
+					property.Value = row[key];
 				}
-				if (set.Length == 0)
-					continue;
-				parameters.Add("@entryID");
-				parameters.Add(row[EntryID_ColName]);
-				Execute(String.Format("UPDATE [{0}] SET {1} WHERE [{2}] = @entryID", addedRows.TableName, set, EntryID_ColName), parameters.ToArray());
-
-				FTMailItem outlookItem = folder.FindItem(String.Format("EntryID = '{0}'", row[EntryID_ColName]));
-				if (outlookItem != null)
-				{
-					foreach (string key in keys)
-					{
-						if (!addedRows.Columns.Contains(key) || row.IsNull(key) || outlookItem.SetValue(key, row[key]))
-							continue;
-						IRDOUserProperty property = outlookItem.UserProperties.Find(key, true);
-						if (property == null)
-							property = outlookItem.UserProperties.Add(key, rdoUserPropertyType.olText, true, null);
-						property.Value = row[key];
-					}
-					outlookItem.Save();
-					outlookItem.Dispose();
-				}
+				outlookItem.Save();
+				local[DateModified_ColName] = outlookItem.LastModificationTime;
+				outlookItem.Dispose();
 			}
+			table.AcceptChanges();
+			foreach (DataRow row in table.Rows)
+				row.SetModified();
+			DataSet dataSet = new DataSet();
+			dataSet.Tables.Add(table);
+			SyncGroupMetadata groupMetadata = new SyncGroupMetadata();
+			SyncTableMetadata tableMetadata = new SyncTableMetadata();
+			tableMetadata.TableName = table.TableName;
+			groupMetadata.TablesMetadata.Add(tableMetadata);
+			base.ApplyChanges(groupMetadata, dataSet, null);
 		}
 
 		#endregion Outlook

@@ -239,6 +239,16 @@ namespace DraraNia.Tests.Client
 		}
 
 		[Fact]
+		public void FailedOutlookQueryDeletesNothing()
+		{
+			NewContact("Ida", tag);
+			Run();
+			item.ClientFilters.Add(new FTSubscriptionFilter("Company Name", "String", FTFilterOperator.Equals, tag)); // no such column
+			Run();
+			Assert.Equal("Ida", ServerFirstNames());
+		}
+
+		[Fact]
 		public void StoppingRunningSynchronizationEndsAsStopped()
 		{
 			NewContact("Hugo", tag);
