@@ -329,15 +329,15 @@ namespace JaldaRel.Client.Synchronization
 			}
 		}
 
-		private void OnFolderProgress(EventHandler<FTFolderProgressEventArgs> handler, int rowIndex, int rowCount, FTFolderProgressStage stage)
+		// raises the event; false when the synchronisation is to stop
+		private bool OnFolderProgress(EventHandler<FTFolderProgressEventArgs> handler, int rowIndex, int rowCount, FTFolderProgressStage stage)
 		{
 			FTFolderProgressEventArgs args = new FTFolderProgressEventArgs(rowIndex, rowCount, this.subscriptionItem, stage);
 			if (handler != null)
 				handler(this, args);
 			if (args.Cancel)
 				this.cancellationPending = true;
-			if (this.cancellationPending)
-				throw new OperationCanceledException("The synchronization has been stopped.");
+			return !this.cancellationPending;
 		}
 
 		/// <summary>The local changes, with the values of their columns read from the Outlook items.</summary>
@@ -353,7 +353,8 @@ namespace JaldaRel.Client.Synchronization
 			FTMapping mapping = this.subscriptionItem.Mapping;
 			for (int index = 0; index < rows.Length; index++)
 			{
-				OnFolderProgress(GettingOutlookItems, index + 1, rows.Length, FTFolderProgressStage.GettingOutlookItems);
+				if (!OnFolderProgress(GettingOutlookItems, index + 1, rows.Length, FTFolderProgressStage.GettingOutlookItems))
+					throw new OperationCanceledException("The synchronization has been stopped.");
 				DataRow row = rows[index];
 				FTMailItem outlookItem = folder.FindItem(String.Format("EntryID = '{0}'", row[EntryID_ColName]));
 				if (outlookItem == null)
@@ -416,12 +417,15 @@ namespace JaldaRel.Client.Synchronization
 		public override SyncContext ApplyChanges(SyncGroupMetadata groupMetadata, DataSet dataSet, SyncSession syncSession)
 		{
 			DataTable table = dataSet.Tables[this.subscriptionItem.TableName];
-			if (table != null)
-				WriteOutlookItems(table);
-			return base.ApplyChanges(groupMetadata, dataSet, syncSession);
+			bool written = table == null || WriteOutlookItems(table);
+			SyncContext context = base.ApplyChanges(groupMetadata, dataSet, syncSession);
+			if (!written)
+				throw new OperationCanceledException("The synchronization has been stopped.");
+			return context;
 		}
 
-		private void WriteOutlookItems(DataTable table)
+		// false when stopped before all rows were written
+		private bool WriteOutlookItems(DataTable table)
 		{
 			foreach (string name in new string[] { EntryID_ColName, MessageClass_ColName })
 				if (!table.Columns.Contains(name))
@@ -439,7 +443,13 @@ namespace JaldaRel.Client.Synchronization
 			DataRow[] rows = table.Select(null, null, DataViewRowState.Added | DataViewRowState.ModifiedCurrent | DataViewRowState.Deleted);
 			for (int index = 0; index < rows.Length; index++)
 			{
-				OnFolderProgress(ApplyingServerChanges, index + 1, rows.Length, FTFolderProgressStage.ApplyingServerChanges);
+				if (!OnFolderProgress(ApplyingServerChanges, index + 1, rows.Length, FTFolderProgressStage.ApplyingServerChanges))
+				{
+					// the rows written so far go into the local table too; the next run brings the rest again
+					for (; index < rows.Length; index++)
+						rows[index].AcceptChanges();
+					return false;
+				}
 				DataRow row = rows[index];
 				try
 				{
@@ -478,6 +488,7 @@ namespace JaldaRel.Client.Synchronization
 					FTLog.Error("ApplyChanges: " + ex.Message);
 				}
 			}
+			return true;
 		}
 
 		// the EntryID of the local row that holds the server key of the row (null when there is none)
