@@ -226,8 +226,8 @@ namespace JaldaRel.Client.Synchronization
 		}
 
 		/// <summary>
-		/// The local table of a folder: the server's columns, all nullable, keyed by EntryID, with the columns of the
-		/// change tracking. Without the table in the schema, the schema is asked for (GettingSchema).
+		/// The local table of the folder of SubscriptionItem: the server's columns, all nullable, keyed by EntryID, with
+		/// the columns of the change tracking. Without the table in the schema, the schema is asked for (GettingSchema).
 		/// </summary>
 		public override void CreateSchema(SyncTable syncTable, SyncSchema syncSchema)
 		{
@@ -241,6 +241,11 @@ namespace JaldaRel.Client.Synchronization
 				syncSchema = args.Schema;
 			}
 			DataTable table = syncSchema.SchemaDataSet.Tables[syncTable.TableName];
+			if (this.subscriptionItem == null || this.subscriptionItem.TableName != syncTable.TableName)
+			{
+				base.CreateSchema(syncTable, syncSchema); // e.g. the attachment table, with the key the caller gave it
+				return;
+			}
 			table.PrimaryKey = null;
 			foreach (DataColumn column in table.Columns)
 			{
