@@ -154,6 +154,7 @@ namespace JaldaRel.Client.Synchronization
 				catch (Exception ex)
 				{
 					FTLog.Error("MapiTable.ExecSQL: " + ex.Message);
+					return;
 				}
 
 				try
@@ -1095,6 +1096,13 @@ namespace JaldaRel.Client.Synchronization
 
 			return result;
 		} // GetItemHashCode()
+		/// <summary>
+		/// Получает значение HashCode для элемента, прочитанного без результирующего набора.
+		/// </summary>
+		internal int GetItemHashCode(FTMailItem outlookItem, FTSubscriptionItem subscriptionItem)
+		{
+			return GetItemHashCode(null, new List<string>(), outlookItem, subscriptionItem, null);
+		}
 		#endregion Support Methods
 	} // class FTChangeTracking
 }
