@@ -10,22 +10,18 @@ using System.Threading;
 using Microsoft.Win32;
 
 using JaldaRel.Configuration;
-using JaldaRel.License;
 using JaldaRel.InternetService;
 using JaldaRel.Log;
 using JaldaRel.Client.Images;
-using JaldaRel.Interfaces.Synchronization.Outlook;
-using JaldaRel.OutlookSynchronization;
 
 using JaldaRel.Exceptions;
-using JaldaRel.Utils;
 
 namespace DraraNia
 {
     /// <summary>
     /// Startwindow with all functions
     /// </summary>
-    public partial class SyncMainForm : Form, IFTIpcClient
+    public partial class SyncMainForm : Form, JaldaRel.Utils.SystemMonitor.IFTIpcClient
     {
 
         #region Windows Form Designer generated code

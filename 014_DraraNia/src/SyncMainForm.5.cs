@@ -15,7 +15,6 @@ using Microsoft.Synchronization.Data;
 using Microsoft.Synchronization.Data.SqlServerCe;
 using Microsoft.Synchronization;
 using Microsoft.Synchronization.Data.Server;
-using Etier.IconHelper;
 
 using JaldaRel.Configuration;
 
@@ -40,10 +39,8 @@ using MySql.Data.MySqlClient;
 using System.Data.SqlClient;
 using System.Collections.ObjectModel;
 using System.Timers;
-using CDO;
 using JaldaRel.Exceptions;
 using System.Data.Sql;
-using Etier;
 
 namespace DraraNia
 {

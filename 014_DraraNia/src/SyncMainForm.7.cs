@@ -8,7 +8,7 @@ namespace DraraNia
 	/// <summary>
 	/// Desc: Main Form
 	/// </summary>
-	public partial class SyncMainForm : System.Windows.Forms.Form, IFTIpcClient
+	public partial class SyncMainForm : System.Windows.Forms.Form, JaldaRel.Utils.SystemMonitor.IFTIpcClient
 	{
 		#region Private Methods
 

@@ -20,13 +20,11 @@ using JaldaRel.Exceptions;
 using JaldaRel.Interfaces.Subscriptions;
 using JaldaRel.Log;
 using JaldaRel.Subscriptions;
-using JaldaRel.Utils;
 using Microsoft.Win32;
-using UriEx = JaldaRel.Utils.UriEx;
 
 namespace DraraNia
 {
-    public partial class SyncMainForm : Form, IFTIpcClient
+    public partial class SyncMainForm : Form, JaldaRel.Utils.SystemMonitor.IFTIpcClient
     {
         /// <summary>
         /// Container the designer uses for components that are not controls; it may stay null,

@@ -1,0 +1,20 @@
+#!/bin/bash
+# Starts the program: MariaDB with the schema (setup.sh), the build, the sample configuration where
+# FTSettings reads it (<user application data>/Configuration, only when none is there), then
+# DraraNia.exe under Mono (under Xvfb when there is no display). Arguments go to the program.
+set -e
+cd "$(dirname "$0")/.."
+bash tools/setup.sh
+dotnet build 014_DraraNia/DraraNia.csproj -v q -nologo
+config="${XDG_CONFIG_HOME:-$HOME/.config}/DraraNia/DraraNia/Configuration"
+if [ ! -d "$config" ]; then
+  mkdir -p "$(dirname "$config")"
+  cp -r 014_DraraNia/bin/Debug/Configuration "$config"
+fi
+export DRARANIA_OUTLOOK_STORE="${DRARANIA_OUTLOOK_STORE:-${XDG_CONFIG_HOME:-$HOME/.config}/DraraNia/Outlook}"
+export MONO_IOMAP=all
+if [ -n "$DISPLAY" ]; then
+  exec mono 014_DraraNia/bin/Debug/DraraNia.exe "$@"
+else
+  exec xvfb-run -a -s "-screen 0 1024x768x24" mono 014_DraraNia/bin/Debug/DraraNia.exe "$@"
+fi
