@@ -16,5 +16,11 @@ export MONO_IOMAP=all
 if [ -n "$DISPLAY" ]; then
   exec mono 014_DraraNia/bin/Debug/DraraNia.exe "$@"
 else
+  # Nobody can answer the agreement dialog on a virtual display: record the answer its OK records.
+  agreed="$HOME/.mono/registry/CurrentUser/software/drarania/drarania/subscriptions"
+  if [ ! -f "$agreed/values.xml" ]; then
+    mkdir -p "$agreed"
+    printf '<values>\n<value name="Sample"\ntype="int">1</value>\n</values>\n' > "$agreed/values.xml"
+  fi
   exec xvfb-run -a -s "-screen 0 1024x768x24" mono 014_DraraNia/bin/Debug/DraraNia.exe "$@"
 fi
