@@ -226,8 +226,8 @@ namespace JaldaRel.Client.Synchronization
 		}
 
 		/// <summary>
-		/// The local table of a folder: the server's columns, all nullable, keyed by EntryID, with the columns of the
-		/// change tracking. Without the table in the schema, the schema is asked for (GettingSchema).
+		/// The local table of the folder of SubscriptionItem: the server's columns, all nullable, keyed by EntryID, with
+		/// the columns of the change tracking. Without the table in the schema, the schema is asked for (GettingSchema).
 		/// </summary>
 		public override void CreateSchema(SyncTable syncTable, SyncSchema syncSchema)
 		{
@@ -241,6 +241,11 @@ namespace JaldaRel.Client.Synchronization
 				syncSchema = args.Schema;
 			}
 			DataTable table = syncSchema.SchemaDataSet.Tables[syncTable.TableName];
+			if (this.subscriptionItem == null || this.subscriptionItem.TableName != syncTable.TableName)
+			{
+				base.CreateSchema(syncTable, syncSchema); // e.g. the attachment table, with the key the caller gave it
+				return;
+			}
 			table.PrimaryKey = null;
 			foreach (DataColumn column in table.Columns)
 			{
@@ -329,15 +334,15 @@ namespace JaldaRel.Client.Synchronization
 			}
 		}
 
-		private void OnFolderProgress(EventHandler<FTFolderProgressEventArgs> handler, int rowIndex, int rowCount, FTFolderProgressStage stage)
+		// raises the event; false when the synchronisation is to stop
+		private bool OnFolderProgress(EventHandler<FTFolderProgressEventArgs> handler, int rowIndex, int rowCount, FTFolderProgressStage stage)
 		{
 			FTFolderProgressEventArgs args = new FTFolderProgressEventArgs(rowIndex, rowCount, this.subscriptionItem, stage);
 			if (handler != null)
 				handler(this, args);
 			if (args.Cancel)
 				this.cancellationPending = true;
-			if (this.cancellationPending)
-				throw new OperationCanceledException("The synchronization has been stopped.");
+			return !this.cancellationPending;
 		}
 
 		/// <summary>The local changes, with the values of their columns read from the Outlook items.</summary>
@@ -353,7 +358,8 @@ namespace JaldaRel.Client.Synchronization
 			FTMapping mapping = this.subscriptionItem.Mapping;
 			for (int index = 0; index < rows.Length; index++)
 			{
-				OnFolderProgress(GettingOutlookItems, index + 1, rows.Length, FTFolderProgressStage.GettingOutlookItems);
+				if (!OnFolderProgress(GettingOutlookItems, index + 1, rows.Length, FTFolderProgressStage.GettingOutlookItems))
+					throw new OperationCanceledException("The synchronization has been stopped.");
 				DataRow row = rows[index];
 				FTMailItem outlookItem = folder.FindItem(String.Format("EntryID = '{0}'", row[EntryID_ColName]));
 				if (outlookItem == null)
@@ -416,12 +422,15 @@ namespace JaldaRel.Client.Synchronization
 		public override SyncContext ApplyChanges(SyncGroupMetadata groupMetadata, DataSet dataSet, SyncSession syncSession)
 		{
 			DataTable table = dataSet.Tables[this.subscriptionItem.TableName];
-			if (table != null)
-				WriteOutlookItems(table);
-			return base.ApplyChanges(groupMetadata, dataSet, syncSession);
+			bool written = table == null || WriteOutlookItems(table);
+			SyncContext context = base.ApplyChanges(groupMetadata, dataSet, syncSession);
+			if (!written)
+				throw new OperationCanceledException("The synchronization has been stopped.");
+			return context;
 		}
 
-		private void WriteOutlookItems(DataTable table)
+		// false when stopped before all rows were written
+		private bool WriteOutlookItems(DataTable table)
 		{
 			foreach (string name in new string[] { EntryID_ColName, MessageClass_ColName })
 				if (!table.Columns.Contains(name))
@@ -439,7 +448,13 @@ namespace JaldaRel.Client.Synchronization
 			DataRow[] rows = table.Select(null, null, DataViewRowState.Added | DataViewRowState.ModifiedCurrent | DataViewRowState.Deleted);
 			for (int index = 0; index < rows.Length; index++)
 			{
-				OnFolderProgress(ApplyingServerChanges, index + 1, rows.Length, FTFolderProgressStage.ApplyingServerChanges);
+				if (!OnFolderProgress(ApplyingServerChanges, index + 1, rows.Length, FTFolderProgressStage.ApplyingServerChanges))
+				{
+					// the rows written so far go into the local table too; the next run brings the rest again
+					for (; index < rows.Length; index++)
+						rows[index].AcceptChanges();
+					return false;
+				}
 				DataRow row = rows[index];
 				try
 				{
@@ -478,6 +493,7 @@ namespace JaldaRel.Client.Synchronization
 					FTLog.Error("ApplyChanges: " + ex.Message);
 				}
 			}
+			return true;
 		}
 
 		// the EntryID of the local row that holds the server key of the row (null when there is none)
@@ -500,49 +516,55 @@ namespace JaldaRel.Client.Synchronization
 		}
 
 		/// <summary>
-		/// Gives the keys the server assigned to uploaded inserts (the applied rows, with their EntryID) to the local
-		/// rows and the Outlook items.
+		/// Gives the keys the server assigned to uploaded inserts (the applied rows, with their EntryID) to the Outlook
+		/// items and the local rows. Like any server change, this is no local change to upload.
 		/// </summary>
 		public void UpdatePrimaryKey(DataTable addedRows)
 		{
 			if (addedRows == null || !addedRows.Columns.Contains(EntryID_ColName))
 				return;
 			List<string> keys = GetClientPKColumns();
+			keys.RemoveAll(key => !addedRows.Columns.Contains(key));
+			DataTable table = new DataTable(addedRows.TableName);
+			table.Columns.Add(EntryID_ColName, typeof(string));
+			table.Columns.Add(DateModified_ColName, typeof(DateTime));
+			foreach (string key in keys)
+				table.Columns.Add(key, addedRows.Columns[key].DataType);
 			FTFolder folder = new FTFolder(GetFolder());
 			foreach (DataRow row in addedRows.Rows)
 			{
-				List<object> parameters = new List<object>();
-				string set = "";
+				DataRow local = table.Rows.Add(row[EntryID_ColName]);
+				foreach (string key in keys)
+					local[key] = row[key];
+				FTMailItem outlookItem = folder.FindItem(String.Format("EntryID = '{0}'", row[EntryID_ColName]));
+				if (outlookItem == null)
+				{
+					table.Rows.Remove(local);
+					continue;
+				}
 				foreach (string key in keys)
 				{
-					if (!addedRows.Columns.Contains(key) || row.IsNull(key))
+					if (row.IsNull(key) || outlookItem.SetValue(key, row[key]))
 						continue;
-					set += (set.Length > 0 ? ", " : "") + String.Format("[{0}] = @k{1}", key, parameters.Count / 2);
-					parameters.Add("@k" + parameters.Count / 2);
-					parameters.Add(row[key]);
+					IRDOUserProperty property = outlookItem.UserProperties.Find(key, true);
+					if (property == null)
+						property = outlookItem.UserProperties.Add(key, rdoUserPropertyType.olText, true, null);
+					property.Value = row[key];
 				}
-				if (set.Length == 0)
-					continue;
-				parameters.Add("@entryID");
-				parameters.Add(row[EntryID_ColName]);
-				Execute(String.Format("UPDATE [{0}] SET {1} WHERE [{2}] = @entryID", addedRows.TableName, set, EntryID_ColName), parameters.ToArray());
-
-				FTMailItem outlookItem = folder.FindItem(String.Format("EntryID = '{0}'", row[EntryID_ColName]));
-				if (outlookItem != null)
-				{
-					foreach (string key in keys)
-					{
-						if (!addedRows.Columns.Contains(key) || row.IsNull(key) || outlookItem.SetValue(key, row[key]))
-							continue;
-						IRDOUserProperty property = outlookItem.UserProperties.Find(key, true);
-						if (property == null)
-							property = outlookItem.UserProperties.Add(key, rdoUserPropertyType.olText, true, null);
-						property.Value = row[key];
-					}
-					outlookItem.Save();
-					outlookItem.Dispose();
-				}
+				outlookItem.Save();
+				local[DateModified_ColName] = outlookItem.LastModificationTime;
+				outlookItem.Dispose();
 			}
+			table.AcceptChanges();
+			foreach (DataRow row in table.Rows)
+				row.SetModified();
+			DataSet dataSet = new DataSet();
+			dataSet.Tables.Add(table);
+			SyncGroupMetadata groupMetadata = new SyncGroupMetadata();
+			SyncTableMetadata tableMetadata = new SyncTableMetadata();
+			tableMetadata.TableName = table.TableName;
+			groupMetadata.TablesMetadata.Add(tableMetadata);
+			base.ApplyChanges(groupMetadata, dataSet, null);
 		}
 
 		#endregion Outlook
