@@ -1,0 +1,226 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using DraraNia.Controls;
+using JaldaRel.Client.Controls;
+using JaldaRel.Client.Synchronization;
+using JaldaRel.Configuration;
+using JaldaRel.Subscriptions;
+using Microsoft.Win32;
+using MySql.Data.MySqlClient;
+using Xunit;
+
+namespace DraraNia.Tests.Jobs
+{
+	// The synchronisation jobs of the main window, each started by its own menu item, on the sample configuration
+	// (installed where FTSettings reads it), a fresh Outlook store and MariaDB. The test's contacts carry its own
+	// company name; the dialogs the jobs open (no licence, confirmations) are answered as a user would.
+	[Collection("Settings")]
+	public class JobsTests : IDisposable
+	{
+		private readonly string tag = Guid.NewGuid().ToString("N");
+		private readonly string store = Path.Combine(Path.GetTempPath(), "DraraNiaStore" + Guid.NewGuid().ToString("N"));
+		private readonly string[] installed = { "Subscriptions", "Mappings", "CdoConstants", "DataSchemas" };
+		private readonly bool dataFolderExisted = Directory.Exists(FTSettings.AppDataFolder);
+		private readonly string[] existed;
+		private readonly Timer answer = new Timer { Interval = 100 };
+		private readonly System.Collections.Generic.List<string> dialogs = new System.Collections.Generic.List<string>();
+		private readonly SyncMainForm form;
+		private readonly FTFolderListView folderList;
+		private DialogResult licenceAnswer = DialogResult.OK;
+		private DialogResult confirmation = DialogResult.Yes;
+
+		// The licence check reads the entry assembly's version, which the program has and the test host lacks: an empty
+		// program (same company and product, so the settings' folders stay) is run once to be the entry assembly.
+		static JobsTests()
+		{
+			if (System.Reflection.Assembly.GetEntryAssembly() != null)
+				return;
+			string dir = Path.Combine(Path.GetTempPath(), "DraraNiaEntry" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			var name = new System.Reflection.AssemblyName("DraraNiaTestEntry");
+			var builder = AppDomain.CurrentDomain.DefineDynamicAssembly(name, System.Reflection.Emit.AssemblyBuilderAccess.Save, dir);
+			builder.SetCustomAttribute(new System.Reflection.Emit.CustomAttributeBuilder(typeof(System.Reflection.AssemblyCompanyAttribute).GetConstructors()[0], new object[] { "Mono development team" }));
+			builder.SetCustomAttribute(new System.Reflection.Emit.CustomAttributeBuilder(typeof(System.Reflection.AssemblyProductAttribute).GetConstructors()[0], new object[] { "Mono Common Language Infrastructure" }));
+			var type = builder.DefineDynamicModule(name.Name, name.Name + ".exe").DefineType("Entry");
+			var main = type.DefineMethod("Main", System.Reflection.MethodAttributes.Static | System.Reflection.MethodAttributes.Public, typeof(void), Type.EmptyTypes);
+			main.GetILGenerator().Emit(System.Reflection.Emit.OpCodes.Ret);
+			type.CreateType();
+			builder.SetEntryPoint(main);
+			builder.Save(name.Name + ".exe");
+			AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(dir, name.Name + ".exe"));
+			Directory.Delete(dir, true);
+		}
+
+		public JobsTests()
+		{
+			Environment.SetEnvironmentVariable("DRARANIA_OUTLOOK_STORE", store);
+			string dir = AppDomain.CurrentDomain.BaseDirectory;
+			while (!Directory.Exists(Path.Combine(dir, "014_DraraNia")))
+				dir = Path.GetDirectoryName(dir);
+			existed = installed.Where(name => Directory.Exists(Path.Combine(FTSettings.AppConfigurationFolder, name))).ToArray();
+			foreach (string name in installed)
+				foreach (string file in Directory.GetFiles(Path.Combine(dir, "014_DraraNia", "Configuration", name)))
+				{
+					Directory.CreateDirectory(Path.Combine(FTSettings.AppConfigurationFolder, name));
+					File.Copy(file, Path.Combine(FTSettings.AppConfigurationFolder, name, Path.GetFileName(file)), true);
+				}
+			answer.Tick += Answer;
+			answer.Start();
+			form = new SyncMainForm();
+			form.Show();
+			folderList = Field<FTFolderListView>("folderList");
+			Wait(() => !Agent.IsBusy);
+		}
+
+		public void Dispose()
+		{
+			form.Dispose();
+			answer.Dispose();
+			foreach (string table in new[] { "Contacts", "Tasks" })
+				foreach (object id in Sql("SELECT ID FROM " + table + " WHERE " + (table == "Contacts" ? "CompanyName" : "Subject") + " = @p0", tag))
+				{
+					Sql("DELETE FROM " + table + " WHERE ID = @p0", id);
+					Sql("DELETE FROM " + table + "_Tombstone WHERE ID = @p0", id);
+				}
+			Environment.SetEnvironmentVariable("DRARANIA_OUTLOOK_STORE", null);
+			Directory.Delete(store, true);
+			foreach (string name in installed.Except(existed))
+				Directory.Delete(Path.Combine(FTSettings.AppConfigurationFolder, name), true);
+			if (!dataFolderExisted)
+				Directory.Delete(FTSettings.AppDataFolder, true);
+			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(FTSettings.AppRegistryPath + "\\Subscriptions"))
+				key.DeleteValue("Sample", false);
+		}
+
+		// the user's answers: OK or Cancel to FormNoLicense, Yes or No to a confirmation
+		private void Answer(object sender, EventArgs e)
+		{
+			foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
+			{
+				dialogs.Add(dialog.GetType().Name + ":" + dialog.Text);
+				foreach (ListView list in Descendants(dialog).OfType<ListView>())
+					foreach (ListViewItem item in list.Items)
+						item.Checked = true;
+				DialogResult result = dialog.GetType().Name == "FormNoLicense" ? licenceAnswer : dialog is FormPrivacyFolders ? DialogResult.OK : confirmation;
+				Button button = Descendants(dialog).OfType<Button>().FirstOrDefault(b => b.DialogResult == result || b.Text.Replace("&", "") == result.ToString());
+				if (button != null)
+					button.PerformClick();
+				else
+					dialog.DialogResult = result;
+			}
+		}
+
+		private static string Text(string name)
+		{
+			return new System.Resources.ResourceManager("DraraNia.Properties.Resources", typeof(SyncMainForm).Assembly).GetString(name);
+		}
+
+		private T Field<T>(string name)
+		{
+			return (T)typeof(SyncMainForm).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(form);
+		}
+
+		private FTSyncAgent Agent
+		{
+			get { return Field<FTSyncAgent>("syncAgent"); }
+		}
+
+		private void Click(string menuItem)
+		{
+			Field<ToolStripItem>(menuItem).PerformClick();
+		}
+
+		private void Wait(Func<bool> done, int seconds = 60)
+		{
+			DateTime end = DateTime.Now.AddSeconds(seconds);
+			while (!done() && DateTime.Now < end)
+				Pump(20);
+			Assert.True(done(), "timed out: " + Diag());
+		}
+
+		private static void Pump(int milliseconds)
+		{
+			for (DateTime end = DateTime.Now.AddMilliseconds(milliseconds); DateTime.Now < end; System.Threading.Thread.Sleep(10))
+				Application.DoEvents();
+		}
+
+		// a run started by a menu item, to its end
+		private void Run(string menuItem)
+		{
+			int runs = 0;
+			System.ComponentModel.RunWorkerCompletedEventHandler completed = (s, e) => runs++;
+			Agent.RunWorkerCompleted += completed;
+			Click(menuItem);
+			Wait(() => runs > 0 && !Agent.IsBusy);
+			Wait(() => { Pump(500); return !Agent.IsBusy; });
+			Agent.RunWorkerCompleted -= completed;
+		}
+
+		private string Diag()
+		{
+			return string.Join(";", dialogs) + " | " + Agent.FTSyncState + " " + Agent.FTException + " | " + string.Join(",", folderList.Items.Cast<FTListViewItem>().Select(i => i.Text + "=" + Status(i.Text) + "/" + i.ToolTipText)) + " | " + Field<ToolStripStatusLabel>("statusText").Text;
+		}
+
+		private string Status(string folder)
+		{
+			FTListViewItem item = folderList.Items.Cast<FTListViewItem>().Single(i => i.Text == folder);
+			return item.SubItems.Count > 1 ? item.SubItems[1].Text : "";
+		}
+
+		private string NewContact(string firstName)
+		{
+			string entryID = Guid.NewGuid().ToString("N").ToUpper();
+			string folder = Directory.GetDirectories(Path.Combine(store, "Personal Folders")).First(d => File.ReadAllText(Path.Combine(d, ".folder.xml")).Contains("IPF.Contact"));
+			File.WriteAllText(Path.Combine(folder, entryID + ".xml"),
+				"<item><property name=\"MessageClass\">IPM.Contact</property><property name=\"FirstName\">" + firstName + "</property>"
+				+ "<property name=\"CompanyName\">" + tag + "</property>"
+				+ "<property name=\"LastModificationTime\" type=\"DateTime\">" + DateTime.UtcNow.AddHours(-1).ToString("o") + "</property></item>");
+			return entryID;
+		}
+
+		private string ServerFirstNames()
+		{
+			return string.Join(",", Sql("SELECT FirstName FROM Contacts WHERE CompanyName = @p0 ORDER BY FirstName", tag));
+		}
+
+		private object[] Sql(string text, params object[] values)
+		{
+			System.Collections.Generic.List<object> result = new System.Collections.Generic.List<object>();
+			using (MySqlConnection connection = new MySqlConnection(Foundation.SettingsFixture.ConnectionString))
+			{
+				connection.Open();
+				MySqlCommand command = new MySqlCommand(text, connection);
+				for (int i = 0; i < values.Length; i++)
+					command.Parameters.AddWithValue("@p" + i, values[i]);
+				using (MySqlDataReader reader = command.ExecuteReader())
+					while (reader.Read())
+						result.Add(reader.GetValue(0));
+			}
+			return result.ToArray();
+		}
+
+		private static System.Collections.Generic.IEnumerable<Control> Descendants(Control control)
+		{
+			foreach (Control child in control.Controls)
+			{
+				yield return child;
+				foreach (Control descendant in Descendants(child))
+					yield return descendant;
+			}
+		}
+
+		[Fact]
+		public void SynchronizeAllSendsNewContactsToServer()
+		{
+			Run("mnuSynchronizeAllGroups");
+			NewContact("Anna");
+			Run("mnuSynchronizeAllGroups");
+			Assert.True("Anna" == ServerFirstNames(), Diag());
+			Assert.Contains("FormNoLicense:", string.Join(";", dialogs));
+			Assert.Equal(Text("progressSynchronized"), Status("Contacts"));
+			Assert.Equal(Text("progressSynchronized"), Status("Tasks"));
+		}
+	}
+}
