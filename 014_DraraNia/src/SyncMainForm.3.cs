@@ -628,7 +628,7 @@ namespace DraraNia
             mnuSynchronizeAllGroups.Enabled = Value;
             mnuStopSynchronization.Enabled = Value;
             mnuEnableDisableGroup.Enabled = Value;
-            mnuSynchronizeGroupNow.Enabled = Value;
+            mnuSynchronizeNow.Enabled = Value;
             mnuReSynchronizeGroup.Enabled = Value;
             mnuReLogin.Enabled = Value;
         }

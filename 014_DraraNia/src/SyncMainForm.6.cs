@@ -358,8 +358,9 @@ namespace DraraNia
             GC.WaitForPendingFinalizers();
 
             FTSubscriptionItem subscriptionItem = localProvider.SubscriptionItem;
-            subscriptionItem.Synchronized = true;
-            int itemFolderID = subscriptionItem.FolderID;
+            if (subscriptionItem != null) // null while no folder was prepared yet (all disabled, or stopped at once)
+                subscriptionItem.Synchronized = true;
+            int itemFolderID = subscriptionItem == null ? 0 : subscriptionItem.FolderID;
             FTListViewItem listItem = folderList.GetItem(itemFolderID);
 
             switch (syncAgent.FTSyncState)
@@ -421,6 +422,8 @@ namespace DraraNia
                         listItem.ShowProgressBar = false;
                         listItem.ToolTipText = "";
                     }
+                    if (pendingAction != null) // the action that waited for the stop
+                        this.Invoke(pendingAction, new object[] { pendingActionArgs });
                     pendingAction = null;
                     pendingActionArgs = null;
                     return;

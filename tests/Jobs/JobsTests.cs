@@ -149,10 +149,12 @@ namespace DraraNia.Tests.Jobs
 		// a run started by a menu item, to its end
 		private void Run(string menuItem)
 		{
+			// null: a run started just before
 			int runs = 0;
 			System.ComponentModel.RunWorkerCompletedEventHandler completed = (s, e) => runs++;
 			Agent.RunWorkerCompleted += completed;
-			Click(menuItem);
+			if (menuItem != null)
+				Click(menuItem);
 			Wait(() => runs > 0 && !Agent.IsBusy);
 			Wait(() => { Pump(500); return !Agent.IsBusy; });
 			Agent.RunWorkerCompleted -= completed;
@@ -211,6 +213,39 @@ namespace DraraNia.Tests.Jobs
 			}
 		}
 
+		private string ContactsDir
+		{
+			get { return Directory.GetDirectories(Path.Combine(store, "Personal Folders")).First(d => File.ReadAllText(Path.Combine(d, ".folder.xml")).Contains("IPF.Contact")); }
+		}
+
+		private bool InOutlook(string firstName)
+		{
+			return Directory.GetFiles(ContactsDir, "*.xml").Any(f => File.ReadAllText(f).Contains(tag) && File.ReadAllText(f).Contains(firstName));
+		}
+
+		private ListViewItem Focus(string folder)
+		{
+			ListViewItem item = folderList.Items.Cast<ListViewItem>().Single(i => i.Text == folder);
+			folderList.FocusedItem = item;
+			return item;
+		}
+
+		// the first entry of a drop-down menu filled as it opens
+		private void ClickFirst(string menu)
+		{
+			ToolStripMenuItem item = Field<ToolStripMenuItem>(menu);
+			System.ComponentModel.EventHandlerList events = (System.ComponentModel.EventHandlerList)typeof(System.ComponentModel.Component).GetProperty("Events", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(item);
+			((EventHandler)events[typeof(ToolStripDropDownItem).GetField("DropDownOpeningEvent", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null)])(item, EventArgs.Empty);
+			Assert.Equal("Sample", ((FTSubscription)item.DropDownItems[0].Tag).Name);
+			item.DropDownItems[0].PerformClick();
+		}
+
+		// a server row older than the folder's last download: only a full resynchronisation fetches it
+		private void OldServerContact(string firstName)
+		{
+			Sql("INSERT INTO Contacts (FirstName, CompanyName, AnchorCreated, AnchorUpdated) VALUES (@p0, @p1, '2000-01-01', '2000-01-01')", firstName, tag);
+		}
+
 		[Fact]
 		public void SynchronizeAllSendsNewContactsToServer()
 		{
@@ -221,6 +256,159 @@ namespace DraraNia.Tests.Jobs
 			Assert.Contains("FormNoLicense:", string.Join(";", dialogs));
 			Assert.Equal(Text("progressSynchronized"), Status("Contacts"));
 			Assert.Equal(Text("progressSynchronized"), Status("Tasks"));
+		}
+	
+		[Fact]
+		public void SynchronizeGroupFromTheTrayMenu()
+		{
+			Run("mnuSynchronizeAll");
+			NewContact("Anna");
+			ClickFirst("mnuSynchronizeNow");
+			Run(null);
+			Assert.Equal("Anna", ServerFirstNames());
+		}
+
+		[Fact]
+		public void SynchronizeThisFolderLeavesTheOthers()
+		{
+			Run("mnuSynchronizeAllGroups");
+			folderList.ClearStatuses();
+			NewContact("Anna");
+			Focus("Contacts");
+			Run("mnuSynchronizeFolderNow");
+			Assert.Equal("Anna", ServerFirstNames());
+			Assert.Equal("", Status("Tasks"));
+		}
+
+		[Fact]
+		public void ReSynchronizeThisFolderWhileBusyRunsAfterTheStop()
+		{
+			Run("mnuSynchronizeAllGroups");
+			OldServerContact("Olga");
+			Run("mnuSynchronizeAllGroups");
+			Assert.False(InOutlook("Olga"));
+			Focus("Contacts");
+			Click("mnuSynchronizeAllGroups");
+			Run("mnuResynchronizeFolderNow");
+			Wait(() => InOutlook("Olga"));
+			Assert.Contains("MessageBoxForm", string.Join(";", dialogs));
+		}
+
+		[Fact]
+		public void ReSynchronizeGroupFetchesEverything()
+		{
+			Run("mnuSynchronizeAllGroups");
+			OldServerContact("Olga");
+			ClickFirst("mnuReSynchronizeGroup");
+			Run(null);
+			Assert.True(InOutlook("Olga"));
+		}
+
+		[Fact]
+		public void StopEndsTheRunAsStopped()
+		{
+			Run("mnuSynchronizeAllGroups");
+			NewContact("Anna");
+			Click("mnuSynchronizeAll");
+			Run("mnuStopSynchronization2");
+			Assert.Equal(FTSyncState.Stopped, Agent.FTSyncState);
+			Assert.Equal(Text("progressSynchronizationStopped"), Field<ToolStripStatusLabel>("statusText").Text);
+			Assert.Equal("", ServerFirstNames());
+		}
+
+		[Fact]
+		public void WorkOfflineFollowsSettingsAndAgent()
+		{
+			bool offline = FTSettings.Offline;
+			Click("mnuWorkOffline1");
+			Assert.Equal(!offline, FTSettings.Offline);
+			Assert.Equal(!offline, Agent.Offline);
+			Assert.Equal(!offline, Field<ToolStripMenuItem>("mnuWorkOffline").Checked);
+			Click("mnuWorkOffline");
+			Assert.Equal(offline, FTSettings.Offline);
+			Assert.Equal(offline, Field<ToolStripMenuItem>("mnuWorkOffline1").Checked);
+		}
+
+		[Fact]
+		public void DisabledFolderIsGreyedAndSkipped()
+		{
+			Focus("Contacts");
+			Click("mnuEnableDisableFolder");
+			Assert.Equal(System.Drawing.Color.Gray, Focus("Contacts").ForeColor);
+			NewContact("Anna");
+			Run("mnuSynchronizeAllGroups");
+			Assert.Equal("", ServerFirstNames());
+			Assert.Equal(Text("progressSynchronized"), Status("Tasks"));
+		}
+
+		[Fact]
+		public void DisabledGroupIsGreyedAndSkipped()
+		{
+			ClickFirst("mnuEnableDisableGroup");
+			Assert.Equal(System.Drawing.Color.Gray, Focus("Tasks").ForeColor);
+			Click("mnuSynchronizeAllGroups");
+			Pump(1000);
+			Assert.Equal("", Status("Contacts"));
+			Assert.Equal("", Status("Tasks"));
+		}
+
+		[Fact]
+		public void ProgressShowsInListStatusBarAndTray()
+		{
+			Run("mnuSynchronizeAllGroups");
+			NewContact("Anna");
+			string seen = null;
+			Field<FTOutlookSyncProvider>("localProvider").ChangeTrackingProgress += (s, e) => seen = seen ?? Field<NotifyIcon>("trayIcon").Text + "|" + Field<ToolStripStatusLabel>("statusText").Text + "|" + Field<Timer>("timer_TrayAnimation").Enabled + "|" + Status("Contacts");
+			Run("btnSync");
+			Assert.Matches(@"%.*\|.+\|True\|.+", seen);
+			Assert.False(Field<Timer>("timer_TrayAnimation").Enabled);
+		}
+
+		[Fact]
+		public void FailedRunShowsBalloonAndItsError()
+		{
+			Run("mnuSynchronizeAllGroups");
+			Focus("Tasks");
+			((FTSubscriptionItem)((FTListViewItem)folderList.FocusedItem).ItemDataEx).TableName = "NoSuchTable";
+			Run("mnuSynchronizeFolderNow");
+			Assert.Equal(FTSyncState.Failed, Agent.FTSyncState);
+			Assert.Equal(Text("txtBalloonTitleSyncFailed"), Field<NotifyIcon>("trayIcon").BalloonTipTitle);
+			dialogs.Clear();
+			typeof(SyncMainForm).GetMethod("trayIcon_BalloonTipClicked", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(form, new object[] { null, EventArgs.Empty });
+			Assert.Contains("MessageBoxForm", string.Join(";", dialogs));
+		}
+
+		[Fact]
+		public void NoLicenceCancelRefusesTheFolderAndScheduledRunsAreRefused()
+		{
+			licenceAnswer = DialogResult.Cancel;
+			NewContact("Anna");
+			Focus("Contacts");
+			Run("mnuSynchronizeFolderNow");
+			Assert.Equal("", ServerFirstNames());
+			Assert.Contains("FormNoLicense", string.Join(";", dialogs));
+			dialogs.Clear();
+			FTSyncParameters scheduled = new FTSyncParameters(1, FTSyncOption.Scheduled);
+			scheduled.SubscriptionItem = (FTSubscriptionItem)((FTListViewItem)folderList.FocusedItem).ItemDataEx;
+			int runs = 0;
+			Agent.RunWorkerCompleted += (s, e) => runs++;
+			Agent.StartSynchronization(scheduled);
+			Wait(() => runs > 0 && !Agent.IsBusy);
+			Assert.Equal("", ServerFirstNames());
+			Assert.Empty(dialogs);
+		}
+
+		[Fact]
+		public void MarkFolderAsSynchronized()
+		{
+			Focus("Contacts");
+			Click("mnuMarkFolderAsSynchronized");
+			Assert.Equal(Text("progressSynchronized"), Status("Contacts"));
+			var connection = (System.Data.SqlServerCe.SqlCeConnection)Field<FTOutlookSyncProvider>("localProvider").Connection;
+			if (connection.State != System.Data.ConnectionState.Open)
+				connection.Open();
+			using (var command = new System.Data.SqlServerCe.SqlCeCommand("SELECT [SyncInitialized] FROM [FT_SyncTables] WHERE [TableName] = 'Contacts'", connection))
+				Assert.True(Convert.ToBoolean(command.ExecuteScalar()));
 		}
 	}
 }
