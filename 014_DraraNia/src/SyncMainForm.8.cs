@@ -302,12 +302,12 @@ namespace DraraNia
 
         private void mnuOpenFolderInOutlook_Click(object sender, EventArgs e)
         {
-            // Needs Outlook's own window, which nothing here offers (issue 9).
+            // Needs Outlook's own window: neither the local provider nor the Outlook stand-in shows a folder.
         }
 
         private void mnuShowUpdatedItemsInFolderAsUnread_Click(object sender, EventArgs e)
         {
-            // No member of the subscription item holds this choice (issue 9).
+            // No member of the subscription item or the local provider holds this choice.
         }
     }
 }

@@ -104,11 +104,8 @@ namespace DraraNia.Tests.Jobs
 					foreach (ListViewItem item in list.Items)
 						item.Checked = true;
 				DialogResult result = dialog.GetType().Name == "FormNoLicense" ? licenceAnswer : dialog is FormPrivacyFolders ? DialogResult.OK : confirmation;
-				Button button = Descendants(dialog).OfType<Button>().FirstOrDefault(b => b.DialogResult == result || b.Text.Replace("&", "") == result.ToString());
-				if (button != null)
-					button.PerformClick();
-				else
-					dialog.DialogResult = result;
+				Button[] buttons = Descendants(dialog).OfType<Button>().ToArray();
+				(buttons.FirstOrDefault(b => b.DialogResult == result || b.Text.Replace("&", "") == result.ToString()) ?? buttons.First()).PerformClick();
 			}
 		}
 
@@ -327,6 +324,24 @@ namespace DraraNia.Tests.Jobs
 			Click("mnuWorkOffline");
 			Assert.Equal(offline, FTSettings.Offline);
 			Assert.Equal(offline, Field<ToolStripMenuItem>("mnuWorkOffline1").Checked);
+		}
+
+		[Fact]
+		public void SchedulerStartsAgainAfterARunWhileOnline()
+		{
+			Func<bool> scheduling = () =>
+			{
+				object scheduler = typeof(FTSyncAgent).GetField("scheduler", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Agent);
+				return ((System.Timers.Timer)scheduler.GetType().GetField("timer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(scheduler)).Enabled;
+			};
+			if (!FTSettings.Offline)
+				Click("mnuWorkOffline");
+			Run("mnuSynchronizeAllGroups");
+			Assert.False(scheduling());
+			Click("mnuWorkOffline");
+			Run("mnuSynchronizeAllGroups");
+			Assert.True(scheduling());
+			Click("mnuWorkOffline");
 		}
 
 		[Fact]
