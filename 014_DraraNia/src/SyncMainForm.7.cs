@@ -701,7 +701,10 @@ namespace DraraNia
 						subscription.UserName = username;
 
 						if (login.RememberMe)
+						// The synchronization reads the credentials of each folder of the group under the folder's name.
+						foreach (JaldaRel.Subscriptions.FTSubscriptionItem subscriptionItem in subscription.SubItems)
 						{
+							subscriptionPassAuthFile = JaldaRel.Configuration.FTSettings.GetSubscriptionsPath(string.Format("UserCredentials_{0}.data", subscriptionItem.Name).Replace(" ", string.Empty).Replace(":", string.Empty));
 							using (JaldaRel.Server.Authentication.FTAuthentication jaldaRelAuth = new JaldaRel.Server.Authentication.FTAuthentication())
 							{
 								JaldaRel.Server.Authentication.FTCredentials credentials = new JaldaRel.Server.Authentication.FTCredentials(subscriptionPassAuthFile);

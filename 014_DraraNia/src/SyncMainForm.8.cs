@@ -189,6 +189,19 @@ namespace DraraNia
 
         private void mnuShowFolderList_Click(object sender, EventArgs e)
         {
+            // Hidden, the window keeps its menu, toolbar and status only; shown again, it gets its size back.
+            if (!mnuShowFolderList.Checked)
+            {
+                savedFormSize = Size;
+                restoreSize = MinimumSize;
+                MinimumSize = Size.Empty;
+                Height -= panel1.Height;
+            }
+            else if (savedFormSize != Size.Empty)
+            {
+                MinimumSize = restoreSize;
+                Size = savedFormSize;
+            }
             panel1.Visible = mnuShowFolderList.Checked;
         }
 
