@@ -143,6 +143,8 @@ namespace JaldaRel.Configuration
       set
       {
         offline = value;
+        if (configuration.AppSettings.Settings["Offline"] == null)
+          configuration.AppSettings.Settings.Add("Offline", "");
         configuration.AppSettings.Settings["Offline"].Value = XmlConvert.ToString(value);
       }
     }
