@@ -20,7 +20,9 @@ if [ "$1" = stop ]; then
   rm -f "$DIR/host.pid"
   exit 0
 fi
-if get FTSubscriptionProviderService.asmx 2>/dev/null; then exit 0; fi
+# answers 0 when every service of the site answers
+all() { for f in "$SITE"/*.asmx; do get "$(basename "$f")" || return 1; done; }
+if all 2>/dev/null; then exit 0; fi
 [ -f "$SITE/bin/WebServiceHost.exe" ] || dotnet build stubs/WebServiceHost/WebServiceHost.csproj
 (cd "$DIR"; nohup mono "$SITE/bin/WebServiceHost.exe" "$PORT" "$SITE" >>"$DIR/host.log" 2>&1 </dev/null & echo $! >"$DIR/host.pid")
 # the first requests compile the services and their help pages

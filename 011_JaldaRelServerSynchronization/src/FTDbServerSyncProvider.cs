@@ -103,6 +103,12 @@ namespace JaldaRel.Server.Synchronization
             this.cancellationPending = true;
         }
 
+        public override SyncServerInfo GetServerInfo(SyncSession syncSession)
+        {
+            Prepare();
+            return base.GetServerInfo(syncSession);
+        }
+
         public override SyncSchema GetSchema(Collection<string> tableNames, SyncSession syncSession)
         {
             Prepare();

@@ -68,6 +68,15 @@ namespace DraraNia.FTDbServerSyncProviderService {
                         item});
             return ((SyncSchema)(results[0]));
         }
+        
+        /// <remarks/>
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("urn:DraraNia/GetServerInfo", RequestNamespace="urn:DraraNia", ResponseNamespace="urn:DraraNia", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public SyncServerInfo GetServerInfo(SyncSession syncSession, FTSubscriptionItem item) {
+            object[] results = this.Invoke("GetServerInfo", new object[] {
+                        syncSession,
+                        item});
+            return ((SyncServerInfo)(results[0]));
+        }
     }
     
     /// <remarks/>
@@ -227,5 +236,11 @@ namespace DraraNia.FTDbServerSyncProviderService {
     [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:DraraNia")]
     public partial class SyncSchema {
         public System.Data.DataSet SchemaDataSet;
+    }
+    
+    /// <remarks/>
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:DraraNia")]
+    public partial class SyncServerInfo {
+        public string[] TableNames;
     }
 }
