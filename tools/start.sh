@@ -11,6 +11,8 @@ if [ ! -d "$config" ]; then
   mkdir -p "$(dirname "$config")"
   cp -r 014_DraraNia/bin/Debug/Configuration "$config"
 fi
+# the sample's remote subscription is served by the stand-in web services
+grep -qs webService "$config"/Subscriptions/*.xml && bash tools/webservices.sh
 export DRARANIA_OUTLOOK_STORE="${DRARANIA_OUTLOOK_STORE:-${XDG_CONFIG_HOME:-$HOME/.config}/DraraNia/Outlook}"
 export MONO_IOMAP=all
 if [ -n "$DISPLAY" ]; then
@@ -20,7 +22,7 @@ else
   agreed="$HOME/.mono/registry/CurrentUser/software/drarania/drarania/subscriptions"
   if [ ! -f "$agreed/values.xml" ]; then
     mkdir -p "$agreed"
-    printf '<values>\n<value name="Sample"\ntype="int">1</value>\n</values>\n' > "$agreed/values.xml"
+    printf '<values>\n<value name="Sample"\ntype="int">1</value>\n<value name="Remote"\ntype="int">1</value>\n</values>\n' > "$agreed/values.xml"
   fi
   exec xvfb-run -a -s "-screen 0 1024x768x24" mono 014_DraraNia/bin/Debug/DraraNia.exe "$@"
 fi

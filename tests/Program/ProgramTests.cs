@@ -65,7 +65,7 @@ namespace DraraNia.Tests.Program
 				form.Show();
 				answer.Stop();
 				FTFolderListView folderList = Descendants(form).OfType<FTFolderListView>().Single();
-				Assert.Equal(new[] { "Contacts:Sample", "Tasks:Sample" },
+				Assert.Equal(new[] { "Contacts:Remote", "Contacts:Sample", "Tasks:Sample" },
 					folderList.Items.Cast<ListViewItem>().Select(item => item.Text + ":" + item.Group.Name).OrderBy(s => s));
 			}
 		}
