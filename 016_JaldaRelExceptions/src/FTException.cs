@@ -16,11 +16,8 @@ namespace JaldaRel.Exceptions
     {
     }
 
-    public FTException(string code, string message) : base(message)
+    public FTException(string code, string message) : base(code + ": " + message)
     {
-      Code = code;
     }
-
-    public string Code { get; private set; }
   }
 }
