@@ -103,6 +103,7 @@ namespace JaldaRel.Client.Synchronization
 				Connection.Open();
 			Run(false, "CREATE TABLE IF NOT EXISTS [FT_DatabaseVersion] ([Version] nvarchar(20))");
 			Run(false, "CREATE TABLE IF NOT EXISTS [FT_SyncTables] ([TableName] nvarchar(255) PRIMARY KEY, [SyncInitialized] bit)");
+			Run(false, "CREATE TABLE IF NOT EXISTS [FT_UnreadTables] ([TableName] nvarchar(255) PRIMARY KEY)");
 			return opened;
 		}
 
@@ -223,6 +224,19 @@ namespace JaldaRel.Client.Synchronization
 				Execute("INSERT INTO [FT_SyncTables] ([TableName], [SyncInitialized]) VALUES (@table, @value)", "@value", value, "@table", tableName);
 			if (this.subscriptionItem != null && this.subscriptionItem.TableName == tableName)
 				this.subscriptionItem.SyncInitialized = value;
+		}
+
+		/// <summary>Whether the items the server inserts or updates in the folder of the table are shown as unread.</summary>
+		public bool GetShowUpdatedItemsAsUnread(string tableName)
+		{
+			return Convert.ToInt32(Scalar("SELECT COUNT(*) FROM [FT_UnreadTables] WHERE [TableName] = @table", "@table", tableName)) > 0;
+		}
+
+		public void SetShowUpdatedItemsAsUnread(string tableName, bool value)
+		{
+			Execute("DELETE FROM [FT_UnreadTables] WHERE [TableName] = @table", "@table", tableName);
+			if (value)
+				Execute("INSERT INTO [FT_UnreadTables] ([TableName]) VALUES (@table)", "@table", tableName);
 		}
 
 		/// <summary>
@@ -445,6 +459,7 @@ namespace JaldaRel.Client.Synchronization
 			List<string> keys = GetClientPKColumns();
 			FTChangeTracking changeTracking = new FTChangeTracking();
 			changeTracking.ClientPKColumns = keys;
+			bool unread = GetShowUpdatedItemsAsUnread(table.TableName);
 			DataRow[] rows = table.Select(null, null, DataViewRowState.Added | DataViewRowState.ModifiedCurrent | DataViewRowState.Deleted);
 			for (int index = 0; index < rows.Length; index++)
 			{
@@ -481,6 +496,8 @@ namespace JaldaRel.Client.Synchronization
 						rdoItem.Save();
 						outlookItem = folder.FindItem(String.Format("EntryID = '{0}'", rdoItem.EntryID));
 					}
+					if (unread)
+						outlookItem.UnRead = true;
 					outlookItem.Save(this.subscriptionItem, row);
 					row[EntryID_ColName] = FTMapiUtils.GetLongTermEntryID(rdoFolder.Session, outlookItem.EntryID);
 					row[MessageClass_ColName] = outlookItem.MessageClass;

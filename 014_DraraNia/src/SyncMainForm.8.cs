@@ -14,7 +14,10 @@ using System.Windows.Forms;
 using JaldaRel.Client.Controls;
 using JaldaRel.Client.Synchronization;
 using JaldaRel.Configuration;
+using JaldaRel.Log;
 using JaldaRel.Subscriptions;
+using Redemption;
+using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace DraraNia
 {
@@ -274,7 +277,10 @@ namespace DraraNia
             FTSubscriptionItem subscriptionItem = GetFocusedSubscriptionItem();
             e.Cancel = subscriptionItem == null;
             if (subscriptionItem != null)
+            {
                 mnuEnableDisableFolder.Checked = subscriptionItem.Enabled;
+                mnuShowUpdatedItemsInFolderAsUnread.Checked = localProvider.GetShowUpdatedItemsAsUnread(subscriptionItem.TableName);
+            }
         }
 
         private void mnuSynchronizeFolderNow_Click(object sender, EventArgs e)
@@ -315,12 +321,27 @@ namespace DraraNia
 
         private void mnuOpenFolderInOutlook_Click(object sender, EventArgs e)
         {
-            // Needs Outlook's own window: neither the local provider nor the Outlook stand-in shows a folder.
+            FTSubscriptionItem subscriptionItem = GetFocusedSubscriptionItem();
+            if (subscriptionItem == null)
+                return;
+            try
+            {
+                IRDOFolder folder = localProvider.OutlookSession.GetFolder(subscriptionItem);
+                if (folder != null)
+                    new Outlook.Application().Session.GetFolderFromID(folder.EntryID, folder.StoreID).Display();
+            }
+            catch (Exception ex)
+            {
+                FTLog.Error(ex.Message);
+            }
         }
 
         private void mnuShowUpdatedItemsInFolderAsUnread_Click(object sender, EventArgs e)
         {
-            // No member of the subscription item or the local provider holds this choice.
+            FTSubscriptionItem subscriptionItem = GetFocusedSubscriptionItem();
+            if (subscriptionItem == null)
+                return;
+            localProvider.SetShowUpdatedItemsAsUnread(subscriptionItem.TableName, !localProvider.GetShowUpdatedItemsAsUnread(subscriptionItem.TableName));
         }
     }
 }

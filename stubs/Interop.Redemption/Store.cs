@@ -136,6 +136,9 @@ namespace Redemption
 		}
 
 		public string Name { get { return Path.GetFileName(Dir); } }
+		// the folder's path, and the path of its store folder
+		public string EntryID { get { return Dir; } }
+		public string StoreID { get { return Path.Combine(session.Root, Dir.Substring(session.Root.Length).TrimStart(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar)[0]); } }
 		public string DefaultMessageClass { get { return Props.MessageClassFor(Str("ContainerClass")); } }
 		public RDOFolders Folders { get { return new RDOFolders(this); } }
 		public RDOItems Items { get { return new RDOItems(this); } }

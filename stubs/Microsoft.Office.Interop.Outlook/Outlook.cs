@@ -2,8 +2,11 @@
 // a new mail item that is displayed. Display writes the mail where a person can read it: a folder
 // <DRARANIA_OUTLOOK_MAIL>/<time>/ (default: <application data>/DraraNia/Outlook mail) holding mail.txt
 // (To, Subject, the body) and a copy of each attached file.
+// A folder of the stand-in Outlook store (Interop.Redemption, whose folder EntryID is the folder's path) is
+// displayed by the desktop's file manager (xdg-open).
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Text;
 
@@ -15,11 +18,34 @@ namespace Microsoft.Office.Interop.Outlook
 
 	public class Application
 	{
+		public NameSpace Session { get { return new NameSpace(); } }
+
 		public object CreateItem(OlItemType itemType)
 		{
 			if (itemType != OlItemType.olMailItem)
 				throw new NotSupportedException("Only mail items can be created: " + itemType);
 			return new MailItem();
+		}
+	}
+
+	public class NameSpace
+	{
+		public MAPIFolder GetFolderFromID(string entryIDFolder, object entryIDStore)
+		{
+			if (!Directory.Exists(entryIDFolder) || !entryIDFolder.StartsWith(Convert.ToString(entryIDStore)))
+				throw new ArgumentException("No folder of that EntryID in the store.", "entryIDFolder");
+			return new MAPIFolder(entryIDFolder);
+		}
+	}
+
+	public class MAPIFolder
+	{
+		private readonly string dir;
+		internal MAPIFolder(string dir) { this.dir = dir; }
+
+		public void Display()
+		{
+			Process.Start("xdg-open", "\"" + dir + "\"").Dispose();
 		}
 	}
 

@@ -425,5 +425,51 @@ namespace DraraNia.Tests.Jobs
 			using (var command = new System.Data.SqlServerCe.SqlCeCommand("SELECT [SyncInitialized] FROM [FT_SyncTables] WHERE [TableName] = 'Contacts'", connection))
 				Assert.True(Convert.ToBoolean(command.ExecuteScalar()));
 		}
+
+		[Fact]
+		public void ShowUpdatedItemsAsUnreadIsChosenPerFolder()
+		{
+			Run("mnuSynchronizeAllGroups");
+			Sql("INSERT INTO Contacts (FirstName, CompanyName) VALUES ('Olga', @p0)", tag);
+			Run("mnuSynchronizeAllGroups");
+			Focus("Contacts");
+			Click("mnuShowUpdatedItemsInFolderAsUnread");
+			Sql("INSERT INTO Contacts (FirstName, CompanyName) VALUES ('Anna', @p0)", tag);
+			Run("mnuSynchronizeAllGroups");
+			Assert.False(UnRead("Olga"));
+			Assert.True(UnRead("Anna"));
+			typeof(SyncMainForm).GetMethod("mnuFolderList_Opening", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(form, new object[] { null, new System.ComponentModel.CancelEventArgs() });
+			Assert.True(Field<ToolStripMenuItem>("mnuShowUpdatedItemsInFolderAsUnread").Checked);
+		}
+
+		private bool UnRead(string firstName)
+		{
+			string file = Directory.GetFiles(ContactsDir, "*.xml").Single(f => File.ReadAllText(f).Contains(tag) && File.ReadAllText(f).Contains(firstName));
+			return (int.Parse(System.Xml.Linq.XElement.Load(file).Elements("property").Single(p => (string)p.Attribute("name") == "MessageFlags").Value) & 1) == 0;
+		}
+
+		// the desktop's file manager, which the Outlook stand-in starts, is replaced by a script that writes down the folder
+		[Fact]
+		public void OpenThisFolderInOutlookShowsItsFolder()
+		{
+			Run("mnuSynchronizeAllGroups");
+			string bin = store + "Bin", opened = Path.Combine(bin, "opened"), path = Environment.GetEnvironmentVariable("PATH");
+			Directory.CreateDirectory(bin);
+			File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" > \"" + opened + ".tmp\" && mv \"" + opened + ".tmp\" \"" + opened + "\"\n");
+			System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(bin, "xdg-open") + "\"").WaitForExit();
+			Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+			try
+			{
+				Focus("Contacts");
+				Click("mnuOpenFolderInOutlook");
+				Wait(() => File.Exists(opened));
+				Assert.Equal(ContactsDir, File.ReadAllText(opened).Trim());
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("PATH", path);
+				Directory.Delete(bin, true);
+			}
+		}
 	}
 }
