@@ -68,3 +68,16 @@ CREATE TRIGGER IF NOT EXISTS Tasks_Update BEFORE UPDATE ON Tasks FOR EACH ROW
 CREATE TRIGGER IF NOT EXISTS Tasks_Delete AFTER DELETE ON Tasks FOR EACH ROW
   INSERT INTO Tasks_Tombstone (ID, DeletedBy, AnchorDeleted, ClientID) VALUES (OLD.ID, 0, UTC_TIMESTAMP(), NULL)
   ON DUPLICATE KEY UPDATE DeletedBy = 0, AnchorDeleted = UTC_TIMESTAMP(), ClientID = NULL;
+
+-- The remote sample's contacts (Database/Subscriptions/Remote.xml): a table of their own, as each server table is
+-- one local table and one Outlook folder.
+CREATE TABLE IF NOT EXISTS RemoteContacts LIKE Contacts;
+
+CREATE TABLE IF NOT EXISTS RemoteContacts_Tombstone LIKE Contacts_Tombstone;
+
+CREATE TRIGGER IF NOT EXISTS RemoteContacts_Update BEFORE UPDATE ON RemoteContacts FOR EACH ROW
+  SET NEW.AnchorUpdated = UTC_TIMESTAMP();
+
+CREATE TRIGGER IF NOT EXISTS RemoteContacts_Delete AFTER DELETE ON RemoteContacts FOR EACH ROW
+  INSERT INTO RemoteContacts_Tombstone (ID, DeletedBy, AnchorDeleted, ClientID) VALUES (OLD.ID, 0, UTC_TIMESTAMP(), NULL)
+  ON DUPLICATE KEY UPDATE DeletedBy = 0, AnchorDeleted = UTC_TIMESTAMP(), ClientID = NULL;

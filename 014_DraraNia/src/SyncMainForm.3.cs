@@ -521,6 +521,7 @@ namespace DraraNia
             {
                 item.IsRemote = true;
                 item.Loaded = true;
+                item.FileName = subscription.FileName;
                 LoadRemoteMapping(item, subscriptionProvider);
             }
             return result;

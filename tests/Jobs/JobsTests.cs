@@ -66,6 +66,7 @@ namespace DraraNia.Tests.Jobs
 					Directory.CreateDirectory(Path.Combine(FTSettings.AppConfigurationFolder, name));
 					File.Copy(file, Path.Combine(FTSettings.AppConfigurationFolder, name, Path.GetFileName(file)), true);
 				}
+			File.Delete(FTSettings.GetSubscriptionsPath("Remote.xml")); // the local sample alone (the remote one: WebServiceTests)
 			answer.Tick += Answer;
 			answer.Start();
 			form = new SyncMainForm();
@@ -91,7 +92,8 @@ namespace DraraNia.Tests.Jobs
 			if (!dataFolderExisted)
 				Directory.Delete(FTSettings.AppDataFolder, true);
 			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(FTSettings.AppRegistryPath + "\\Subscriptions"))
-				key.DeleteValue("Sample", false);
+				foreach (string name in new[] { "Sample", "Remote" })
+					key.DeleteValue(name, false);
 		}
 
 		// the user's answers: OK or Cancel to FormNoLicense, Yes or No to a confirmation
@@ -429,11 +431,14 @@ namespace DraraNia.Tests.Jobs
 		[Fact]
 		public void ShowUpdatedItemsAsUnreadIsChosenPerFolder()
 		{
+			Field<FTOutlookSyncProvider>("localProvider").SetShowUpdatedItemsAsUnread("Contacts", false); // as a test before may have left it
 			Run("mnuSynchronizeAllGroups");
+			System.Threading.Thread.Sleep(1100); // the server's anchors are whole seconds
 			Sql("INSERT INTO Contacts (FirstName, CompanyName) VALUES ('Olga', @p0)", tag);
 			Run("mnuSynchronizeAllGroups");
 			Focus("Contacts");
 			Click("mnuShowUpdatedItemsInFolderAsUnread");
+			System.Threading.Thread.Sleep(1100);
 			Sql("INSERT INTO Contacts (FirstName, CompanyName) VALUES ('Anna', @p0)", tag);
 			Run("mnuSynchronizeAllGroups");
 			Assert.False(UnRead("Olga"));

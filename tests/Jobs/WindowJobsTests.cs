@@ -42,6 +42,7 @@ namespace DraraNia.Tests.Jobs
 			existed = installed.Where(name => Directory.Exists(Path.Combine(FTSettings.AppConfigurationFolder, name))).ToArray();
 			foreach (string name in installed)
 				Copy(Path.Combine(sample, name), Path.Combine(FTSettings.AppConfigurationFolder, name));
+			File.Delete(FTSettings.GetSubscriptionsPath("Remote.xml")); // the local sample alone (the remote one: WebServiceTests)
 			Agree("Sample", true);
 			// Each tick runs the first waiting step once its dialog is there, and passes the notice of a new local database.
 			answer.Tick += delegate

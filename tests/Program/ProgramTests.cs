@@ -42,7 +42,8 @@ namespace DraraNia.Tests.Program
 			if (!dataFolderExisted)
 				Directory.Delete(FTSettings.AppDataFolder, true);
 			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(FTSettings.AppRegistryPath + "\\Subscriptions"))
-				key.DeleteValue("Sample", false);
+				foreach (string name in new[] { "Sample", "Remote" })
+					key.DeleteValue(name, false);
 		}
 
 		[Fact]
@@ -65,7 +66,7 @@ namespace DraraNia.Tests.Program
 				form.Show();
 				answer.Stop();
 				FTFolderListView folderList = Descendants(form).OfType<FTFolderListView>().Single();
-				Assert.Equal(new[] { "Contacts:Sample", "Tasks:Sample" },
+				Assert.Equal(new[] { "Contacts:Sample", "Contacts\\Remote:Remote", "Tasks:Sample" },
 					folderList.Items.Cast<ListViewItem>().Select(item => item.Text + ":" + item.Group.Name).OrderBy(s => s));
 			}
 		}

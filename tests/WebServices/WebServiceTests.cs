@@ -1,63 +1,86 @@
 using System;
-using System.Collections.ObjectModel;
-using System.ComponentModel;
-using System.Data;
 using System.IO;
 using System.Linq;
-using System.Threading;
-using JaldaRel.Client.OutlookItems.CdoConstants;
+using System.Windows.Forms;
+using DraraNia.Controls;
 using JaldaRel.Client.Synchronization;
 using JaldaRel.Configuration;
 using JaldaRel.Subscriptions;
-using Microsoft.Synchronization.Data;
 using Microsoft.Win32;
 using MySql.Data.MySqlClient;
-using Redemption;
 using Xunit;
 
 namespace DraraNia.Tests.WebServices
 {
 	/// <summary>
-	/// The remote sample subscription through the stand-in web services (tools/webservices.sh, port 8731): subscription
-	/// and mapping from the subscription service, the folder through the sync service.
-	/// The sample configuration is installed where FTSettings reads it; the Outlook store is the test's own.
+	/// The remote sample subscription through the stand-in web services (tools/webservices.sh, port 8731), in the main
+	/// window: subscription and mapping from the subscription service, the folder through the sync service, the licence
+	/// from the admin service. The sample configuration is installed where FTSettings reads it; the Outlook store is the
+	/// test's own; the user accepts the agreements and answers the no-licence dialog.
 	/// </summary>
 	[Collection("Settings")]
 	public class WebServiceTests : IDisposable
 	{
 		private readonly string tag = Guid.NewGuid().ToString("N");
 		private readonly string dir = Path.Combine(Path.GetTempPath(), "DraraNiaWeb" + Guid.NewGuid().ToString("N"));
-		private readonly string config;
-		private readonly string[] installed = { "Subscriptions", "Mappings", "CdoConstants", "DataSchemas", "License" };
+		private readonly string[] installed = { "Subscriptions", "Mappings", "CdoConstants", "DataSchemas" };
 		private readonly bool dataFolderExisted = Directory.Exists(FTSettings.AppDataFolder);
 		private readonly string[] existed;
+		private readonly Timer answer = new Timer { Interval = 100 };
+		private readonly System.Collections.Generic.List<string> dialogs = new System.Collections.Generic.List<string>();
+		private readonly SyncMainForm form;
+		private DialogResult licenceAnswer = DialogResult.OK;
+
+		// the licence check reads the entry assembly's version (see JobsTests)
+		static WebServiceTests()
+		{
+			System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Jobs.JobsTests).TypeHandle);
+		}
 
 		public WebServiceTests()
 		{
 			Environment.SetEnvironmentVariable("DRARANIA_OUTLOOK_STORE", Path.Combine(dir, "Outlook"));
-			config = AppDomain.CurrentDomain.BaseDirectory;
+			string config = AppDomain.CurrentDomain.BaseDirectory;
 			while (!Directory.Exists(Path.Combine(config, "014_DraraNia")))
 				config = Path.GetDirectoryName(config);
-			config = Path.Combine(config, "014_DraraNia", "Configuration");
 			existed = installed.Where(name => Directory.Exists(Path.Combine(FTSettings.AppConfigurationFolder, name))).ToArray();
-			foreach (string name in installed.Take(4))
-				foreach (string file in Directory.GetFiles(Path.Combine(config, name)))
+			foreach (string name in installed)
+				foreach (string file in Directory.GetFiles(Path.Combine(config, "014_DraraNia", "Configuration", name)))
 				{
 					Directory.CreateDirectory(Path.Combine(FTSettings.AppConfigurationFolder, name));
 					File.Copy(file, Path.Combine(FTSettings.AppConfigurationFolder, name, Path.GetFileName(file)), true);
 				}
-			Directory.CreateDirectory(dir);
+			answer.Tick += delegate
+			{
+				foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
+				{
+					dialogs.Add(dialog.GetType().Name);
+					if (dialog is FormPrivacyFolders)
+					{
+						foreach (ListViewItem item in dialog.Controls.OfType<ListView>().Single().Items)
+							item.Checked = true;
+						((Button)dialog.AcceptButton).PerformClick();
+					}
+					else
+						dialog.DialogResult = dialog.GetType().Name == "FormNoLicense" ? licenceAnswer : DialogResult.OK;
+				}
+			};
+			answer.Start();
+			form = new SyncMainForm();
+			form.Show();
 		}
 
 		public void Dispose()
 		{
-			Sql("DELETE FROM Contacts_Tombstone WHERE ID IN (SELECT ID FROM Contacts WHERE CompanyName = @p0)", tag);
-			Sql("DELETE FROM Contacts WHERE CompanyName = @p0", tag);
+			form.Dispose();
+			answer.Dispose();
+			Sql("DELETE FROM RemoteContacts WHERE CompanyName = @p0", tag);
+			Sql("DELETE FROM RemoteContacts_Tombstone");
 			Environment.SetEnvironmentVariable("DRARANIA_OUTLOOK_STORE", null);
 			Directory.Delete(dir, true);
+			File.Delete(FTSettings.GetSubscriptionsPath("Remote.xml"));
 			foreach (string name in installed.Except(existed))
-				if (Directory.Exists(Path.Combine(FTSettings.AppConfigurationFolder, name)))
-					Directory.Delete(Path.Combine(FTSettings.AppConfigurationFolder, name), true);
+				Directory.Delete(Path.Combine(FTSettings.AppConfigurationFolder, name), true);
 			if (!dataFolderExisted)
 				Directory.Delete(FTSettings.AppDataFolder, true);
 			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(FTSettings.AppRegistryPath + "\\Subscriptions"))
@@ -81,86 +104,78 @@ namespace DraraNia.Tests.WebServices
 			return result.ToArray();
 		}
 
-		[Fact]
-		public void FolderSynchronisesBothWaysThroughTheSyncService()
+		private T Field<T>(string name)
 		{
-			// the remote subscription and its mapping as the subscription service gives them
-			FTSubscription pointer = new FTSubscriptions().GetSubscriptions(File.ReadAllBytes(Path.Combine(config, "Remote.xml")))[0];
-			FTSubscriptionItem item;
-			using (FTSubscriptionProviderServiceProxy service = new FTSubscriptionProviderServiceProxy(
-				new FTSubscriptionProviderService.FTSubscriptionProviderService { Url = pointer.WebServiceUrl }, pointer))
-			{
-				item = new FTSubscriptions().GetSubscriptions(service.ReadSubscription(pointer.Name))[0].SubItems[0];
-				item.Mapping = new FTMapping(service.ReadMapping(item.MappingName));
-			}
-			item.ServerFilters.Add(new FTSubscriptionFilter("CompanyName", "String", FTFilterOperator.Equals, tag));
-			item.ClientFilters.Add(new FTSubscriptionFilter("CompanyName", "String", FTFilterOperator.Equals, tag));
-			FTCdoConstants.Clear();
-			FTCdoPropertySets.Add(Path.Combine(config, "CdoConstants", "CdoPropSets.xml"), null);
-			foreach (string name in new[] { "Common", "Contacts" })
-				FTCdoConstants.Add(Path.Combine(config, "CdoConstants", "Cdo" + name + ".xml"), Path.Combine(config, "DataSchemas", "CdoConstants.xsd"));
+			return (T)typeof(SyncMainForm).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(form);
+		}
 
-			FTOutlookSyncProvider local = new FTOutlookSyncProvider("Data Source=" + Path.Combine(dir, "DraraNia.sdf"));
-			FTSyncAgent agent = new FTSyncAgent(new FTSubscriptions()) { LocalProvider = local, Offline = false };
-			// what the form's DoWork does for one folder, with the remote provider the form makes for a sync URL
-			agent.DoWork += delegate (object sender, DoWorkEventArgs e)
-			{
-				agent.Reset();
-				local.CancellationPending = false;
-				local.SubscriptionItem = item;
-				FTDbServerSyncProviderProxy remote = new FTDbServerSyncProviderProxy(
-					new FTDbServerSyncProviderService.FTDbServerSyncProviderService { Url = item.WebServiceUrl }, item, FTSyncOption.SingleFolder);
-				remote.ChangesApplied += (s, a) => local.UpdatePrimaryKey(a.Context.DataSet.Tables[0].GetChanges(DataRowState.Added));
-				agent.RemoteProvider = remote;
-				agent.SyncParameters.Add("@FT_SyncUserID", item.UserID);
-				SyncTable table = new SyncTable(item.TableName) { SyncDirection = item.SyncDirection, SyncGroup = new SyncGroup("Group #" + item.FolderID) };
-				if (!local.TableExists(item.TableName))
-				{
-					local.BeginTransaction(null);
-					local.CreateSchema(table, remote.GetSchema(new Collection<string> { item.TableName }, null));
-					local.EndTransaction(true, null);
-				}
-				table.CreationOption = TableCreationOption.UseExistingTableOrFail;
-				agent.SyncTables.Add(table);
-				local.OutlookSession.FixFolderName(item);
-				e.Cancel = !local.DoAsyncChangeTracking();
-			};
-			Action run = delegate
-			{
-				using (ManualResetEvent done = new ManualResetEvent(false))
-				{
-					RunWorkerCompletedEventHandler completed = (s, e) => done.Set();
-					agent.RunWorkerCompleted += completed;
-					agent.StartSynchronization(new FTSyncParameters(item.FolderID, FTSyncOption.SingleFolder) { SubscriptionItem = item });
-					Assert.True(done.WaitOne(60000));
-					agent.RunWorkerCompleted -= completed;
-				}
-				local.CloseOutlookSession();
-				Assert.True(FTSyncState.Succeeded == agent.FTSyncState, agent.FTSyncState + ": " + agent.FTException + (agent.FTException == null ? null : agent.FTException.InnerException));
-				local.SetSyncInitialized(item.TableName, true, null, null);
-			};
-			try
-			{
-				IRDOFolder folder = local.OutlookSession.GetFolder(item) ?? local.OutlookSession.CreateFolder(item);
-				// a contact written in the folder as a person would write it, and a row added on the server
-				File.WriteAllText(Path.Combine(dir, "Outlook", RDOSession.DefaultStoreName, item.FolderName.Replace('\\', Path.DirectorySeparatorChar), "A" + tag + ".xml"),
-					"<item><property name=\"MessageClass\">IPM.Contact</property><property name=\"FirstName\">Anna</property>"
-					+ "<property name=\"CompanyName\">" + tag + "</property>"
-					+ "<property name=\"LastModificationTime\" type=\"DateTime\">" + DateTime.UtcNow.AddHours(-1).ToString("o") + "</property></item>");
-				Sql("INSERT INTO Contacts (FirstName, CompanyName) VALUES ('Bert', @p0)", tag);
-				run();
-				run();
-				Assert.Equal(new object[] { "Anna", "Bert" }, Sql("SELECT FirstName FROM Contacts WHERE CompanyName = @p0 ORDER BY FirstName", tag));
-				Assert.NotNull(folder.Items.Find("FirstName = 'Bert'"));
-				Assert.Equal(Convert.ToString(Sql("SELECT ID FROM Contacts WHERE FirstName = 'Anna' AND CompanyName = @p0", tag)[0]),
-					folder.Items.Find("FirstName = 'Anna'").UserProperties.Find("ServerID", true).Value);
-			}
-			finally
-			{
-				local.CloseOutlookSession();
-				local.Connection.Close();
-				agent.Dispose();
-			}
+		private FTSubscription Remote
+		{
+			get { return Field<FTSubscriptions>("subscriptions")["Remote"]; }
+		}
+
+		private string FolderDir
+		{
+			get { return Path.Combine(dir, "Outlook", "Personal Folders", "Contacts", "Remote"); }
+		}
+
+		// "Synchronize this folder" on the remote folder, to the run's end
+		private void SynchronizeRemoteFolder()
+		{
+			FTSyncAgent agent = Field<FTSyncAgent>("syncAgent");
+			FTFolderListView folderList = Field<FTFolderListView>("folderList");
+			folderList.FocusedItem = folderList.Items.Cast<ListViewItem>().Single(item => item.Text == "Contacts\\Remote");
+			int runs = 0;
+			System.ComponentModel.RunWorkerCompletedEventHandler completed = (s, e) => runs++;
+			agent.RunWorkerCompleted += completed;
+			Field<ToolStripItem>("mnuSynchronizeFolderNow").PerformClick();
+			for (DateTime end = DateTime.Now.AddSeconds(60); (runs == 0 || agent.IsBusy) && DateTime.Now < end; System.Threading.Thread.Sleep(10))
+				Application.DoEvents();
+			agent.RunWorkerCompleted -= completed;
+			Assert.True(runs > 0 && !agent.IsBusy, "timed out: " + agent.FTSyncState + " " + agent.FTException);
+		}
+
+		private void NewContact(string firstName)
+		{
+			Directory.CreateDirectory(FolderDir);
+			File.WriteAllText(Path.Combine(FolderDir, "A" + tag + ".xml"),
+				"<item><property name=\"MessageClass\">IPM.Contact</property><property name=\"FirstName\">" + firstName + "</property>"
+				+ "<property name=\"CompanyName\">" + tag + "</property>"
+				+ "<property name=\"LastModificationTime\" type=\"DateTime\">" + DateTime.UtcNow.AddHours(-1).ToString("o") + "</property></item>");
+		}
+
+		[Fact]
+		public void RemoteSubscriptionIsLoadedThroughTheService()
+		{
+			Assert.True(Remote.IsRemote);
+			Assert.Equal("http://127.0.0.1:8731/FTClientLicenseProviderService.asmx", Remote.AdminWebServiceUrl);
+			Assert.Equal("ID", Remote.SubItems[0].Mapping["ServerID"].ColumnName);
+			Assert.Contains("Contacts\\Remote:Remote", Field<FTFolderListView>("folderList").Items.Cast<ListViewItem>().Select(item => item.Text + ":" + item.Group.Name));
+		}
+
+		[Fact]
+		public void RemoteFolderSynchronisesBothWaysThroughTheSyncService()
+		{
+			SynchronizeRemoteFolder();
+			NewContact("Anna");
+			System.Threading.Thread.Sleep(1100); // the server's anchors are whole seconds: a row of the last run's second waits for the next
+			Sql("INSERT INTO RemoteContacts (FirstName, CompanyName) VALUES ('Bert', @p0)", tag);
+			SynchronizeRemoteFolder();
+			Assert.IsType<FTDbServerSyncProviderProxy>(Field<FTSyncAgent>("syncAgent").RemoteProvider);
+			Assert.Equal(new object[] { "Anna", "Bert" }, Sql("SELECT FirstName FROM RemoteContacts WHERE CompanyName = @p0 ORDER BY FirstName", tag));
+			string[] items = Directory.GetFiles(FolderDir, "*.xml").Select(File.ReadAllText).ToArray();
+			Assert.Contains(items, text => text.Contains("Bert"));
+			Assert.Contains(Convert.ToString(Sql("SELECT ID FROM RemoteContacts WHERE FirstName = 'Anna'")[0]), items.Single(text => text.Contains("Anna")));
+		}
+
+		[Fact]
+		public void LicenceRefusedByTheAdminServiceLeadsToTheNoLicencePath()
+		{
+			licenceAnswer = DialogResult.Cancel;
+			SynchronizeRemoteFolder();
+			Assert.Contains("FormNoLicense", dialogs);
+			Assert.False(Directory.Exists(FolderDir) && Directory.GetFiles(FolderDir, "*.xml").Length > 0);
+			Assert.NotEqual(FTSyncState.Succeeded, Field<FTSyncAgent>("syncAgent").FTSyncState);
 		}
 	}
 }
