@@ -158,7 +158,7 @@ namespace DraraNia.Tests.WebServices
 		{
 			SynchronizeRemoteFolder();
 			NewContact("Anna");
-			System.Threading.Thread.Sleep(1100); // the server's anchors are whole seconds: a row of the last run's second waits for the next
+			System.Threading.Thread.Sleep(1100); // the server's anchors are whole seconds: a row of the last run's second could be missed
 			Sql("INSERT INTO RemoteContacts (FirstName, CompanyName) VALUES ('Bert', @p0)", tag);
 			SynchronizeRemoteFolder();
 			Assert.IsType<FTDbServerSyncProviderProxy>(Field<FTSyncAgent>("syncAgent").RemoteProvider);
