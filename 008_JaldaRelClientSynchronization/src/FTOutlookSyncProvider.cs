@@ -324,10 +324,11 @@ namespace JaldaRel.Client.Synchronization
 				{
 					SqlCeConnection conn = (SqlCeConnection)Connection;
 					changeTracking.ProcessDeletedItems(folder, this.subscriptionItem, conn);
-					if (!this.cancellationPending)
-						changeTracking.ProcessInsertedItems(folder, this.subscriptionItem, conn);
+					// edits first: the new items' times would hide older edits from ProcessUpdatedItems
 					if (!this.cancellationPending)
 						changeTracking.ProcessUpdatedItems(folder, this.subscriptionItem, conn);
+					if (!this.cancellationPending)
+						changeTracking.ProcessInsertedItems(folder, this.subscriptionItem, conn);
 				}
 				finally
 				{

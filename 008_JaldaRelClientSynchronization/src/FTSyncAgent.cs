@@ -225,7 +225,8 @@ namespace JaldaRel.Client.Synchronization
                 return;
             }
 
-            if (this.syncAgent.RemoteProvider == null) return;
+            // only the folder the DoWork handlers prepared (their result) is synchronized
+            if (this.syncAgent.RemoteProvider == null || e.Result == null) return;
 
             try
             {

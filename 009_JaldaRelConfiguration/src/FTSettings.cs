@@ -143,8 +143,6 @@ namespace JaldaRel.Configuration
       set
       {
         offline = value;
-        if (configuration.AppSettings.Settings["Offline"] == null)
-          configuration.AppSettings.Settings.Add("Offline", "");
         configuration.AppSettings.Settings["Offline"].Value = XmlConvert.ToString(value);
       }
     }
@@ -160,41 +158,55 @@ namespace JaldaRel.Configuration
       {
         if (!traceLevel.HasValue)
         {
-          // read default switch level needed for Loging
-          traceLevel = new TraceSwitch("DefaultSwitch", "").Level;
+          // read default switch level needed for Loging, from the configuration the setter writes
+          if (configuration == null && !UseWebConfigFile)
+            Reset();
+          ConfigurationElement ele = DefaultSwitch();
+          traceLevel = ele != null ? (TraceLevel)Enum.Parse(typeof(TraceLevel), (string)ele.ElementInformation.Properties["value"].Value, true) : new TraceSwitch("DefaultSwitch", "").Level;
         }
         return traceLevel.Value;
       }
       set
       {
         traceLevel = value;
-        try
+        // use selected level for Logging
+        ConfigurationElement ele = DefaultSwitch();
+        if (ele != null)
         {
-          // use selected level for Logging
-          ConfigurationSection sec = configuration.GetSection(@"system.diagnostics");
-          if (sec != null)
+          ele.ElementInformation.Properties["value"].Value = value.ToString();
+        }
+      }
+    }
+
+    // The DefaultSwitch entry of the configuration's system.diagnostics switches, or null.
+    static ConfigurationElement DefaultSwitch()
+    {
+      try
+      {
+        ConfigurationSection sec = configuration.GetSection(@"system.diagnostics");
+        if (sec != null)
+        {
+          PropertyInformationCollection col = sec.ElementInformation.Properties;
+          if (col != null)
           {
-            PropertyInformationCollection col = sec.ElementInformation.Properties;
-            if (col != null)
+            PropertyInformation info = col["switches"];
+            ConfigurationElementCollection eleCol = info.Value as ConfigurationElementCollection;
+            foreach (ConfigurationElement ele in eleCol)
             {
-              PropertyInformation info = col["switches"];
-              ConfigurationElementCollection eleCol = info.Value as ConfigurationElementCollection;
-              foreach (ConfigurationElement ele in eleCol)
+              // get switch name
+              string name = (string)ele.ElementInformation.Properties["name"].Value;
+              if (name.ToLower() == "DefaultSwitch".ToLower())
               {
-                // get switch name
-                string name = (string)ele.ElementInformation.Properties["name"].Value;
-                if (name.ToLower() == "DefaultSwitch".ToLower())
-                {
-                  ele.ElementInformation.Properties["value"].Value = value.ToString();
-                }
+                return ele;
               }
             }
           }
         }
-        catch
-        {
-        }
       }
+      catch
+      {
+      }
+      return null;
     }
     /// <summary>
     /// Sets log trace level.
@@ -233,6 +245,7 @@ namespace JaldaRel.Configuration
       {
         offline = null;
         batchSize = null;
+        traceLevel = null;
         systemMonitorParametersLoaded = false;
         string exePath = null;
         string userFolder = null;
@@ -279,7 +292,7 @@ namespace JaldaRel.Configuration
     {
       try
       {
-        configuration.Save();
+        configuration.Save(ConfigurationSaveMode.Full);
       }
       catch (Exception)
       {

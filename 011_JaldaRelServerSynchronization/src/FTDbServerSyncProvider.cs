@@ -125,6 +125,11 @@ namespace JaldaRel.Server.Synchronization
                     sessionLowerAnchor = FromAnchor(groupMetadata.TablesMetadata[0].LastReceivedAnchor);
                     sessionUpperAnchor = minAnchor is DateTime ? utcDateCommand.ExecuteScalar() : maxAnchor;
                 }
+                else if (sessionUpperAnchor == null) {
+                    // a provider made for a later batch (the web service) takes the anchors the session brings back
+                    sessionLowerAnchor = syncSession.SyncParameters[FTSyncSession.FT_SessionLowerAnchor].Value;
+                    sessionUpperAnchor = syncSession.SyncParameters[FTSyncSession.FT_SessionUpperAnchor].Value;
+                }
                 SetParameter(syncSession, FTSyncSession.FT_SessionLowerAnchor, sessionLowerAnchor);
                 SetParameter(syncSession, FTSyncSession.FT_SessionUpperAnchor, sessionUpperAnchor);
 

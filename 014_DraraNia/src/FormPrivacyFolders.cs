@@ -3,7 +3,8 @@
  * agreement of the one selected, for the user to accept. OK installs the ticked subscriptions'
  * subscription and mapping files from the offered configuration folder into the program's own
  * configuration folder (nothing to copy when they are the same) and records the agreement under
- * HKCU\{AppRegistryPath}\Subscriptions, value {name} = 1, where CheckUserAgreements reads it.
+ * HKCU\{AppRegistryPath}\Subscriptions, value {name} = 1, where CheckUserAgreements reads it (0 for
+ * those left unticked). Each row starts ticked as its agreement stands.
  * OK with nothing ticked returns No; Cancel returns Cancel.
  */
 namespace DraraNia {
@@ -51,6 +52,7 @@ namespace DraraNia {
                 }
                 ListViewItem listItem = new ListViewItem(new string[] { string.IsNullOrEmpty(subscription.Description) ? subscription.Name : subscription.Description, folders.ToString() });
                 listItem.Tag = subscription;
+                listItem.Checked = IsAgreed(subscription.Name);
                 this.listViewSubscriptions.Items.Add(listItem);
             }
         }
@@ -70,10 +72,17 @@ namespace DraraNia {
             int accepted = 0;
             try
             {
-                foreach (ListViewItem listItem in this.listViewSubscriptions.CheckedItems)
+                foreach (ListViewItem listItem in this.listViewSubscriptions.Items)
                 {
-                    this.Install((FTSubscription) listItem.Tag);
-                    accepted++;
+                    if (listItem.Checked)
+                    {
+                        this.Install((FTSubscription) listItem.Tag);
+                        accepted++;
+                    }
+                    else
+                    {
+                        Agree(((FTSubscription) listItem.Tag).Name, 0);
+                    }
                 }
             }
             catch (Exception exception)
@@ -96,9 +105,25 @@ namespace DraraNia {
                     this.InstallMapping(item.Attachment.MappingName);
                 }
             }
+            Agree(subscription.Name, 1);
+        }
+
+        private static void Agree(string name, int agreed)
+        {
             using (RegistryKey subkey = Registry.CurrentUser.CreateSubKey(FTSettings.AppRegistryPath + "\\Subscriptions"))
             {
-                subkey.SetValue(subscription.Name, 1);
+                subkey.SetValue(name, agreed);
+            }
+        }
+
+        /// <summary>
+        /// Whether the agreement to the subscription is recorded, as CheckUserAgreements reads it.
+        /// </summary>
+        public static bool IsAgreed(string name)
+        {
+            using (RegistryKey subkey = Registry.CurrentUser.OpenSubKey(FTSettings.AppRegistryPath + "\\Subscriptions"))
+            {
+                return subkey != null && Equals(subkey.GetValue(name), 1);
             }
         }
 

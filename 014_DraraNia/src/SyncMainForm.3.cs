@@ -687,9 +687,9 @@ namespace DraraNia
                     using (FormPrivacyFolders dlg = new FormPrivacyFolders(FTSettings.AppConfigurationFolder, tmpSubscriptions))
                     {
                         DialogResult result = dlg.ShowDialog(this);
-                        if (result != DialogResult.OK)
+                        foreach (FTSubscription item in tmpSubscriptions.Values)
                         {
-                            foreach (FTSubscription item in tmpSubscriptions.Values)
+                            if (result != DialogResult.OK || !FormPrivacyFolders.IsAgreed(item.Name))
                             {
                                 try
                                 {

@@ -539,8 +539,8 @@ namespace DraraNia
 				string updGentleValue = Application.ProductName;
 
 				// Registry run path
-				using (Microsoft.Win32.RegistryKey globAutoRun = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(autoRunRegistryPath, true))
-				using (Microsoft.Win32.RegistryKey locAutoRun = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(autoRunRegistryPath, true))
+				using (Microsoft.Win32.RegistryKey globAutoRun = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(autoRunRegistryPath))
+				using (Microsoft.Win32.RegistryKey locAutoRun = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(autoRunRegistryPath))
 				{
 					if (mnuStartWithWindows.Checked)
 					{

@@ -5,6 +5,7 @@
  * animation, activation and exit, and the menu handlers.
  */
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data.SqlServerCe;
 using System.Drawing;
@@ -208,11 +209,26 @@ namespace DraraNia
             panel1.Visible = mnuShowFolderList.Checked;
         }
 
+        /// <summary>
+        /// Published for other instances (Program) as long as the program runs.
+        /// </summary>
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+
         private void mnuSubscriptionSettings_Click(object sender, EventArgs e)
         {
-            // The installed subscriptions with their folders and agreements.
-            using (FormPrivacyFolders dialog = new FormPrivacyFolders(FTSettings.AppConfigurationFolder, subscriptions))
-                dialog.ShowDialog(this);
+            // The installed subscriptions with their folders and agreements; after OK the agreed ones are listed, as at start.
+            FTSubscriptions installed = LoadSubscriptions(null);
+            using (FormPrivacyFolders dialog = new FormPrivacyFolders(FTSettings.AppConfigurationFolder, installed))
+                if (dialog.ShowDialog(this) == DialogResult.Cancel)
+                    return;
+            foreach (FTSubscription subscription in new List<FTSubscription>(installed.Values))
+                if (!FormPrivacyFolders.IsAgreed(subscription.Name))
+                    installed.Remove(subscription.Name);
+            subscriptions = installed;
+            FillFolderList();
         }
 
         /// <summary>
@@ -259,8 +275,23 @@ namespace DraraNia
         {
             FTSubscription subscription = (FTSubscription)((ToolStripItem)sender).Tag;
             subscription.Enabled = !subscription.Enabled;
-            subscription.Changed = true;
+            SaveEnabled(subscription.Save, subscription.Enabled);
             FillFolderList();
+        }
+
+        /// <summary>
+        /// Writes the enabled choice into the subscription's file, where the subscriptions are loaded from.
+        /// </summary>
+        private static void SaveEnabled(Action<Dictionary<string, string>> save, bool enabled)
+        {
+            try
+            {
+                save(new Dictionary<string, string> { { "enabled", System.Xml.XmlConvert.ToString(enabled) } });
+            }
+            catch (Exception ex)
+            {
+                FTLog.Error(ex.Message);
+            }
         }
 
         /// <summary>
@@ -306,7 +337,7 @@ namespace DraraNia
             if (subscriptionItem == null)
                 return;
             subscriptionItem.Enabled = !subscriptionItem.Enabled;
-            subscriptionItem.Subscription.Changed = true;
+            SaveEnabled(subscriptionItem.Save, subscriptionItem.Enabled);
             folderList.GetItem(subscriptionItem.FolderID).ForeColor = subscriptionItem.Enabled && subscriptionItem.Subscription.Enabled ? folderList.ForeColor : Color.Gray;
         }
 

@@ -100,6 +100,7 @@ namespace DraraNia.Tests.Client
 			agent.SyncTables.Add(table);
 			local.OutlookSession.FixFolderName(item);
 			e.Cancel = !local.DoAsyncChangeTracking();
+			e.Result = e.Argument;
 		}
 
 		// one run of the folder, as the form starts it and finishes it

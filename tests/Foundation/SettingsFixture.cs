@@ -25,6 +25,7 @@ namespace DraraNia.Tests.Foundation
 			File.WriteAllText(path, "<?xml version=\"1.0\"?><configuration>"
 				+ "<connectionStrings><add name=\"Default\" connectionString=\"" + ConnectionString + "\" providerName=\"MySql.Data.MySqlClient\" /></connectionStrings>"
 				+ "<appSettings><add key=\"Offline\" value=\"true\" /><add key=\"AppLogFolder\" value=\"TestLogs\" /><add key=\"BugReportEmail\" value=\"bugs@example.org\" /></appSettings>"
+				+ "<system.diagnostics><switches><add name=\"DefaultSwitch\" value=\"Error\" /></switches></system.diagnostics>"
 				+ "</configuration>");
 			FTSettings.Reset();
 			FTSettingsEx.Reset();

@@ -170,15 +170,31 @@ namespace DraraNia.Tests.Jobs
 			return item.SubItems.Count > 1 ? item.SubItems[1].Text : "";
 		}
 
-		private string NewContact(string firstName)
+		private string NewContact(string firstName, DateTime? modified = null)
 		{
 			string entryID = Guid.NewGuid().ToString("N").ToUpper();
 			string folder = Directory.GetDirectories(Path.Combine(store, "Personal Folders")).First(d => File.ReadAllText(Path.Combine(d, ".folder.xml")).Contains("IPF.Contact"));
 			File.WriteAllText(Path.Combine(folder, entryID + ".xml"),
 				"<item><property name=\"MessageClass\">IPM.Contact</property><property name=\"FirstName\">" + firstName + "</property>"
 				+ "<property name=\"CompanyName\">" + tag + "</property>"
-				+ "<property name=\"LastModificationTime\" type=\"DateTime\">" + DateTime.UtcNow.AddHours(-1).ToString("o") + "</property></item>");
+				+ "<property name=\"LastModificationTime\" type=\"DateTime\">" + (modified ?? DateTime.UtcNow.AddHours(-1)).ToString("o") + "</property></item>");
 			return entryID;
+		}
+
+		// the contact's first name changed in Outlook at the given time
+		private void EditContact(string firstName, string newFirstName, DateTime modified)
+		{
+			string file = Directory.GetFiles(ContactsDir, "*.xml").Single(f => File.ReadAllText(f).Contains(tag) && File.ReadAllText(f).Contains(firstName));
+			System.Xml.Linq.XElement item = System.Xml.Linq.XElement.Load(file);
+			Func<string, System.Xml.Linq.XElement> property = name => item.Elements("property").Single(p => (string)p.Attribute("name") == name);
+			property("FirstName").Value = newFirstName;
+			property("LastModificationTime").Value = modified.ToString("o");
+			item.Save(file);
+		}
+
+		private FTSubscription LoadedAgain()
+		{
+			return ((FTSubscriptions)typeof(SyncMainForm).GetMethod("LoadSubscriptions", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(form, new object[] { null }))["Sample"];
 		}
 
 		private string ServerFirstNames()
@@ -255,6 +271,11 @@ namespace DraraNia.Tests.Jobs
 			Assert.Contains("FormNoLicense:", string.Join(";", dialogs));
 			Assert.Equal(Text("progressSynchronized"), Status("Contacts"));
 			Assert.Equal(Text("progressSynchronized"), Status("Tasks"));
+			// an edit older than a new item goes up with it
+			EditContact("Anna", "Anne", DateTime.UtcNow);
+			NewContact("Bert", DateTime.UtcNow.AddSeconds(3));
+			Run("mnuSynchronizeAllGroups");
+			Assert.True("Anne,Bert" == ServerFirstNames(), Diag());
 		}
 	
 		[Fact]
@@ -352,6 +373,7 @@ namespace DraraNia.Tests.Jobs
 			Focus("Contacts");
 			Click("mnuEnableDisableFolder");
 			Assert.Equal(System.Drawing.Color.Gray, Focus("Contacts").ForeColor);
+			Assert.False(LoadedAgain().SubItems.Single(item => item.Name == "Contacts").Enabled);
 			NewContact("Anna");
 			Run("mnuSynchronizeAllGroups");
 			Assert.Equal("", ServerFirstNames());
@@ -361,12 +383,18 @@ namespace DraraNia.Tests.Jobs
 		[Fact]
 		public void DisabledGroupIsGreyedAndSkipped()
 		{
+			Run("mnuSynchronizeAllGroups");
+			folderList.ClearStatuses();
 			ClickFirst("mnuEnableDisableGroup");
 			Assert.Equal(System.Drawing.Color.Gray, Focus("Tasks").ForeColor);
-			Click("mnuSynchronizeAllGroups");
-			Pump(1000);
+			Assert.False(LoadedAgain().Enabled);
+			System.Threading.Thread.Sleep(1100); // the server's anchors are whole seconds
+			Sql("INSERT INTO Tasks (Subject) VALUES (@p0)", tag);
+			Run("mnuSynchronizeAllGroups");
 			Assert.Equal("", Status("Contacts"));
 			Assert.Equal("", Status("Tasks"));
+			string tasks = Directory.GetDirectories(Path.Combine(store, "Personal Folders")).First(d => File.ReadAllText(Path.Combine(d, ".folder.xml")).Contains("IPF.Task"));
+			Assert.DoesNotContain(Directory.GetFiles(tasks, "*.xml"), f => File.ReadAllText(f).Contains(tag));
 		}
 
 		[Fact]

@@ -179,9 +179,7 @@ namespace DraraNia.Tests.Jobs
 		[Fact]
 		public void StartWithWindowsSetsAndRemovesTheRunValue()
 		{
-			// The Run key as Windows has it.
 			bool runExisted = Registry.CurrentUser.OpenSubKey(RunKey) != null;
-			Registry.CurrentUser.CreateSubKey(RunKey).Close();
 			try
 			{
 				Open();
@@ -199,10 +197,11 @@ namespace DraraNia.Tests.Jobs
 			}
 			finally
 			{
-				using (RegistryKey run = Registry.CurrentUser.OpenSubKey(RunKey, true))
-					run.DeleteValue("DraraNia", false);
 				if (!runExisted)
-					Registry.CurrentUser.DeleteSubKey(RunKey);
+					Registry.CurrentUser.DeleteSubKeyTree(RunKey, false);
+				else
+					using (RegistryKey run = Registry.CurrentUser.OpenSubKey(RunKey, true))
+						run.DeleteValue("DraraNia", false);
 			}
 		}
 
@@ -221,13 +220,16 @@ namespace DraraNia.Tests.Jobs
 				FTLog.Information(token + " hidden detail");
 				Menu("mnuLogErrorsAndDetails").PerformClick();
 				FTLog.Information(token + " detail");
+				FTSettings.Reset(); // the choice and the rest of the configuration are read back from the saved file
+				Assert.Equal("bugs@example.org", FTSettings.GetStringValue("BugReportEmail"));
 				Call(form, "mnuLogOptions_DropDownOpening", Menu("mnuLogOptions"), EventArgs.Empty);
 				Assert.True(Menu("mnuLogErrorsAndDetails").Checked);
 				Assert.False(Menu("mnuNoLog").Checked || Menu("mnuLogErrors").Checked);
 			}
 			finally
 			{
-				FTSettings.SetTraceLevel(level);
+				FTSettings.TraceLevel = level;
+				FTSettings.Save();
 			}
 			string[] lines = Directory.GetFiles(FTSettings.AppLogFolder, "*.log").SelectMany(File.ReadAllLines).Where(l => l.Contains(token)).ToArray();
 			Assert.Equal(new[] { "Error " + token + " error", "Info " + token + " detail" }, lines.Select(l => l.Substring(20)));
@@ -267,7 +269,7 @@ namespace DraraNia.Tests.Jobs
 		}
 
 		[Fact]
-		public void AboutShowsTheClientIdAndActivateOpensFormActivate()
+		public void HelpMenuShowsAboutActivateAndTheCorporateAddresses()
 		{
 			Open();
 			string clientId = null, activate = null;
@@ -277,6 +279,10 @@ namespace DraraNia.Tests.Jobs
 			When("FormActivate", d => { activate = d.Text; Control<Button>(d, "buttonCancel").PerformClick(); });
 			Menu("mnuActivate").PerformClick();
 			Assert.NotNull(activate);
+			// The addresses Corporate site and Corporate help hand to Process.Start (Mono 6.8 here does not pass an address
+			// on to xdg-open, so the start itself is not seen).
+			Assert.Equal("http://www.vendor.example/", Menu("mnuCorporateSite").Tag);
+			Assert.Equal("http://www.vendor.example/documentation/DraraNia_CorporateHelp.pdf", Menu("mnuCorporateHelp").Tag);
 		}
 
 		[Fact]
@@ -331,31 +337,62 @@ namespace DraraNia.Tests.Jobs
 			string package = Package();
 			Open();
 			When("FormPrivacyFolders", d => { d.Controls.OfType<ListView>().Single().Items[0].Checked = true; ((Button)d.AcceptButton).PerformClick(); });
-			// The other instance calls in on a thread of its own.
-			Task handOver = Task.Run(() => ((IFTIpcClient)form).UpdateConfigurationDiffInstance(package + ".zip"));
+			// The form published as the program publishes it; another instance reaches it as the program does, on a thread of its own.
+			Type program = typeof(SyncMainForm).Assembly.GetType("DraraNia.Program");
+			program.GetMethod("Publish", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { form });
+			Task<object> handOver = Task.Run(() => program.GetMethod("HandOver", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { package + ".zip" }));
 			while (!handOver.IsCompleted)
 				Application.DoEvents();
-			handOver.Wait();
+			Assert.True((bool)handOver.Result);
 			Assert.Equal(new[] { "Contacts:Sample", "Contacts:Second", "Tasks:Sample", "Tasks:Second" }, Folders());
 		}
 
 		[Fact]
-		public void SubscriptionSettingsListTheInstalledSubscriptions()
+		public void SubscriptionSettingsListTheInstalledSubscriptionsAsAgreed()
 		{
+			File.Copy(Path.Combine(Package(), "Subscriptions", "Second.xml"), FTSettings.GetSubscriptionsPath("Second.xml"));
+			When("FormPrivacyFolders", d => Control<Button>(d, "buttonCancel").PerformClick());
 			Open();
 			string[] offered = null;
-			When("FormPrivacyFolders", d => { offered = d.Controls.OfType<ListView>().Single().Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text).ToArray(); Control<Button>(d, "buttonCancel").PerformClick(); });
+			// Each row ticked as agreed; after OK with the ticks turned round, the list follows.
+			When("FormPrivacyFolders", d =>
+			{
+				ListViewItem[] rows = d.Controls.OfType<ListView>().Single().Items.Cast<ListViewItem>().ToArray();
+				offered = rows.Select(i => Name(i) + ":" + i.SubItems[1].Text + ":" + i.Checked).ToArray();
+				foreach (ListViewItem row in rows)
+					row.Checked = !row.Checked;
+				((Button)d.AcceptButton).PerformClick();
+			});
 			Menu("mnuSubscriptionSettings").PerformClick();
-			Assert.Equal(new[] { "Contacts, Tasks" }, offered);
-			Assert.Equal(new[] { "Contacts:Sample", "Tasks:Sample" }, Folders());
+			Assert.Equal(new[] { "Sample:Contacts, Tasks:True", "Second:Contacts, Tasks:False" }, offered.OrderBy(o => o));
+			Assert.Equal(new[] { "Contacts:Second", "Tasks:Second" }, Folders());
+		}
+
+		static string Name(ListViewItem row)
+		{
+			return ((JaldaRel.Subscriptions.FTSubscription)row.Tag).Name;
 		}
 
 		[Fact]
 		public void StartShowsOnlyTheSubscriptionsNotAgreedToAndLeavesRefusedOnesOut()
 		{
 			File.Copy(Path.Combine(Package(), "Subscriptions", "Second.xml"), FTSettings.GetSubscriptionsPath("Second.xml"));
+			Agree("Sample", false);
 			string[] offered = null;
-			When("FormPrivacyFolders", d => { offered = d.Controls.OfType<ListView>().Single().Items.Cast<ListViewItem>().Select(i => ((JaldaRel.Subscriptions.FTSubscription)i.Tag).Name).ToArray(); Control<Button>(d, "buttonCancel").PerformClick(); });
+			// Partly ticked: the unticked one is left out.
+			When("FormPrivacyFolders", d =>
+			{
+				ListViewItem[] rows = d.Controls.OfType<ListView>().Single().Items.Cast<ListViewItem>().ToArray();
+				offered = rows.Select(Name).ToArray();
+				rows.Single(i => Name(i) == "Sample").Checked = true;
+				((Button)d.AcceptButton).PerformClick();
+			});
+			Open();
+			Assert.Equal(new[] { "Sample", "Second" }, offered.OrderBy(o => o));
+			Assert.Equal(new[] { "Contacts:Sample", "Tasks:Sample" }, Folders());
+			// The next start offers only the one not agreed to; refused, it stays out.
+			form.Dispose();
+			When("FormPrivacyFolders", d => { offered = d.Controls.OfType<ListView>().Single().Items.Cast<ListViewItem>().Select(Name).ToArray(); Control<Button>(d, "buttonCancel").PerformClick(); });
 			Open();
 			Assert.Equal(new[] { "Second" }, offered);
 			Assert.Equal(new[] { "Contacts:Sample", "Tasks:Sample" }, Folders());

@@ -156,13 +156,21 @@ namespace DraraNia.Tests.WebServices
 		[Fact]
 		public void RemoteFolderSynchronisesBothWaysThroughTheSyncService()
 		{
+			// Server rows of 24 anchors come down in batches of BatchSize (10 here; a batch ends at an anchor), each call
+			// with the anchors its session brings back.
+			for (int i = 1; i <= 24; i++)
+				Sql("INSERT INTO RemoteContacts (FirstName, CompanyName, AnchorCreated, AnchorUpdated) VALUES (@p0, @p1, UTC_TIMESTAMP() - INTERVAL @p2 SECOND, UTC_TIMESTAMP() - INTERVAL @p2 SECOND)", "Carl" + i, tag, i);
+			int batches = 0;
+			Field<FTSyncAgent>("syncAgent").SessionProgress += (s, e) => { if (e.SyncStage == Microsoft.Synchronization.SyncStage.DownloadingChanges) batches = e.BatchProgress.BatchNumber; };
 			SynchronizeRemoteFolder();
+			Assert.Equal(3, batches);
+			Assert.Equal(24, Directory.GetFiles(FolderDir, "*.xml").Count(file => File.ReadAllText(file).Contains("Carl")));
 			NewContact("Anna");
 			System.Threading.Thread.Sleep(1100); // the server's anchors are whole seconds: a row of the last run's second could be missed
 			Sql("INSERT INTO RemoteContacts (FirstName, CompanyName) VALUES ('Bert', @p0)", tag);
 			SynchronizeRemoteFolder();
 			Assert.IsType<FTDbServerSyncProviderProxy>(Field<FTSyncAgent>("syncAgent").RemoteProvider);
-			Assert.Equal(new object[] { "Anna", "Bert" }, Sql("SELECT FirstName FROM RemoteContacts WHERE CompanyName = @p0 ORDER BY FirstName", tag));
+			Assert.Equal(new object[] { "Anna", "Bert" }, Sql("SELECT FirstName FROM RemoteContacts WHERE CompanyName = @p0 AND FirstName NOT LIKE 'Carl%' ORDER BY FirstName", tag));
 			string[] items = Directory.GetFiles(FolderDir, "*.xml").Select(File.ReadAllText).ToArray();
 			Assert.Contains(items, text => text.Contains("Bert"));
 			Assert.Contains(Convert.ToString(Sql("SELECT ID FROM RemoteContacts WHERE FirstName = 'Anna'")[0]), items.Single(text => text.Contains("Anna")));
