@@ -11,7 +11,6 @@ using JaldaRel.Client.Synchronization;
 using JaldaRel.Configuration;
 using JaldaRel.Log;
 using JaldaRel.Server.Authentication;
-using JaldaRel.Utils.SystemMonitor;
 using Microsoft.Win32;
 using Xunit;
 
