@@ -16,7 +16,7 @@ namespace DraraNia
         private const string ObjectUri = "SyncMainForm";
 
         /// <summary>
-        /// Runs the main window until the program exits. A start with a configuration (zip file, folder or URL)
+        /// Runs the main window until the program exits. A start with a configuration (a zip file)
         /// while another instance runs hands it to that instance and ends.
         /// </summary>
         [STAThread]
