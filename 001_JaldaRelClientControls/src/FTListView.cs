@@ -242,7 +242,7 @@ namespace JaldaRel.Client.Controls
                 int iPer = 0;
                 if (total > 0)
                 {
-                    iPer = count * 100 / total;
+                    iPer = (int)((long)count * 100 / total);
                 }
                 if (iPer > 100) { iPer = 100; }
 

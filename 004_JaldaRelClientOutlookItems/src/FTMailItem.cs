@@ -302,7 +302,7 @@ namespace JaldaRel.Client.OutlookItems
                 {
                     DataView dvAtt = new DataView(tblAtt);
                     dvAtt.Sort = "tp_ID,tp_ListId";
-                    DataRowView[] rowsAtt = dvAtt.FindRows(new object[] { row["CustomerID"], row["tp_ListId"] });
+                    DataRowView[] rowsAtt = dvAtt.FindRows(new object[] { row["tp_ID"], row["tp_ListId"] });
 
                     if (rowsAtt != null && rowsAtt.Length > 0)
                     {
@@ -344,6 +344,9 @@ namespace JaldaRel.Client.OutlookItems
                     return true;
                 case "unread":
                     value = UnRead;
+                    return true;
+                case "to":
+                    value = To;
                     return true;
                 default:
                     return false;

@@ -209,7 +209,7 @@ namespace JaldaRel.Client.OutlookItems.CdoConstants
                     string id = Convert.ToString(row["id"]);
                     if (id.ToLower().StartsWith("0x"))
                     {
-                        string tmpStr = id.Replace("0x", "");
+                        string tmpStr = id.Substring(2);
                         int tmpPropId = 0;
                         int propType = 0;
                         if (Int32.TryParse(tmpStr, System.Globalization.NumberStyles.HexNumber, null, out tmpPropId) && ((uint)tmpPropId) >= ((uint)UInt16.MaxValue + 1))

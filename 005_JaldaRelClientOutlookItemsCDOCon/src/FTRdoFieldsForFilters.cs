@@ -26,6 +26,10 @@ namespace JaldaRel.Client.OutlookItems.CDOConstants
                         {
                             FTRdoFieldsForFilters.fields = new List<string>(text.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries));
                         }
+                        else
+                        {
+                            FTRdoFieldsForFilters.fields = new List<string>();
+                        }
                         doc = null;
                     }
                     else

@@ -6,7 +6,7 @@ namespace JaldaRel.Scheduling
     public class FTSchedule
     {
         private bool executed = false;
-        private List<DayOfWeek> days = null;
+        private List<DayOfWeek> days = new List<DayOfWeek>();
         private DateTime startTime = DateTime.MinValue;
         private DateTime endTime;
         private int period;

@@ -29,13 +29,16 @@ namespace JaldaRel.Scheduling
             DayOfWeek dw = dt.DayOfWeek;
             DateTime tmpNextStart = DateTime.MaxValue;
             FTSchedule currSchedule = null;
-            foreach (FTSchedule sch in Schedules)
+            lock (Schedules)
             {
-                if (sch.Days.Contains(dw) && sch.StartTime.TimeOfDay <= dt.TimeOfDay && dt.TimeOfDay < sch.EndTime.TimeOfDay
-                    && sch.NextStartTime < tmpNextStart)
+                foreach (FTSchedule sch in Schedules)
                 {
-                    tmpNextStart = sch.NextStartTime;
-                    currSchedule = sch;
+                    if (sch.Days.Contains(dw) && sch.StartTime.TimeOfDay <= dt.TimeOfDay && dt.TimeOfDay < sch.EndTime.TimeOfDay
+                        && sch.NextStartTime < tmpNextStart)
+                    {
+                        tmpNextStart = sch.NextStartTime;
+                        currSchedule = sch;
+                    }
                 }
             }
             if (currSchedule == null)
@@ -196,7 +199,7 @@ namespace JaldaRel.Scheduling
                     }
                 }
                 SetNextStartTime(sch, DateTime.Now);
-                Schedules.Add(sch);
+                lock (Schedules) Schedules.Add(sch);
                 return sch;
             }
             catch (Exception)

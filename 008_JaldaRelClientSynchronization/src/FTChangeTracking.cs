@@ -462,7 +462,7 @@ namespace JaldaRel.Client.Synchronization
 
 								if (args.Cancel)
 								{
-									return;
+									break;
 								}
 							} // if (this.Progress)
 						} // if (rowCounter % 10 == 0 || rowCounter == recordCount)
@@ -674,6 +674,11 @@ namespace JaldaRel.Client.Synchronization
 
 								sqlParamForQuery.Value = FTMapiUtils.GetLongTermEntryID(rdoFolder.Session, adoRs.Fields["EntryID"].Value);
 
+								if (sqlRs != null)
+								{
+									sqlRs.Close();
+									((SqlCeDataReader)sqlRs).Dispose();
+								}
 								sqlRs = sqlCmd.ExecuteResultSet(ResultSetOptions.Updatable);
 
 								if (sqlRs.Read())
@@ -727,7 +732,7 @@ namespace JaldaRel.Client.Synchronization
 
 									if (args.Cancel)
 									{
-										return;
+										break;
 									}
 								} // if
 							} // if

@@ -149,6 +149,9 @@ namespace JaldaRel.Client.Synchronization
         {
             base.Dispose(disposing);
 
+            if (this.scheduler != null) this.scheduler.Stop();
+            this.resetEvent.Close();
+
             if (this.syncAgent != null)
             {
                 this.syncAgent.Dispose();
@@ -158,14 +161,16 @@ namespace JaldaRel.Client.Synchronization
 
         private void SyncAgent_StateChanged(object sender, SessionStateChangedEventArgs e)
         {
-            if (this.ySessionStateChanged != null)
-                this.ySessionStateChanged(this, e);
+            EventHandler<SessionStateChangedEventArgs> handler = this.ySessionStateChanged;
+            if (handler != null)
+                handler(this, e);
         }
 
         private void SyncAgent_SessionProgress(object sender, SessionProgressEventArgs e)
         {
-            if (this.ySessionProgress != null)
-                this.ySessionProgress(this, e);
+            EventHandler<SessionProgressEventArgs> handler = this.ySessionProgress;
+            if (handler != null)
+                handler(this, e);
         }
 
         public void Reset()

@@ -143,6 +143,8 @@ namespace JaldaRel.Configuration
       set
       {
         offline = value;
+        if (configuration.AppSettings.Settings["Offline"] == null)
+          configuration.AppSettings.Settings.Add("Offline", "");
         configuration.AppSettings.Settings["Offline"].Value = XmlConvert.ToString(value);
       }
     }
@@ -240,6 +242,10 @@ namespace JaldaRel.Configuration
         {
           AppLogFolder = appLogPath_DefaultValue;
         }
+
+        string dataFolder = WebConfigurationManager.AppSettings["AppDataFolder"];
+        AppDataFolder = !string.IsNullOrEmpty(dataFolder) ? dataFolder : appDataPath_DefaultValue;
+        AppConfigurationFilePath = Path.Combine(HttpRuntime.AppDomainAppPath, "web.config");
       }
       else
       {
@@ -247,6 +253,7 @@ namespace JaldaRel.Configuration
         batchSize = null;
         traceLevel = null;
         systemMonitorParametersLoaded = false;
+        forceRestartParametersLoaded = false;
         string exePath = null;
         string userFolder = null;
 

@@ -21,5 +21,26 @@ namespace DraraNia.Tests.Foundation
 			Assert.Equal(10, FTSettings.BatchSize);
 			Assert.Equal("MySql.Data.MySqlClient", FTSettingsEx.ConnectionSettings(FTSettingsEx.DefaultConnectionName).ProviderName);
 		}
+
+		[Fact]
+		public void OfflineIsWrittenToAConfigurationWithoutIt()
+		{
+			string saved = File.ReadAllText(FTSettings.AppConfigurationFilePath);
+			try
+			{
+				File.WriteAllText(FTSettings.AppConfigurationFilePath, "<?xml version=\"1.0\"?><configuration><appSettings /></configuration>");
+				FTSettings.Reset();
+				Assert.False(FTSettings.Offline);
+				FTSettings.Offline = true;
+				FTSettings.Save();
+				FTSettings.Reset();
+				Assert.True(FTSettings.Offline);
+			}
+			finally
+			{
+				File.WriteAllText(FTSettings.AppConfigurationFilePath, saved);
+				FTSettings.Reset();
+			}
+		}
 	}
 }

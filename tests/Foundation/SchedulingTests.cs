@@ -13,6 +13,7 @@ namespace DraraNia.Tests.Foundation
 			var scheduler = new FTScheduler();
 			var fired = new ManualResetEventSlim();
 			scheduler.TimeElapsed += (s, e) => fired.Set();
+			scheduler.AddSchedule("days=,", "no days");
 			FTSchedule schedule = scheduler.AddSchedule("days=*;start=00:00 end=23:59:59 period=15", "item");
 			schedule.NextStartTime = DateTime.Now.AddSeconds(3);
 			scheduler.Start();

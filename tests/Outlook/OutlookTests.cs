@@ -144,10 +144,10 @@ namespace DraraNia.Tests.Outlook
 		public void UnmappedPropertyBecomesUserPropertyAndAttachmentsAreAdded()
 		{
 			IRDOFolder folder = session.GetFolder(Item("{olFolderContacts}", null, null));
-			FTSubscriptionItem sub = Item("{olFolderContacts}", "IPF.Contact", Map("Region"));
+			FTSubscriptionItem sub = Item("{olFolderContacts}", "IPF.Contact", Map("Region") + Map("To"));
 			sub.Attachment = new FTSubscriptionAttachment { TableName = "Files" };
 			FTMailItem item = NewItem(folder);
-			DataRow row = Row("Region", "North", "CustomerID", 7, "tp_ListId", 1);
+			DataRow row = Row("Region", "North", "To", "anna@example.org", "tp_ID", 7, "tp_ListId", 1);
 			DataTable files = row.Table.DataSet.Tables.Add("Files");
 			files.Columns.Add("tp_ID", typeof(int));
 			files.Columns.Add("tp_ListId", typeof(int));
@@ -156,6 +156,7 @@ namespace DraraNia.Tests.Outlook
 			files.Rows.Add(7, 1, "offer.txt", Encoding.UTF8.GetBytes("offer"));
 			files.Rows.Add(8, 1, "other.txt", Encoding.UTF8.GetBytes("other"));
 			item.Save(sub, row);
+			Assert.Equal("anna@example.org", row["To"]);
 
 			FTMailItem back = Reread(folder, item);
 			Assert.Equal("North", back.UserProperties.Find("Region", true).Value);
