@@ -67,7 +67,7 @@ namespace DraraNia
             catch (Exception e)
             {
                 FTLog.Error(e.Message, "ClassFileOperations", "DownloadFile()");
-                throw new Exception();
+                throw;
             }
             finally
             {

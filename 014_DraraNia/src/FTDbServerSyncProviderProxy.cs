@@ -149,9 +149,9 @@ namespace DraraNia
         /// <returns>Context object: FTSubscriptionItem, DbCredentials or ApplicationException in case of error.</returns>
         public object AuthenticateUser(string password)
         {
-            // Converted once, so both attempts and the final credentialed call send the same
-            // service-side item. This local shadows the field of the same name, so a UserName set
-            // further down does not reach this copy.
+            // Converted once, so both attempts send the same service-side item. This local shadows
+            // the field of the same name; the final credentialed call converts the field again, so
+            // a UserName set further down reaches it.
             FTDbServerSyncProviderService.FTSubscriptionItem subscriptionItem = this.GetSubscriptionItem(this.subscriptionItem);
             // The first call's exception is swallowed by the empty catch. The block after it runs
             // only when that call threw, because a successful call returns at once.
@@ -184,9 +184,9 @@ namespace DraraNia
                     // user ticks RememberMe.
                     string dataPath = FTSettings.GetSubscriptionsPath(dataFile);
                     string[] userArray;
-                    // Assigned separately in each branch. Only the login branch goes on to use
-                    // them to build a network credential.
-                    string userName, domain;
+                    // Assigned separately in each branch; both go on to use them to build a network
+                    // credential. The domain stays null for a stored user name without one.
+                    string userName, domain = null;
 
                     // Looking for credentials data file
                     if (File.Exists(dataPath))
@@ -303,34 +303,30 @@ namespace DraraNia
                                 }
                             }
                         }
-
-                        try
-                        {
-                            // Create network creadential for the current user.
-                            NetworkCredential credential = new NetworkCredential(userName, password, domain);
-
-                            // Turns off the process identity so the explicit credential is used.
-                            // PreAuthenticate lets the credential go out without waiting for a
-                            // challenge on later requests, and these settings stay on the proxy
-                            // for the rest of the sync.
-                            this.serviceProxy.UseDefaultCredentials = false;
-                            this.serviceProxy.Credentials = credential;
-                            this.serviceProxy.PreAuthenticate = true;
-
-                            // Third and final attempt. Its exception is not handled here; the
-                            // catch below rethrows it to the caller.
-                            return serviceProxy.AuthenticateUser(password, subscriptionItem);
-                        }
-                        catch
-                        {
-                            throw;
-                        }
                     }
 
-                    // Reached only from the credentials-file branch. The stored user name has been
-                    // saved on the subscription item, and null is returned without another service
-                    // call.
-                    return null;
+                    try
+                    {
+                        // Create network creadential for the current user.
+                        NetworkCredential credential = new NetworkCredential(userName, password, domain);
+
+                        // Turns off the process identity so the explicit credential is used.
+                        // PreAuthenticate lets the credential go out without waiting for a
+                        // challenge on later requests, and these settings stay on the proxy
+                        // for the rest of the sync.
+                        this.serviceProxy.UseDefaultCredentials = false;
+                        this.serviceProxy.Credentials = credential;
+                        this.serviceProxy.PreAuthenticate = true;
+
+                        // Third and final attempt, with the item converted again so that it
+                        // carries the user name just set. Its exception is not handled here;
+                        // the catch below rethrows it to the caller.
+                        return serviceProxy.AuthenticateUser(password, this.GetSubscriptionItem(this.subscriptionItem));
+                    }
+                    catch
+                    {
+                        throw;
+                    }
                 }
             }
         }

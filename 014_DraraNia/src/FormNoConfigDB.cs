@@ -38,7 +38,7 @@ namespace DraraNia {
         /// </summary>
         private string ServerName = "";
         /// <summary>
-        /// Database schema table from the last successful connection, read by
+        /// Database schema table from the last connection test, null when it failed, read by
         /// backgroundWorkerTest_RunWorkerCompleted to fill the database list.
         /// </summary>
         private DataTable dt;
@@ -393,8 +393,8 @@ namespace DraraNia {
             {
                 try
                 {
-                    conn.Open();
                     this.dt = null;
+                    conn.Open();
                     this.dt = conn.GetSchema("Databases");
                     conn.Close();
                     if ((ShowMessageBox == 1) && base.Visible)

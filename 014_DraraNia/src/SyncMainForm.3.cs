@@ -652,6 +652,7 @@ namespace DraraNia
                     if (subkey != null)
                     {
                         object val = subkey.GetValue(item.Name, -1);
+                        subkey.Close();
                         if (val != null)
                         {
                             if ((int)val != 1)

@@ -328,6 +328,7 @@ namespace DraraNia
                                             // 1.0.0.11: Fix close form
                                             if (userID != null)
                                             {
+                                                subscriptionItem.UserID = userID;
                                                 result = DialogResult.OK;
                                             }
                                             else
@@ -517,6 +518,7 @@ namespace DraraNia
                                             // 1.0.0.11: Fix close form
                                             if (userID != null)
                                             {
+                                                subscriptionItem.UserID = userID;
                                                 result = DialogResult.OK;
                                             }
                                             else

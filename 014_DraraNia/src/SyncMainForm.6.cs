@@ -109,7 +109,7 @@ namespace DraraNia
                     // keep only key columns in the attachment table
                     List<string> keptColumns = new List<string>(attachmentSchemaTable.PrimaryKey);
                     keptColumns.AddRange(columns);
-                    for (int index = attachmentSchemaTable.Columns.Count - 1; index > 0; index--)
+                    for (int index = attachmentSchemaTable.Columns.Count - 1; index >= 0; index--)
                     {
                         SyncSchemaColumn column = attachmentSchemaTable.Columns[index];
                         if (!keptColumns.Contains(column.ColumnName))

@@ -88,27 +88,27 @@ namespace DraraNia
 				}
 
 				string progressValue = null;
-				if (e.SyncStage == Microsoft.Synchronization.SyncStage.ApplyingDeletes && tableInfo.TotalDeletes > 0)
+				if (e.SyncStage == Microsoft.Synchronization.SyncStage.ApplyingDeletes && tableInfo != null && tableInfo.TotalDeletes > 0)
 				{
 					progressValue = Properties.Resources.progressApplyingServerDeletes;
 				}
-				else if (e.SyncStage == Microsoft.Synchronization.SyncStage.ApplyingInserts && tableInfo.TotalInserts > 0)
+				else if (e.SyncStage == Microsoft.Synchronization.SyncStage.ApplyingInserts && tableInfo != null && tableInfo.TotalInserts > 0)
 				{
 					progressValue = Properties.Resources.progressApplyingServerInserts;
 				}
-				else if (e.SyncStage == Microsoft.Synchronization.SyncStage.ApplyingUpdates && tableInfo.TotalUpdates > 0)
+				else if (e.SyncStage == Microsoft.Synchronization.SyncStage.ApplyingUpdates && tableInfo != null && tableInfo.TotalUpdates > 0)
 				{
 					progressValue = Properties.Resources.progressApplyingServerUpdates;
 				}
-				else if (e.SyncStage == Microsoft.Synchronization.SyncStage.GettingDeletes && tableInfo.TotalDeletes > 0)
+				else if (e.SyncStage == Microsoft.Synchronization.SyncStage.GettingDeletes && tableInfo != null && tableInfo.TotalDeletes > 0)
 				{
 					progressValue = Properties.Resources.progressGettingServerDeletes;
 				}
-				else if (e.SyncStage == Microsoft.Synchronization.SyncStage.GettingInserts && tableInfo.TotalInserts > 0)
+				else if (e.SyncStage == Microsoft.Synchronization.SyncStage.GettingInserts && tableInfo != null && tableInfo.TotalInserts > 0)
 				{
 					progressValue = Properties.Resources.progressGettingServerInserts;
 				}
-				else if (e.SyncStage == Microsoft.Synchronization.SyncStage.GettingUpdates && tableInfo.TotalUpdates > 0)
+				else if (e.SyncStage == Microsoft.Synchronization.SyncStage.GettingUpdates && tableInfo != null && tableInfo.TotalUpdates > 0)
 				{
 					progressValue = Properties.Resources.progressGettingServerUpdates;
 				}
@@ -485,7 +485,7 @@ namespace DraraNia
 			try
 			{
 				using (Microsoft.Win32.RegistryKey hkcuAutoRun = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(autoRunRegistryPath, true))
-				using (Microsoft.Win32.RegistryKey hklmAutoRun = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(autoRunRegistryPath, true))
+				using (Microsoft.Win32.RegistryKey hklmAutoRun = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(autoRunRegistryPath))
 				{
 					string path = string.Empty;
 					string appFile = string.Format("\"{0}\" {1}", Application.ExecutablePath, "/AutoStart").ToLower();
@@ -499,7 +499,7 @@ namespace DraraNia
 							{
 								if (hklmAutoRun != null)
 								{
-									path = hkcuAutoRun.GetValue(appFile, "?") as string;
+									path = hklmAutoRun.GetValue(appName, "?") as string;
 									if (!path.ToLower().Equals(appFile)) 
 									{
 										mnuStartWithWindows.Checked = false;

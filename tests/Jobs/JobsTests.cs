@@ -96,7 +96,7 @@ namespace DraraNia.Tests.Jobs
 					key.DeleteValue(name, false);
 		}
 
-		// the user's answers: OK or Cancel to FormNoLicense, Yes or No to a confirmation
+		// the user's answers: OK or Cancel to FormNoLicense, Yes or No to a confirmation, the server database's user to a login
 		private void Answer(object sender, EventArgs e)
 		{
 			foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
@@ -105,7 +105,12 @@ namespace DraraNia.Tests.Jobs
 				foreach (ListView list in Descendants(dialog).OfType<ListView>())
 					foreach (ListViewItem item in list.Items)
 						item.Checked = true;
-				DialogResult result = dialog.GetType().Name == "FormNoLicense" ? licenceAnswer : dialog is FormPrivacyFolders ? DialogResult.OK : confirmation;
+				if (dialog is Login)
+				{
+					((Login)dialog).UserName = "DraraNia";
+					Descendants(dialog).Single(c => c.Name == "textBoxPassword").Text = "DraraNia";
+				}
+				DialogResult result = dialog.GetType().Name == "FormNoLicense" ? licenceAnswer : dialog is FormPrivacyFolders || dialog is Login ? DialogResult.OK : confirmation;
 				Button[] buttons = Descendants(dialog).OfType<Button>().ToArray();
 				(buttons.FirstOrDefault(b => b.DialogResult == result || b.Text.Replace("&", "") == result.ToString()) ?? buttons.First()).PerformClick();
 			}
@@ -407,6 +412,9 @@ namespace DraraNia.Tests.Jobs
 			Run("btnSync");
 			Assert.Matches(@"%.*\|.+\|True\|.+", seen);
 			Assert.False(Field<Timer>("timer_TrayAnimation").Enabled);
+			// a progress at an applying stage without a group's counts is passed over
+			typeof(SyncMainForm).GetMethod("SyncAgent_SessionProgress", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(form, new object[] { Agent,
+				new Microsoft.Synchronization.SessionProgressEventArgs(Microsoft.Synchronization.SyncStage.ApplyingInserts, 100, new Microsoft.Synchronization.SyncBatchProgress(null, 1)) });
 		}
 
 		[Fact]
@@ -428,10 +436,14 @@ namespace DraraNia.Tests.Jobs
 		{
 			licenceAnswer = DialogResult.Cancel;
 			NewContact("Anna");
-			Focus("Contacts");
+			FTSubscriptionItem contacts = (FTSubscriptionItem)((FTListViewItem)Focus("Contacts")).ItemDataEx;
+			contacts.Authentication = FTAuthenticationMode.Custom; // the user logs in first, the server's user id goes with the run
 			Run("mnuSynchronizeFolderNow");
 			Assert.Equal("", ServerFirstNames());
 			Assert.Contains("FormNoLicense", string.Join(";", dialogs));
+			Assert.Contains("Login", string.Join(";", dialogs));
+			Assert.Equal((object)0, contacts.UserID);
+			contacts.Authentication = FTAuthenticationMode.None;
 			dialogs.Clear();
 			FTSyncParameters scheduled = new FTSyncParameters(1, FTSyncOption.Scheduled);
 			scheduled.SubscriptionItem = (FTSubscriptionItem)((FTListViewItem)folderList.FocusedItem).ItemDataEx;

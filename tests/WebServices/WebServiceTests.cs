@@ -16,7 +16,7 @@ namespace DraraNia.Tests.WebServices
 	/// The remote sample subscription through the stand-in web services (tools/webservices.sh, port 8731), in the main
 	/// window: subscription and mapping from the subscription service, the folder through the sync service, the licence
 	/// from the admin service. The sample configuration is installed where FTSettings reads it; the Outlook store is the
-	/// test's own; the user accepts the agreements and answers the no-licence dialog.
+	/// test's own; the user accepts the agreements, logs in as the server database's user and answers the no-licence dialog.
 	/// </summary>
 	[Collection("Settings")]
 	public class WebServiceTests : IDisposable
@@ -62,7 +62,14 @@ namespace DraraNia.Tests.WebServices
 						((Button)dialog.AcceptButton).PerformClick();
 					}
 					else
+					{
+						if (dialog is Login)
+						{
+							((Login)dialog).UserName = "DraraNia";
+							dialog.Controls.Find("textBoxPassword", true).Single().Text = "DraraNia";
+						}
 						dialog.DialogResult = dialog.GetType().Name == "FormNoLicense" ? licenceAnswer : DialogResult.OK;
+					}
 				}
 			};
 			answer.Start();
@@ -180,8 +187,12 @@ namespace DraraNia.Tests.WebServices
 		public void LicenceRefusedByTheAdminServiceLeadsToTheNoLicencePath()
 		{
 			licenceAnswer = DialogResult.Cancel;
+			FTSubscriptionItem item = Remote.SubItems[0];
+			item.WebServiceAuthentication = FTAuthenticationMode.Custom; // the user logs in to the service first
 			SynchronizeRemoteFolder();
 			Assert.Contains("FormNoLicense", dialogs);
+			Assert.Contains("Login", dialogs);
+			Assert.Equal((object)0, item.UserID);
 			Assert.False(Directory.Exists(FolderDir) && Directory.GetFiles(FolderDir, "*.xml").Length > 0);
 			Assert.NotEqual(FTSyncState.Succeeded, Field<FTSyncAgent>("syncAgent").FTSyncState);
 		}
