@@ -78,6 +78,7 @@ namespace JaldaRel.Data
 
 				if (this.connection != null)
 				{
+					this.connection.Dispose();
 					this.connection = null;
 				}
 
@@ -417,7 +418,11 @@ namespace JaldaRel.Data
 		public override string ConnectionString
 		{
 			get { return this.connectionString; }
-			set { this.connectionString = value; }
+			set
+			{
+				this.connectionString = value;
+				this.connection.ConnectionString = value;
+			}
 		}
 
 		protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)

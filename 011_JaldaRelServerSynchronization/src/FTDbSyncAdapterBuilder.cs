@@ -976,7 +976,7 @@ namespace JaldaRel.Server.Synchronization
                     stringBuilder.Append(filterToken);
                     deleteCommand.AddParameter(ParameterName(column), DataColumns[column], column).SourceVersion = DataRowVersion.Original;
 
-                    filter += filterToken;
+                    filter += (filter.Length > 0 ? " AND " : "") + filterToken;
                 }
                 stringBuilder.Append("; ");
 
@@ -990,9 +990,11 @@ namespace JaldaRel.Server.Synchronization
                 deleteCommand.AddParameter(ParameterName("FT_SyncOriginatorID"), this.TrackingFields[anchorName]);
 
                 anchorName = subscriptionItem.ClientID;
-                var parametroAnchor = ParameterName("sync_client_id");
-                columnaList.Add(QuoteColumnName(anchorName) + " = " + parametroAnchor);
-                deleteCommand.AddParameter(parametroAnchor, this.TrackingFields[anchorName]);
+                if (!string.IsNullOrEmpty(anchorName)) {
+                    var parametroAnchor = ParameterName("sync_client_id");
+                    columnaList.Add(QuoteColumnName(anchorName) + " = " + parametroAnchor);
+                    deleteCommand.AddParameter(parametroAnchor, this.TrackingFields[anchorName]);
+                }
 
                 sql = string.Format(sql, sTable, string.Join(",", columnaList.ToArray()), filter);
 

@@ -173,7 +173,7 @@ namespace JaldaRel.SubscriptionProviders
             }
             catch (Exception)
             {
-                return null;
+                throw;
             }
             finally
             {
@@ -200,10 +200,12 @@ namespace JaldaRel.SubscriptionProviders
                     command.AddParameter("@FileType", DbType.Int32, type);
 
                     List<string> fileNames = new List<string>();
-                    DbDataReader dataReader = command.ExecuteReader();
-                    while (dataReader.Read())
+                    using (DbDataReader dataReader = command.ExecuteReader())
                     {
-                        fileNames.Add(dataReader.GetString(0));
+                        while (dataReader.Read())
+                        {
+                            fileNames.Add(dataReader.GetString(0));
+                        }
                     }
 
                     return fileNames.ToArray();
@@ -211,7 +213,7 @@ namespace JaldaRel.SubscriptionProviders
             }
             catch (Exception)
             {
-                return null;
+                throw;
             }
             finally
             {

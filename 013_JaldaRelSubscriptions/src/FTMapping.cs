@@ -19,7 +19,7 @@ namespace JaldaRel.Subscriptions
         {
             get
             {
-                if (items.Count == 0)
+                if (items == null || items.Count == 0)
                 {
                     GetItems();
                 }                
@@ -51,6 +51,11 @@ namespace JaldaRel.Subscriptions
             }
             set
             {
+                int index = Items.ContainsKey(propName) ? this.IndexOf(Items[propName]) : -1;
+                if (index < 0)
+                    this.Add(value);
+                else
+                    base[index] = value;
                 Items[propName] = (FTMappingItem)value;
             }
         }
@@ -61,7 +66,7 @@ namespace JaldaRel.Subscriptions
         }
         void GetItems()
         {
-            items.Clear();
+            items = new Dictionary<string, FTMappingItem>(StringComparer.OrdinalIgnoreCase);
             foreach (FTMappingItem item in this)                
             {
                 items.Add(item.PropertyName, item);

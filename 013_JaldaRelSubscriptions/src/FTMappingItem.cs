@@ -9,11 +9,9 @@ namespace JaldaRel.Subscriptions
         bool active;
         string propertyName;
 
-        [NonSerialized]
         [System.Xml.Serialization.XmlIgnore]
         Type propertyType;
 
-        [System.NonSerialized]
         [System.Xml.Serialization.XmlIgnore]
         string propertyTypeName;
         bool canRead;

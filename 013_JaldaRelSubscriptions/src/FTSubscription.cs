@@ -322,7 +322,10 @@ namespace JaldaRel.Subscriptions
             xDoc.Load(fileName);
             XmlElement root = xDoc.DocumentElement;
 
-            XmlNode subNode = root.SelectSingleNode(string.Format("descendant::subscription[name = '{0}']", Name));
+            // The name as an XPath literal: concat() joins the parts between apostrophes with quoted apostrophes.
+            XmlNode subNode = root.SelectSingleNode(string.Format("descendant::subscription[name = concat('{0}', '')]", Name.Replace("'", "', \"'\", '")));
+            if (subNode == null)
+                return;
 
             bool changed = false;
 
@@ -338,8 +341,9 @@ namespace JaldaRel.Subscriptions
 
             if (changed)
             {
+                xDoc.Save(fileName + ".tmp");
                 File.Delete(fileName);
-                xDoc.Save(fileName);
+                File.Move(fileName + ".tmp", fileName);
             }
 
 

@@ -157,6 +157,8 @@ namespace JaldaRel.Subscriptions
             {
                 if (authentication.HasValue)
                     return authentication.Value;
+                if (subscription == null)
+                    return FTAuthenticationMode.None;
                 return subscription.Authentication;
             }
             set
@@ -633,8 +635,9 @@ namespace JaldaRel.Subscriptions
             xDoc.Load(fileName);
             XmlElement root = xDoc.DocumentElement;
 
-            XmlNode subNode = root.SelectSingleNode(string.Format("descendant::subscription[name = '{0}']", subscription.Name));
-            XmlNode itemNode = subNode.SelectSingleNode(string.Format("descendant::item[name = '{0}']", Name));
+            // The names as XPath literals: concat() joins the parts between apostrophes with quoted apostrophes.
+            XmlNode subNode = root.SelectSingleNode(string.Format("descendant::subscription[name = concat('{0}', '')]", subscription.Name.Replace("'", "', \"'\", '")));
+            XmlNode itemNode = subNode == null ? null : subNode.SelectSingleNode(string.Format("descendant::item[name = concat('{0}', '')]", Name.Replace("'", "', \"'\", '")));
             if (itemNode == null)
                 return;
 
@@ -652,8 +655,9 @@ namespace JaldaRel.Subscriptions
 
             if (changed)
             {
+                xDoc.Save(fileName + ".tmp");
                 File.Delete(fileName);
-                xDoc.Save(fileName);
+                File.Move(fileName + ".tmp", fileName);
             }
 
 

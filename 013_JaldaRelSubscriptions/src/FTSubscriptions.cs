@@ -156,7 +156,7 @@ namespace JaldaRel.Subscriptions
 
         private void AddSubItems_V0(FTSubscription subscription, DataRow subscriptionRow)
         {
-            if (subscriptionRow == null)
+            if (subscriptionRow == null || !subscriptionRow.Table.DataSet.Tables.Contains("item"))
             {
                 return;
             }
@@ -170,7 +170,6 @@ namespace JaldaRel.Subscriptions
                 {
                     FTSubscriptionItem item = new FTSubscriptionItem();
                     item.Subscription = subscription;
-                    subscription.SubItems.Add(item);
 
                     if (columnsCollection.Contains("name") && !row.IsNull("name"))
                     {
@@ -228,7 +227,7 @@ namespace JaldaRel.Subscriptions
                     if (columnsCollection.Contains("direction") && !row.IsNull("direction"))
                     {
                         string value = Convert.ToString(row["direction"]);
-                        if (Enum.IsDefined(typeof(SyncDirection), value))
+                        if (Array.Exists(Enum.GetNames(typeof(SyncDirection)), n => n.Equals(value, StringComparison.OrdinalIgnoreCase)))
                         {
                             syncDirection = (SyncDirection)Enum.Parse(typeof(SyncDirection), value, true);
                         }
@@ -298,9 +297,11 @@ namespace JaldaRel.Subscriptions
                     this.AddAttachment(item, row);
                     this.AddFilters("item_clientFilter", item.ClientFilters, row);
                     this.AddFilters("item_serverFilter", item.ServerFilters, row);
+                    subscription.SubItems.Add(item);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    FTLog.Error("Subscription " + subscription.Name + ": an item cannot be read and is left out: " + ex.Message);
                 }
             }
         }
@@ -326,7 +327,7 @@ namespace JaldaRel.Subscriptions
                     attachment.MappingName = Convert.ToString(r["mapping"]);
                     SyncDirection syncDirection = SyncDirection.DownloadOnly;
                     string value = Convert.ToString(r["direction"]);
-                    if (Enum.IsDefined(typeof(SyncDirection), value))
+                    if (Array.Exists(Enum.GetNames(typeof(SyncDirection)), n => n.Equals(value, StringComparison.OrdinalIgnoreCase)))
                     {
                         syncDirection = (SyncDirection)Enum.Parse(typeof(SyncDirection), value, true);
                     }
@@ -361,7 +362,7 @@ namespace JaldaRel.Subscriptions
                     if (r.Table.Columns.Contains("operation") && !r.IsNull("operation"))
                     {
                         operation = Convert.ToString(r["operation"]);
-                        if (Enum.IsDefined(typeof(FTFilterOperator), operation))
+                        if (Array.Exists(Enum.GetNames(typeof(FTFilterOperator)), n => n.Equals(operation, StringComparison.OrdinalIgnoreCase)))
                         {
                             filterOperator = (FTFilterOperator)Enum.Parse(typeof(FTFilterOperator), operation, true);
                         }
@@ -382,6 +383,7 @@ namespace JaldaRel.Subscriptions
                 }
                 catch
                 {
+                    throw;
                 }
             }
         }
@@ -502,7 +504,6 @@ namespace JaldaRel.Subscriptions
                         }
                     }
                 }
-                return subscriptions.ToArray();
             }
 
             if (ds.Tables.Contains("remoteSubscriptions"))
@@ -535,7 +536,7 @@ namespace JaldaRel.Subscriptions
 
         private void AddSubItems_V1(FTSubscription subscription, DataRow subscriptionRow)
         {
-            if (subscriptionRow == null)
+            if (subscriptionRow == null || !subscriptionRow.Table.DataSet.Tables.Contains("item"))
             {
                 return;
             }
@@ -549,7 +550,6 @@ namespace JaldaRel.Subscriptions
                 {
                     FTSubscriptionItem item = new FTSubscriptionItem();
                     item.Subscription = subscription;
-                    subscription.SubItems.Add(item);
 
                     item.AdminConnection = GetConnection("AdminConnection", row, "item_adminConnection");
 
@@ -617,7 +617,7 @@ namespace JaldaRel.Subscriptions
                     if (columnsCollection.Contains("direction") && !row.IsNull("direction"))
                     {
                         string value = Convert.ToString(row["direction"]);
-                        if (Enum.IsDefined(typeof(SyncDirection), value))
+                        if (Array.Exists(Enum.GetNames(typeof(SyncDirection)), n => n.Equals(value, StringComparison.OrdinalIgnoreCase)))
                         {
                             syncDirection = (SyncDirection)Enum.Parse(typeof(SyncDirection), value, true);
                         }
@@ -679,9 +679,11 @@ namespace JaldaRel.Subscriptions
                     this.AddAttachment(item, row);
                     this.AddFilters("item_clientFilter", item.ClientFilters, row);
                     this.AddFilters("item_serverFilter", item.ServerFilters, row);
+                    subscription.SubItems.Add(item);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    FTLog.Error("Subscription " + subscription.Name + ": an item cannot be read and is left out: " + ex.Message);
                 }
             }
         }

@@ -31,5 +31,18 @@ namespace DraraNia.Tests.Foundation
 				Assert.Equal(ConnectionState.Closed, connection.State);
 			}
 		}
+
+		[Fact]
+		public void ConnectionStringAndDisposeReachTheProviderConnection()
+		{
+			var connection = new FTDbConnection(new ConnectionStringSettings("Test", SettingsFixture.ConnectionString, "MySql.Data.MySqlClient"));
+			connection.ConnectionString = SettingsFixture.ConnectionString.Replace("Database=DraraNia", "Database=information_schema");
+			connection.Open();
+			Assert.Equal("information_schema", connection.Database);
+
+			var inner = connection.Connection;
+			connection.Dispose();
+			Assert.Equal(ConnectionState.Closed, inner.State);
+		}
 	}
 }

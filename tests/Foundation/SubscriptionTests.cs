@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using JaldaRel.Subscriptions;
 using Microsoft.Synchronization.Data;
@@ -44,6 +48,33 @@ namespace DraraNia.Tests.Foundation
 		}
 
 		[Fact]
+		public void FileWithBadItemRowsAndBothSectionsLoadsAndSaves()
+		{
+			const string items = "<item><name>Good</name><table>A</table></item><item><name>BadOrder</name><order>first</order></item>"
+				+ "<item><name>NoFilterValue</name><serverFilter><column>Region</column></serverFilter></item>";
+			string file = Path.GetTempFileName();
+			try
+			{
+				File.WriteAllText(file, "<subscriptions><localSubscriptions><subscription><name>O'Neil's</name><enabled>true</enabled>" + items
+					+ "</subscription></localSubscriptions><remoteSubscriptions><name>Remote</name><connection><webService>http://127.0.0.1/</webService></connection></remoteSubscriptions></subscriptions>");
+				FTSubscription[] v1 = new FTSubscriptions().Add(file);
+				FTSubscription[] v0 = new FTSubscriptions().Add(Encoding.UTF8.GetBytes("<subscriptions><subscription><name>Old</name>" + items + "</subscription></subscriptions>"));
+
+				Assert.Equal(new[] { "O'Neil's", "Remote" }, Array.ConvertAll(v1, s => s.Name));
+				Assert.Equal(new[] { "Good" }, v1[0].SubItems.ConvertAll(i => i.Name));
+				Assert.Equal(new[] { "Good" }, v0[0].SubItems.ConvertAll(i => i.Name));
+
+				v1[0].FileName = file;
+				v1[0].Save(new Dictionary<string, string> { { "enabled", "false" } });
+				Assert.False(new FTSubscriptions().Add(file)[0].Enabled);
+			}
+			finally
+			{
+				File.Delete(file);
+			}
+		}
+
+		[Fact]
 		public void MappingConvertsValuesWithMapTo()
 		{
 			var mapping = new FTMapping(Encoding.UTF8.GetBytes(Mapping));
@@ -54,6 +85,17 @@ namespace DraraNia.Tests.Foundation
 			Assert.Equal("2", importance.GetClientValue("High"));
 			Assert.Equal("0", importance.GetClientValue("Unknown"));
 			Assert.Equal("Normal", importance.GetServerValue(1));
+
+			mapping["Subject"] = new FTMappingItem { PropertyName = "Subject", ColumnName = "Title" };
+			FTMapping copy;
+			using (var stream = new MemoryStream())
+			{
+				new BinaryFormatter().Serialize(stream, mapping);
+				stream.Position = 0;
+				copy = (FTMapping)new BinaryFormatter().Deserialize(stream);
+			}
+			Assert.Equal("Title", copy["subject"].ColumnName);
+			Assert.Equal("2", copy["importance"].GetClientValue("High"));
 		}
 	}
 }

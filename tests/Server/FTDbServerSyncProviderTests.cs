@@ -256,5 +256,40 @@ namespace DraraNia.Tests.Server
                 Assert.Equal(new List<string> { "Uploaded" }, Names(provider.GetChanges(Metadata(null), Session(Guid.NewGuid())).DataSet.Tables["Contacts"], DataRowState.Added));
             }
         }
+
+        [Fact]
+        public void UploadedDeleteOnCompositeKeyWithoutClientColumn()
+        {
+            string pairs = "Pairs" + tag;
+            Sql("CREATE TABLE " + pairs + " (ID INT NOT NULL, CompanyName VARCHAR(200) NOT NULL, FirstName VARCHAR(100) NULL, CreatedBy INT NOT NULL DEFAULT 0,"
+                + " AnchorCreated DATETIME NOT NULL DEFAULT UTC_TIMESTAMP(), UpdatedBy INT NOT NULL DEFAULT 0, AnchorUpdated DATETIME NOT NULL DEFAULT UTC_TIMESTAMP(), PRIMARY KEY (ID, CompanyName))");
+            Sql("CREATE TABLE " + pairs + "_Tombstone (ID INT NOT NULL, CompanyName VARCHAR(200) NOT NULL, DeletedBy INT NOT NULL DEFAULT 0, AnchorDeleted DATETIME NULL, PRIMARY KEY (ID, CompanyName))");
+            try {
+                Sql("INSERT INTO " + pairs + " (ID, CompanyName, FirstName) VALUES (1, 'A', 'Deleted'), (1, 'B', 'Kept')");
+                Sql("INSERT INTO " + pairs + "_Tombstone (ID, CompanyName) VALUES (1, 'A'), (1, 'B')");
+                FTSubscriptionItem item = Item(0);
+                item.ServerFilters.Clear();
+                item.TableName = pairs;
+                item.TrackingFields.RemoveAt(6);
+                item.Authentication = FTAuthenticationMode.Windows;
+                item.UserID = 7;
+                using (FTDbServerSyncProvider provider = new FTDbServerSyncProvider(item)) {
+                    DataSet dataSet = new DataSet();
+                    DataTable table = dataSet.Tables.Add(pairs);
+                    table.Columns.Add("ServerID", typeof(int));
+                    table.Columns.Add("CompanyName");
+                    table.Rows.Add(1, "A").AcceptChanges();
+                    table.Rows[0].Delete();
+                    SyncGroupMetadata metadata = Metadata(null);
+                    metadata.TablesMetadata[0].TableName = pairs;
+                    provider.ApplyChanges(metadata, dataSet, Session());
+                }
+                Assert.Equal(new object[] { "Kept" }, Sql("SELECT FirstName FROM " + pairs));
+                Assert.Equal(new object[] { 7, 0 }, Sql("SELECT DeletedBy FROM " + pairs + "_Tombstone ORDER BY CompanyName"));
+            }
+            finally {
+                Sql("DROP TABLE " + pairs + ", " + pairs + "_Tombstone");
+            }
+        }
     }
 }
