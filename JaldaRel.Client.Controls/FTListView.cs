@@ -16,8 +16,8 @@ namespace JaldaRel.Client.Controls
             set { this.progressBarColumnIndex = value; }
         }
 
-        private float effectFocus = (float).80;
-        private float effectScale = (float)1.0;
+        private float effectFocus = 0.80f;
+        private float effectScale = 1.0f;
 
         // 进度条效果变量初始化
         private Size frameInflateSize = new Size(-1, -1);
@@ -99,26 +99,26 @@ namespace JaldaRel.Client.Controls
 
         private GraphicsPath GetGraphicsPath(Rectangle r)
         {
-            GraphicsPath post = null;
+            GraphicsPath path = null;
             int arcWidth = 3;
             try
             {
-                post = new GraphicsPath(FillMode.Alternate);
-                post.AddLine(r.Left, r.Bottom - arcWidth, r.Left, r.Top + arcWidth);
-                post.AddArc(r.Left, r.Top, 2 * arcWidth, 2 * arcWidth, 180, 90);
-                post.AddLine(r.Left + arcWidth, r.Top, r.Right - arcWidth, r.Top);
-                post.AddArc(r.Right - 2 * arcWidth, r.Top, 2 * arcWidth, 2 * arcWidth, 270, 90);
-                post.AddLine(r.Right, r.Top + arcWidth, r.Right, r.Bottom - arcWidth);
-                post.AddArc(r.Right - 2 * arcWidth, r.Bottom - 2 * arcWidth, 2 * arcWidth, 2 * arcWidth, 0, 90);
-                post.AddLine(r.Right - arcWidth, r.Bottom, r.Left + arcWidth, r.Bottom);
-                post.AddArc(r.Left, r.Bottom - 2 * arcWidth, 2 * arcWidth, 2 * arcWidth, 90, 90);
+                path = new GraphicsPath(FillMode.Alternate);
+                path.AddLine(r.Left, r.Bottom - arcWidth, r.Left, r.Top + arcWidth);
+                path.AddArc(r.Left, r.Top, 2 * arcWidth, 2 * arcWidth, 180, 90);
+                path.AddLine(r.Left + arcWidth, r.Top, r.Right - arcWidth, r.Top);
+                path.AddArc(r.Right - 2 * arcWidth, r.Top, 2 * arcWidth, 2 * arcWidth, 270, 90);
+                path.AddLine(r.Right, r.Top + arcWidth, r.Right, r.Bottom - arcWidth);
+                path.AddArc(r.Right - 2 * arcWidth, r.Bottom - 2 * arcWidth, 2 * arcWidth, 2 * arcWidth, 0, 90);
+                path.AddLine(r.Right - arcWidth, r.Bottom, r.Left + arcWidth, r.Bottom);
+                path.AddArc(r.Left, r.Bottom - 2 * arcWidth, 2 * arcWidth, 2 * arcWidth, 90, 90);
             }
             catch
             {
-                post = null;
+                path = null;
             }
 
-            return post;
+            return path;
         }
     }
     #region FTListViewItem
@@ -239,14 +239,14 @@ namespace JaldaRel.Client.Controls
                     this.SubItems.Add(status);
                 }
 
-                int iPer = 0;
+                int percent = 0;
                 if (total > 0)
                 {
-                    iPer = (int)((long)count * 100 / total);
+                    percent = (int)((long)count * 100 / total);
                 }
-                if (iPer > 100) { iPer = 100; }
+                if (percent > 100) { percent = 100; }
 
-                ProgressBarValue = iPer;
+                ProgressBarValue = percent;
 
                 ShowProgressBar = count > 0;
             }
