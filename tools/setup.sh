@@ -24,4 +24,4 @@ for f in Database/*.sql; do mariadb "$DB" < "$f"; done
 # The subscriptions the subscription web service serves (Database/Subscriptions) and the mappings they name.
 load() { mariadb "$DB" -e "REPLACE INTO ftDraraNiaSubscriptions (FileType, FileName, FileContent) VALUES ($1, '$2', 0x$(od -An -v -tx1 "$3" | tr -d ' \n'))"; }
 load 1 Remote Database/Subscriptions/Remote.xml
-load 2 Contacts 014_DraraNia/Configuration/Mappings/Contacts.xml
+load 2 Contacts DraraNia/Configuration/Mappings/Contacts.xml

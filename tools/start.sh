@@ -5,18 +5,18 @@
 set -e
 cd "$(dirname "$0")/.."
 bash tools/setup.sh
-dotnet build 014_DraraNia/DraraNia.csproj -v q -nologo
+dotnet build DraraNia/DraraNia.csproj -v q -nologo
 config="${XDG_CONFIG_HOME:-$HOME/.config}/DraraNia/DraraNia/Configuration"
 if [ ! -d "$config" ]; then
   mkdir -p "$(dirname "$config")"
-  cp -r 014_DraraNia/bin/Debug/Configuration "$config"
+  cp -r DraraNia/bin/Debug/Configuration "$config"
 fi
 # the sample's remote subscription is served by the stand-in web services
 grep -qs webService "$config"/Subscriptions/*.xml && bash tools/webservices.sh
 export DRARANIA_OUTLOOK_STORE="${DRARANIA_OUTLOOK_STORE:-${XDG_CONFIG_HOME:-$HOME/.config}/DraraNia/Outlook}"
 export MONO_IOMAP=all
 if [ -n "$DISPLAY" ]; then
-  exec mono 014_DraraNia/bin/Debug/DraraNia.exe "$@"
+  exec mono DraraNia/bin/Debug/DraraNia.exe "$@"
 else
   # Nobody can answer the agreement dialog on a virtual display: record the answer its OK records.
   agreed="$HOME/.mono/registry/CurrentUser/software/drarania/drarania/subscriptions"
@@ -24,5 +24,5 @@ else
     mkdir -p "$agreed"
     printf '<values>\n<value name="Sample"\ntype="int">1</value>\n<value name="Remote"\ntype="int">1</value>\n</values>\n' > "$agreed/values.xml"
   fi
-  exec xvfb-run -a -s "-screen 0 1024x768x24" mono 014_DraraNia/bin/Debug/DraraNia.exe "$@"
+  exec xvfb-run -a -s "-screen 0 1024x768x24" mono DraraNia/bin/Debug/DraraNia.exe "$@"
 fi

@@ -38,9 +38,9 @@ namespace DraraNia.Tests.Client
 		{
 			Environment.SetEnvironmentVariable("DRARANIA_OUTLOOK_STORE", Path.Combine(dir, "Outlook"));
 			config = AppDomain.CurrentDomain.BaseDirectory;
-			while (!Directory.Exists(Path.Combine(config, "014_DraraNia")))
+			while (!Directory.Exists(Path.Combine(config, "DraraNia")))
 				config = Path.GetDirectoryName(config);
-			config = Path.Combine(config, "014_DraraNia", "Configuration");
+			config = Path.Combine(config, "DraraNia", "Configuration");
 			FTCdoConstants.Clear();
 			FTCdoPropertySets.Add(Path.Combine(config, "CdoConstants", "CdoPropSets.xml"), null);
 			foreach (string name in new[] { "Common", "Contacts" })

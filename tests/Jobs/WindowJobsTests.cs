@@ -35,9 +35,9 @@ namespace DraraNia.Tests.Jobs
 		{
 			Environment.SetEnvironmentVariable("DRARANIA_OUTLOOK_STORE", Path.Combine(temp, "store"));
 			string dir = AppDomain.CurrentDomain.BaseDirectory;
-			while (!Directory.Exists(Path.Combine(dir, "014_DraraNia")))
+			while (!Directory.Exists(Path.Combine(dir, "DraraNia")))
 				dir = Path.GetDirectoryName(dir);
-			sample = Path.Combine(dir, "014_DraraNia", "Configuration");
+			sample = Path.Combine(dir, "DraraNia", "Configuration");
 			existed = installed.Where(name => Directory.Exists(Path.Combine(FTSettings.AppConfigurationFolder, name))).ToArray();
 			foreach (string name in installed)
 				Copy(Path.Combine(sample, name), Path.Combine(FTSettings.AppConfigurationFolder, name));

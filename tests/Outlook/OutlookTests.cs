@@ -35,9 +35,9 @@ namespace DraraNia.Tests.Outlook
 		private static void LoadCdoConstants()
 		{
 			string dir = AppDomain.CurrentDomain.BaseDirectory;
-			while (!Directory.Exists(Path.Combine(dir, "014_DraraNia")))
+			while (!Directory.Exists(Path.Combine(dir, "DraraNia")))
 				dir = Path.GetDirectoryName(dir);
-			string config = Path.Combine(dir, "014_DraraNia", "Configuration");
+			string config = Path.Combine(dir, "DraraNia", "Configuration");
 			FTCdoConstants.Clear();
 			FTCdoPropertySets.Add(Path.Combine(config, "CdoConstants", "CdoPropSets.xml"), null);
 			foreach (string name in new[] { "Appointments", "Common", "Contacts", "DistLists", "JournalEntries", "Mails", "Meetings", "Messages", "Notes", "Posts", "Tasks", "Others" })

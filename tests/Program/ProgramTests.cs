@@ -22,11 +22,11 @@ namespace DraraNia.Tests.Program
 		{
 			Environment.SetEnvironmentVariable("DRARANIA_OUTLOOK_STORE", store);
 			string dir = AppDomain.CurrentDomain.BaseDirectory;
-			while (!Directory.Exists(Path.Combine(dir, "014_DraraNia")))
+			while (!Directory.Exists(Path.Combine(dir, "DraraNia")))
 				dir = Path.GetDirectoryName(dir);
 			existed = installed.Where(name => Directory.Exists(Path.Combine(FTSettings.AppConfigurationFolder, name))).ToArray();
 			foreach (string name in installed)
-				foreach (string file in Directory.GetFiles(Path.Combine(dir, "014_DraraNia", "Configuration", name)))
+				foreach (string file in Directory.GetFiles(Path.Combine(dir, "DraraNia", "Configuration", name)))
 				{
 					Directory.CreateDirectory(Path.Combine(FTSettings.AppConfigurationFolder, name));
 					File.Copy(file, Path.Combine(FTSettings.AppConfigurationFolder, name, Path.GetFileName(file)), true);

@@ -47,10 +47,10 @@ namespace DraraNia.Tests.Server
         private static string FindConfiguration()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "014_DraraNia", "Configuration"))) {
+            while (!Directory.Exists(Path.Combine(dir, "DraraNia", "Configuration"))) {
                 dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
             }
-            return Path.Combine(dir, "014_DraraNia", "Configuration");
+            return Path.Combine(dir, "DraraNia", "Configuration");
         }
 
         private object[] Sql(string text, params object[] values)

@@ -41,11 +41,11 @@ namespace DraraNia.Tests.WebServices
 		{
 			Environment.SetEnvironmentVariable("DRARANIA_OUTLOOK_STORE", Path.Combine(dir, "Outlook"));
 			string config = AppDomain.CurrentDomain.BaseDirectory;
-			while (!Directory.Exists(Path.Combine(config, "014_DraraNia")))
+			while (!Directory.Exists(Path.Combine(config, "DraraNia")))
 				config = Path.GetDirectoryName(config);
 			existed = installed.Where(name => Directory.Exists(Path.Combine(FTSettings.AppConfigurationFolder, name))).ToArray();
 			foreach (string name in installed)
-				foreach (string file in Directory.GetFiles(Path.Combine(config, "014_DraraNia", "Configuration", name)))
+				foreach (string file in Directory.GetFiles(Path.Combine(config, "DraraNia", "Configuration", name)))
 				{
 					Directory.CreateDirectory(Path.Combine(FTSettings.AppConfigurationFolder, name));
 					File.Copy(file, Path.Combine(FTSettings.AppConfigurationFolder, name, Path.GetFileName(file)), true);
