@@ -362,14 +362,14 @@ namespace DraraNia
             // All three inputs are converted into the service's types before the call, using the
             // same helpers as GetChanges.
             FTDbServerSyncProviderService.SyncGroupMetadata groupMetaData = this.GetSyncGroupMetadata(groupMetadata);
-            FTDbServerSyncProviderService.SyncSession syncSession2 = this.GetSyncSession(syncSession);
+            FTDbServerSyncProviderService.SyncSession serviceSession = this.GetSyncSession(syncSession);
             FTDbServerSyncProviderService.FTSubscriptionItem subscriptionItem = this.GetSubscriptionItem(this.subscriptionItem);
             FTDbServerSyncProviderService.SyncContext syncContext = null;
             try
             {
                 // The session is passed by reference, but its returned contents are not copied
                 // back here, unlike in GetChanges.
-                syncContext = serviceProxy.ApplyChanges(groupMetaData, dataSet, ref syncSession2, subscriptionItem);
+                syncContext = serviceProxy.ApplyChanges(groupMetaData, dataSet, ref serviceSession, subscriptionItem);
             }
             catch (Exception ex) { throw ex; }
             {
@@ -399,14 +399,14 @@ namespace DraraNia
             FTDbServerSyncProviderService.SyncGroupMetadata syncGroupMetadata = this.GetSyncGroupMetadata(groupMetadata);
             // The converted copies are sent to the service. The caller's groupMetadata and
             // syncSession are updated from the reply afterwards.
-            FTDbServerSyncProviderService.SyncSession syncSession2 = this.GetSyncSession(syncSession);
+            FTDbServerSyncProviderService.SyncSession serviceSession = this.GetSyncSession(syncSession);
             FTDbServerSyncProviderService.FTSubscriptionItem subscriptionItem = this.GetSubscriptionItem(this.subscriptionItem);
             FTDbServerSyncProviderService.FTSyncContext syncContext = null;
             try
             {
                 // The reply's anchors are written onto the caller's metadata right away. A null
                 // anchor in the reply sets the caller's anchor to null.
-                syncContext = serviceProxy.GetChanges(syncGroupMetadata, ref syncSession2, subscriptionItem);
+                syncContext = serviceProxy.GetChanges(syncGroupMetadata, ref serviceSession, subscriptionItem);
                 groupMetadata.MaxAnchor = this.GetSyncAnchor(syncContext.MaxAnchor);
                 groupMetadata.NewAnchor = this.GetSyncAnchor(syncContext.NewAnchor);
             }
@@ -414,12 +414,12 @@ namespace DraraNia
             {
                 // Kept for the RowCount property until the next GetChanges call.
                 this.rowCount = syncContext.RowCount;
-                syncSession.ClientId = syncSession2.ClientId;
-                syncSession.OriginatorId = syncSession2.OriginatorId;
+                syncSession.ClientId = serviceSession.ClientId;
+                syncSession.OriginatorId = serviceSession.OriginatorId;
                 // The caller's parameters are replaced, not merged. The service's CustomParameters
                 // must be non-null for the loop; an empty array leaves an empty collection.
                 syncSession.SyncParameters = new SyncParameterCollection();
-                foreach (FTDbServerSyncProviderService.SyncParameter syncParameter in syncSession2.CustomParameters)
+                foreach (FTDbServerSyncProviderService.SyncParameter syncParameter in serviceSession.CustomParameters)
                 {
                     syncSession.SyncParameters.Add(syncParameter.Name, syncParameter.Value);
                 }
@@ -469,12 +469,12 @@ namespace DraraNia
                 tables[i] = tableNames[i];
             }
 
-            FTDbServerSyncProviderService.SyncSession syncSession2 = this.GetSyncSession(syncSession);
+            FTDbServerSyncProviderService.SyncSession serviceSession = this.GetSyncSession(syncSession);
             FTDbServerSyncProviderService.FTSubscriptionItem subscriptionItem = this.GetSubscriptionItem(this.subscriptionItem);
             FTDbServerSyncProviderService.SyncSchema syncSchema = null;
             try
             {
-                syncSchema = serviceProxy.GetSchema(tables, syncSession2, subscriptionItem);
+                syncSchema = serviceProxy.GetSchema(tables, serviceSession, subscriptionItem);
             }
             catch (Exception ex) { throw ex; }
             {
@@ -610,28 +610,28 @@ namespace DraraNia
         {
             // A null session gives a null service session. A null parameter collection leaves
             // CustomParameters unset rather than empty.
-            FTDbServerSyncProviderService.SyncSession serverSync = null;
+            FTDbServerSyncProviderService.SyncSession serviceSession = null;
             if (syncSession != null)
             {
-                serverSync = new FTDbServerSyncProviderService.SyncSession();
-                serverSync.ClientId = syncSession.ClientId;
-                serverSync.OriginatorId = syncSession.OriginatorId;
+                serviceSession = new FTDbServerSyncProviderService.SyncSession();
+                serviceSession.ClientId = syncSession.ClientId;
+                serviceSession.OriginatorId = syncSession.OriginatorId;
 
                 if (syncSession.SyncParameters != null)
                 {
                     // Parameters are copied by index, so their order is kept; two parameters give
                     // a two-element array.
-                    serverSync.CustomParameters = new FTDbServerSyncProviderService.SyncParameter[syncSession.SyncParameters.Count];
+                    serviceSession.CustomParameters = new FTDbServerSyncProviderService.SyncParameter[syncSession.SyncParameters.Count];
                     for (int i = 0; i < syncSession.SyncParameters.Count; i++)
                     {
                         FTDbServerSyncProviderService.SyncParameter parameter = new FTDbServerSyncProviderService.SyncParameter();
                         parameter.Name = syncSession.SyncParameters[i].Name;
                         parameter.Value = syncSession.SyncParameters[i].Value;
-                        serverSync.CustomParameters[i] = parameter;
+                        serviceSession.CustomParameters[i] = parameter;
                     }
                 }
             }
-            return serverSync;
+            return serviceSession;
         }
 
         /// <summary>
