@@ -1,7 +1,7 @@
 /*
  * Collects the settings for a database connection and checks them against a server, with slow
  * network work run on two BackgroundWorkers. The server search fills the servers field and the
- * connection test fills the dt field on a worker thread. Each worker's completion handler then
+ * connection test fills the databases field on a worker thread. Each worker's completion handler then
  * rebuilds a combo box from that field on the UI thread. Before either worker starts,
  * ControlEnable(false) locks the inputs, and the completion handler unlocks them again.
  * EnableFinishButton is re-run on every text change to decide whether Finish may be pressed, and
@@ -41,7 +41,7 @@ namespace DraraNia {
         /// Database schema table from the last connection test, null when it failed, read by
         /// backgroundWorkerTest_RunWorkerCompleted to fill the database list.
         /// </summary>
-        private DataTable dt;
+        private DataTable databases;
         private IContainer components;
         private Panel panel1;
         private Button buttonFinish;
@@ -319,9 +319,9 @@ namespace DraraNia {
                 {
                     if (this.servers != null)
                     {
-                        foreach (string str in this.servers)
+                        foreach (string server in this.servers)
                         {
-                            this.comboBoxIP.Items.Add(str);
+                            this.comboBoxIP.Items.Add(server);
                         }
                     }
                     this.comboBoxIP.Items.Add(Resources.comboBoxIPRefresh);
@@ -356,9 +356,9 @@ namespace DraraNia {
             {
                 this.comboBoxDBName.Items.Clear();
                 this.comboBoxDBName.Text = "";
-                if (this.dt != null)
+                if (this.databases != null)
                 {
-                    foreach (DataRow row in this.dt.Rows)
+                    foreach (DataRow row in this.databases.Rows)
                     {
                         this.comboBoxDBName.Items.Add(row.ItemArray[0].ToString());
                     }
@@ -393,9 +393,9 @@ namespace DraraNia {
             {
                 try
                 {
-                    this.dt = null;
+                    this.databases = null;
                     conn.Open();
-                    this.dt = conn.GetSchema("Databases");
+                    this.databases = conn.GetSchema("Databases");
                     conn.Close();
                     if ((ShowMessageBox == 1) && base.Visible)
                     {
