@@ -80,21 +80,21 @@ namespace JaldaRel.Client.Synchronization
         }
         
         #region Event
-        event EventHandler<SessionProgressEventArgs> ySessionProgress;
+        event EventHandler<SessionProgressEventArgs> sessionProgress;
 
         public event EventHandler<SessionProgressEventArgs> SessionProgress
         {
-            add { lock (this) ySessionProgress += value; }
-            remove { lock (this) ySessionProgress -= value; }
+            add { lock (this) sessionProgress += value; }
+            remove { lock (this) sessionProgress -= value; }
         }
 
 
-        event EventHandler<SessionStateChangedEventArgs> ySessionStateChanged;
+        event EventHandler<SessionStateChangedEventArgs> sessionStateChanged;
 
         public event EventHandler<SessionStateChangedEventArgs> SessionStateChanged
         {
-            add { lock (this) ySessionStateChanged += value; }
-            remove { lock (this) ySessionStateChanged -= value; }
+            add { lock (this) sessionStateChanged += value; }
+            remove { lock (this) sessionStateChanged -= value; }
         }
         #endregion
 
@@ -161,14 +161,14 @@ namespace JaldaRel.Client.Synchronization
 
         private void SyncAgent_StateChanged(object sender, SessionStateChangedEventArgs e)
         {
-            EventHandler<SessionStateChangedEventArgs> handler = this.ySessionStateChanged;
+            EventHandler<SessionStateChangedEventArgs> handler = this.sessionStateChanged;
             if (handler != null)
                 handler(this, e);
         }
 
         private void SyncAgent_SessionProgress(object sender, SessionProgressEventArgs e)
         {
-            EventHandler<SessionProgressEventArgs> handler = this.ySessionProgress;
+            EventHandler<SessionProgressEventArgs> handler = this.sessionProgress;
             if (handler != null)
                 handler(this, e);
         }
