@@ -205,12 +205,12 @@ namespace JaldaRel.Client.Synchronization
 
             if (e.Argument != null)
             {
-                FTSyncParameters p = e.Argument as FTSyncParameters;
-                if (p != null)
+                FTSyncParameters parameters = e.Argument as FTSyncParameters;
+                if (parameters != null)
                 {
-                    if (p.SyncOption == FTSyncOption.Scheduled)
+                    if (parameters.SyncOption == FTSyncOption.Scheduled)
                     {
-                        if (p.SubscriptionItem == null || !p.SubscriptionItem.Enabled)
+                        if (parameters.SubscriptionItem == null || !parameters.SubscriptionItem.Enabled)
                             return;
                     }
                 }
