@@ -168,9 +168,9 @@ namespace JaldaRel.Client.Synchronization
 						{
 							rowCounter++;
 
-							object ol = FTMapiUtils.GetLongTermEntryID(rdoFolder.Session, adoRs.Fields["EntryID"].Value);
+							object longId = FTMapiUtils.GetLongTermEntryID(rdoFolder.Session, adoRs.Fields["EntryID"].Value);
 
-							int index = dvIdChanges.Find(ol);
+							int index = dvIdChanges.Find(longId);
 							if (index != -1)
 							{
 								DataRowView drw = dvIdChanges[index];
