@@ -981,7 +981,7 @@ namespace JaldaRel.Client.Synchronization
 		/// <param name="equivalenceFields">Имеющиеся в таблице эквивалентные поля.</param>
 		private List<string> GetPresentEquivalenceFields(DataTable table, List<string> equivalenceFields)
 		{
-			List<string> sysFields = new List<string>();
+			List<string> presentFields = new List<string>();
 
 			DataColumnCollection cols = table.Columns;
 			foreach (DataColumn colSchema in cols)
@@ -991,23 +991,23 @@ namespace JaldaRel.Client.Synchronization
 				{
 					if ((equivalenceFields == null) || equivalenceFields.Contains(colSchema.ColumnName))
 					{
-						sysFields.Add(colSchema.ColumnName);
+						presentFields.Add(colSchema.ColumnName);
 					}
 				}
 			}
 
 			// Гарантированно помещаем поля, соответствующие полям первичного ключа
-			if (!sysFields.Contains("EntryID"))
+			if (!presentFields.Contains("EntryID"))
 			{
-				sysFields.Add("EntryID");
+				presentFields.Add("EntryID");
 			}
 
-			if (!sysFields.Contains("MessageClass"))
+			if (!presentFields.Contains("MessageClass"))
 			{
-				sysFields.Add("MessageClass");
+				presentFields.Add("MessageClass");
 			}
 
-			return sysFields;
+			return presentFields;
 		} // GetPresentEquivalenceFields()
 
 		/// <summary>
