@@ -548,8 +548,7 @@ namespace JaldaRel.Client.Synchronization
 
 				if (maxModified != null && maxModified != DBNull.Value)
 				{
-					DateTime syncDateTime = Convert.ToDateTime(maxModified);
-					syncTime = syncDateTime;
+					syncTime = Convert.ToDateTime(maxModified);
 				}
 				// Морока с БД CE.
 				// 1. Работаем с данными без типов, поэтому в клиентскую таблицу записывать не удобно, быстрее через
