@@ -129,20 +129,20 @@ namespace JaldaRel.Scheduling
                 Dictionary<String, String> attrs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 FTSchedule sch = new FTSchedule();
                 sch.ScheduledObject = scheduleObject;
-                string[] scs = scheduleString.Split(new char[] { ';', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                if (scs==null && scs.Length==0)
+                string[] settings = scheduleString.Split(new char[] { ';', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if (settings==null && settings.Length==0)
                 {
                     attrs.Add("days", "*");
                     attrs.Add("start", "00:00");
                     attrs.Add("end", "23:59");
                     attrs.Add("period", "15");
                 }
-                foreach (string s in scs)
+                foreach (string s in settings)
                 {
-                    string[] ss = s.Split(new char[] { '=', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (ss != null && ss.Length == 2)
+                    string[] nameValue = s.Split(new char[] { '=', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (nameValue != null && nameValue.Length == 2)
                     {
-                        attrs.Add(ss[0], ss[1]);
+                        attrs.Add(nameValue[0], nameValue[1]);
                     }
                 }
                 if (!attrs.ContainsKey("days"))
@@ -161,23 +161,23 @@ namespace JaldaRel.Scheduling
                 {
                     attrs.Add("period", "15");
                 }
-                foreach (string k in attrs.Keys)
+                foreach (string key in attrs.Keys)
                 {
-                    string v = attrs[k];
-                    switch (k.ToLower())
+                    string value = attrs[key];
+                    switch (key.ToLower())
                     {
                         case "days":
-                            string[] ss = v.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                            if (ss!=null && ss.Length>0)
+                            string[] dayNames = value.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                            if (dayNames!=null && dayNames.Length>0)
                             {
                                 sch.Days = new List<DayOfWeek>();
-                                if (ss.Length==1 && ss[0]=="*")
+                                if (dayNames.Length==1 && dayNames[0]=="*")
                                 {
                                     sch.Days.AddRange((DayOfWeek[])Enum.GetValues(typeof(DayOfWeek)));
                                 }
                                 else
                                 {
-                                    foreach (string s in ss)
+                                    foreach (string s in dayNames)
                                     {
                                         DayOfWeek dw = (DayOfWeek)Enum.Parse(typeof(DayOfWeek), s);
                                         sch.Days.Add(dw);
@@ -186,13 +186,13 @@ namespace JaldaRel.Scheduling
                             }
                             break;
                         case "start":
-                            sch.StartTime = DateTime.Parse(v);
+                            sch.StartTime = DateTime.Parse(value);
                             break;
                         case "end":
-                            sch.EndTime = DateTime.Parse(v);
+                            sch.EndTime = DateTime.Parse(value);
                             break;
                         case "period":
-                            sch.Period = int.Parse(v);
+                            sch.Period = int.Parse(value);
                             break;
                         default:
                             break;
