@@ -168,9 +168,9 @@ namespace JaldaRel.Client.Synchronization
 						{
 							rowCounter++;
 
-							object ol = FTMapiUtils.GetLongTermEntryID(rdoFolder.Session, adoRs.Fields["EntryID"].Value);
+							object longId = FTMapiUtils.GetLongTermEntryID(rdoFolder.Session, adoRs.Fields["EntryID"].Value);
 
-							int index = dvIdChanges.Find(ol);
+							int index = dvIdChanges.Find(longId);
 							if (index != -1)
 							{
 								DataRowView drw = dvIdChanges[index];
@@ -548,8 +548,7 @@ namespace JaldaRel.Client.Synchronization
 
 				if (maxModified != null && maxModified != DBNull.Value)
 				{
-					DateTime syncDateTime = Convert.ToDateTime(maxModified);
-					syncTime = syncDateTime;
+					syncTime = Convert.ToDateTime(maxModified);
 				}
 				// Морока с БД CE.
 				// 1. Работаем с данными без типов, поэтому в клиентскую таблицу записывать не удобно, быстрее через
@@ -981,7 +980,7 @@ namespace JaldaRel.Client.Synchronization
 		/// <param name="equivalenceFields">Имеющиеся в таблице эквивалентные поля.</param>
 		private List<string> GetPresentEquivalenceFields(DataTable table, List<string> equivalenceFields)
 		{
-			List<string> sysFields = new List<string>();
+			List<string> presentFields = new List<string>();
 
 			DataColumnCollection cols = table.Columns;
 			foreach (DataColumn colSchema in cols)
@@ -991,23 +990,23 @@ namespace JaldaRel.Client.Synchronization
 				{
 					if ((equivalenceFields == null) || equivalenceFields.Contains(colSchema.ColumnName))
 					{
-						sysFields.Add(colSchema.ColumnName);
+						presentFields.Add(colSchema.ColumnName);
 					}
 				}
 			}
 
 			// Гарантированно помещаем поля, соответствующие полям первичного ключа
-			if (!sysFields.Contains("EntryID"))
+			if (!presentFields.Contains("EntryID"))
 			{
-				sysFields.Add("EntryID");
+				presentFields.Add("EntryID");
 			}
 
-			if (!sysFields.Contains("MessageClass"))
+			if (!presentFields.Contains("MessageClass"))
 			{
-				sysFields.Add("MessageClass");
+				presentFields.Add("MessageClass");
 			}
 
-			return sysFields;
+			return presentFields;
 		} // GetPresentEquivalenceFields()
 
 		/// <summary>
