@@ -94,9 +94,9 @@ namespace JaldaRel.Client.OutlookProvider
                 return false;
             }
 
-            int i = folderName.IndexOf("{");
-            int j = folderName.IndexOf("}");
-            if (i == -1 || j == -1 || i > j)
+            int openBrace = folderName.IndexOf("{");
+            int closeBrace = folderName.IndexOf("}");
+            if (openBrace == -1 || closeBrace == -1 || openBrace > closeBrace)
             {
                 return false;
             }
@@ -114,7 +114,7 @@ namespace JaldaRel.Client.OutlookProvider
                     store = outlookSession.Stores[storeName];
                 }
 
-                string defaultFolderName = folderName.Substring(i + 1, j - (i + 1));
+                string defaultFolderName = folderName.Substring(openBrace + 1, closeBrace - (openBrace + 1));
                 if (Enum.IsDefined(typeof(rdoDefaultFolders), defaultFolderName))
                 {
                     rdoDefaultFolders idf = (rdoDefaultFolders)Enum.Parse(typeof(rdoDefaultFolders), defaultFolderName);
