@@ -48,7 +48,7 @@ namespace JaldaRel.Client.OutlookProvider
                 string folderName =subscriptionItem.FolderName;
                 object folderType = subscriptionItem.FolderType;
                 List<string> names = new List<string>(folderName.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries));
-                object cft = null;
+                object containerClass = null;
 
                 for (int i = 0; i < names.Count; i++)
                 {
@@ -56,17 +56,17 @@ namespace JaldaRel.Client.OutlookProvider
                     folder = rootFolder.Folders[name];
                     if (i == 0)
                     {
-                        cft = "IPF.Post";
+                        containerClass = "IPF.Post";
                     }
 
                     if (i == (names.Count - 1))
                     {
-                        cft = folderType;
+                        containerClass = folderType;
                     }
 
                     if (folder == null)
                     {
-                        folder = rootFolder.Folders.Add(name, cft);
+                        folder = rootFolder.Folders.Add(name, containerClass);
                     }
 
                     rootFolder = folder;
@@ -117,11 +117,11 @@ namespace JaldaRel.Client.OutlookProvider
                 string defaultFolderName = folderName.Substring(openBrace + 1, closeBrace - (openBrace + 1));
                 if (Enum.IsDefined(typeof(rdoDefaultFolders), defaultFolderName))
                 {
-                    rdoDefaultFolders idf = (rdoDefaultFolders)Enum.Parse(typeof(rdoDefaultFolders), defaultFolderName);
-                    string realName = store.GetDefaultFolder(idf).Name;
+                    rdoDefaultFolders defaultFolderKind = (rdoDefaultFolders)Enum.Parse(typeof(rdoDefaultFolders), defaultFolderName);
+                    string realName = store.GetDefaultFolder(defaultFolderKind).Name;
                     folderName = folderName.Replace(String.Format("{{{0}}}", defaultFolderName), realName);
                     subscriptionItem.FolderName = folderName;
-                    subscriptionItem.FolderType = Convert.ToString(store.GetDefaultFolder(idf).Fields[0x3613001E]); // PR_CONTAINER_CLASS, as CreateFolder passes it to Folders.Add
+                    subscriptionItem.FolderType = Convert.ToString(store.GetDefaultFolder(defaultFolderKind).Fields[0x3613001E]); // PR_CONTAINER_CLASS, as CreateFolder passes it to Folders.Add
 
                     return true;
                 }
