@@ -43,7 +43,7 @@ namespace JaldaRel.Client.OutlookProvider
                    store = outlookSession.Stores[storeName];
                 }
 
-                IRDOFolder rootFolder = store.IPMRootFolder;
+                IRDOFolder parentFolder = store.IPMRootFolder;
                 IRDOFolder folder = null;
                 string folderName =subscriptionItem.FolderName;
                 object folderType = subscriptionItem.FolderType;
@@ -53,7 +53,7 @@ namespace JaldaRel.Client.OutlookProvider
                 for (int i = 0; i < names.Count; i++)
                 {
                     string name = names[i];
-                    folder = rootFolder.Folders[name];
+                    folder = parentFolder.Folders[name];
                     if (i == 0)
                     {
                         containerClass = "IPF.Post";
@@ -66,10 +66,10 @@ namespace JaldaRel.Client.OutlookProvider
 
                     if (folder == null)
                     {
-                        folder = rootFolder.Folders.Add(name, containerClass);
+                        folder = parentFolder.Folders.Add(name, containerClass);
                     }
 
-                    rootFolder = folder;
+                    parentFolder = folder;
                 }
 
                 return folder;
@@ -157,18 +157,18 @@ namespace JaldaRel.Client.OutlookProvider
                     store = outlookSession.Stores[storeName];
                 }
 
-                IRDOFolder rootFolder = store.IPMRootFolder;
+                IRDOFolder parentFolder = store.IPMRootFolder;
                 IRDOFolder folder = null;
                 string folderName = subscriptionItem.FolderName;
                 List<string> names = new List<string>(folderName.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries));
                 foreach (string name in names)
                 {
-                    folder = rootFolder.Folders[name];
+                    folder = parentFolder.Folders[name];
                     if (folder == null)
                     {
                         break;
                     }
-                    rootFolder = folder;
+                    parentFolder = folder;
                 }
 
                 return folder;
