@@ -209,19 +209,19 @@ namespace JaldaRel.Client.OutlookItems.CdoConstants
                     string id = Convert.ToString(row["id"]);
                     if (id.ToLower().StartsWith("0x"))
                     {
-                        string tmpStr = id.Substring(2);
-                        int tmpPropId = 0;
+                        string hexDigits = id.Substring(2);
+                        int propID = 0;
                         int propType = 0;
-                        if (Int32.TryParse(tmpStr, System.Globalization.NumberStyles.HexNumber, null, out tmpPropId) && ((uint)tmpPropId) >= ((uint)UInt16.MaxValue + 1))
+                        if (Int32.TryParse(hexDigits, System.Globalization.NumberStyles.HexNumber, null, out propID) && ((uint)propID) >= ((uint)UInt16.MaxValue + 1))
                         {
-                            propType = (tmpPropId & ((int)Int16.MaxValue * 2 + 1));
-                            tmpPropId = (int)((uint)(tmpPropId & ((int)UInt16.MaxValue << 16)) >> 16);
+                            propType = (propID & ((int)Int16.MaxValue * 2 + 1));
+                            propID = (int)((uint)(propID & ((int)UInt16.MaxValue << 16)) >> 16);
                         }
 
-                        FTCdoConstant cdoConstant = new FTCdoConstant(name, FTCdoPropertySets.PropertySets[guid], tmpPropId, propType, dateTimeMode);
+                        FTCdoConstant cdoConstant = new FTCdoConstant(name, FTCdoPropertySets.PropertySets[guid], propID, propType, dateTimeMode);
                         FTCdoConstants.constantsByPropName.Add(name, cdoConstant);
-                        if (!FTCdoConstants.constantsByPropID.ContainsKey(tmpPropId))
-                            FTCdoConstants.constantsByPropID.Add(tmpPropId, cdoConstant);
+                        if (!FTCdoConstants.constantsByPropID.ContainsKey(propID))
+                            FTCdoConstants.constantsByPropID.Add(propID, cdoConstant);
                     }
                     else
                     {
