@@ -214,8 +214,8 @@ namespace JaldaRel.Client.OutlookItems.CdoConstants
                         int propType = 0;
                         if (Int32.TryParse(hexDigits, System.Globalization.NumberStyles.HexNumber, null, out propID) && ((uint)propID) >= ((uint)UInt16.MaxValue + 1))
                         {
-                            propType = (propID & ((int)Int16.MaxValue * 2 + 1));
-                            propID = (int)((uint)(propID & ((int)UInt16.MaxValue << 16)) >> 16);
+                            propType = (propID & UInt16.MaxValue);
+                            propID = (int)((uint)(propID & (UInt16.MaxValue << 16)) >> 16);
                         }
 
                         FTCdoConstant cdoConstant = new FTCdoConstant(name, FTCdoPropertySets.PropertySets[guid], propID, propType, dateTimeMode);
