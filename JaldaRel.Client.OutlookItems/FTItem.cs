@@ -81,8 +81,7 @@ namespace JaldaRel.Client.OutlookItems
 
         public void SetValue(FTCdoConstant cdo, object value)
         {
-            int PropertyType = cdo.PropertyType;
-            if (PropertyType == PT_STRING8)
+            if (cdo.PropertyType == PT_STRING8)
             {
                 if (value != null && value.GetType() != typeof(string))
                     value = Convert.ChangeType(value, typeof(string));
