@@ -321,8 +321,7 @@ namespace JaldaRel.Client.OutlookItems
         public virtual bool GetValue(string propName, out object value)
         {
             value = null;
-            string name = propName.ToLower();
-            switch (name)
+            switch (propName.ToLower())
             {
                 case "categories":
                     value = Categories;

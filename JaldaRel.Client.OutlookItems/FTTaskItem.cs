@@ -77,8 +77,7 @@ namespace JaldaRel.Client.OutlookItems
         public override bool GetValue(string propName, out object value)
         {
             value = null;
-            string name = propName.ToLower();
-            switch (name)
+            switch (propName.ToLower())
             {
                 case "contactnames":
                     return true;
