@@ -43,33 +43,33 @@ namespace JaldaRel.Client.OutlookProvider
                    store = outlookSession.Stores[storeName];
                 }
 
-                IRDOFolder rootFolder = store.IPMRootFolder;
+                IRDOFolder parentFolder = store.IPMRootFolder;
                 IRDOFolder folder = null;
                 string folderName =subscriptionItem.FolderName;
                 object folderType = subscriptionItem.FolderType;
                 List<string> names = new List<string>(folderName.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries));
-                object cft = null;
+                object containerClass = null;
 
                 for (int i = 0; i < names.Count; i++)
                 {
                     string name = names[i];
-                    folder = rootFolder.Folders[name];
+                    folder = parentFolder.Folders[name];
                     if (i == 0)
                     {
-                        cft = "IPF.Post";
+                        containerClass = "IPF.Post";
                     }
 
                     if (i == (names.Count - 1))
                     {
-                        cft = folderType;
+                        containerClass = folderType;
                     }
 
                     if (folder == null)
                     {
-                        folder = rootFolder.Folders.Add(name, cft);
+                        folder = parentFolder.Folders.Add(name, containerClass);
                     }
 
-                    rootFolder = folder;
+                    parentFolder = folder;
                 }
 
                 return folder;
@@ -94,9 +94,9 @@ namespace JaldaRel.Client.OutlookProvider
                 return false;
             }
 
-            int i = folderName.IndexOf("{");
-            int j = folderName.IndexOf("}");
-            if (i == -1 || j == -1 || i > j)
+            int openBrace = folderName.IndexOf("{");
+            int closeBrace = folderName.IndexOf("}");
+            if (openBrace == -1 || closeBrace == -1 || openBrace > closeBrace)
             {
                 return false;
             }
@@ -114,14 +114,14 @@ namespace JaldaRel.Client.OutlookProvider
                     store = outlookSession.Stores[storeName];
                 }
 
-                string defaultFolderName = folderName.Substring(i + 1, j - (i + 1));
+                string defaultFolderName = folderName.Substring(openBrace + 1, closeBrace - (openBrace + 1));
                 if (Enum.IsDefined(typeof(rdoDefaultFolders), defaultFolderName))
                 {
-                    rdoDefaultFolders idf = (rdoDefaultFolders)Enum.Parse(typeof(rdoDefaultFolders), defaultFolderName);
-                    string realName = store.GetDefaultFolder(idf).Name;
+                    rdoDefaultFolders defaultFolderKind = (rdoDefaultFolders)Enum.Parse(typeof(rdoDefaultFolders), defaultFolderName);
+                    string realName = store.GetDefaultFolder(defaultFolderKind).Name;
                     folderName = folderName.Replace(String.Format("{{{0}}}", defaultFolderName), realName);
                     subscriptionItem.FolderName = folderName;
-                    subscriptionItem.FolderType = Convert.ToString(store.GetDefaultFolder(idf).Fields[0x3613001E]); // PR_CONTAINER_CLASS, as CreateFolder passes it to Folders.Add
+                    subscriptionItem.FolderType = Convert.ToString(store.GetDefaultFolder(defaultFolderKind).Fields[0x3613001E]); // PR_CONTAINER_CLASS, as CreateFolder passes it to Folders.Add
 
                     return true;
                 }
@@ -157,18 +157,18 @@ namespace JaldaRel.Client.OutlookProvider
                     store = outlookSession.Stores[storeName];
                 }
 
-                IRDOFolder rootFolder = store.IPMRootFolder;
+                IRDOFolder parentFolder = store.IPMRootFolder;
                 IRDOFolder folder = null;
                 string folderName = subscriptionItem.FolderName;
                 List<string> names = new List<string>(folderName.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries));
                 foreach (string name in names)
                 {
-                    folder = rootFolder.Folders[name];
+                    folder = parentFolder.Folders[name];
                     if (folder == null)
                     {
                         break;
                     }
-                    rootFolder = folder;
+                    parentFolder = folder;
                 }
 
                 return folder;
