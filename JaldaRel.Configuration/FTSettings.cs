@@ -233,10 +233,10 @@ namespace JaldaRel.Configuration
           AppConfigurationFolder = appConfigurationPath_DefaultValue;
         }
 
-        string trPath = WebConfigurationManager.AppSettings["AppLogFile"];
-        if (!string.IsNullOrEmpty(trPath))
+        string logFilePath = WebConfigurationManager.AppSettings["AppLogFile"];
+        if (!string.IsNullOrEmpty(logFilePath))
         {
-          AppLogFolder = Path.GetDirectoryName(trPath);
+          AppLogFolder = Path.GetDirectoryName(logFilePath);
         }
         if (string.IsNullOrEmpty(appLogFolder))
         {
@@ -254,19 +254,19 @@ namespace JaldaRel.Configuration
         traceLevel = null;
         systemMonitorParametersLoaded = false;
         forceRestartParametersLoaded = false;
-        string exePath = null;
+        string configFilePath = null;
         string userFolder = null;
 
-        string allExePath = Application.ExecutablePath;
+        string exePath = Application.ExecutablePath;
         userFolder = Application.UserAppDataPath;
         userFolder = userFolder.Substring(0, userFolder.LastIndexOf(Path.DirectorySeparatorChar)); // user folder
         userFolder = userFolder.Replace("Northwind Labs", "Northwind");
         // configuration file is in subfolder
-        exePath = Path.Combine(appConfigurationPath_DefaultValue, Path.GetFileName(allExePath) + ".config");
-        exePath = Path.Combine(userFolder, exePath);
+        configFilePath = Path.Combine(appConfigurationPath_DefaultValue, Path.GetFileName(exePath) + ".config");
+        configFilePath = Path.Combine(userFolder, configFilePath);
 
         ExeConfigurationFileMap fileMap = new ExeConfigurationFileMap();
-        fileMap.ExeConfigFilename = exePath;
+        fileMap.ExeConfigFilename = configFilePath;
         configuration = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
 
         string val = GetStringValue("AppDataFolder");
@@ -288,7 +288,7 @@ namespace JaldaRel.Configuration
         appLogPath = Path.Combine(userFolder, appLogPath);
 
         AppConfigurationFolder = appConfigurationPath;
-        AppConfigurationFilePath = exePath;
+        AppConfigurationFilePath = configFilePath;
         AppDataFolder = appDataPath;
         AppLogFolder = appLogPath;
         AppRegistryPath = @"Software\" + Application.CompanyName + @"\" + Application.ProductName;
