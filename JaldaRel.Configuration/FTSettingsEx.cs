@@ -58,13 +58,13 @@ namespace JaldaRel.Configuration
         if ((connStringSettings == null) || (connStringSettings.Count == 0))
           return null;
 
-        string[] conn = new string[connStringSettings.Count];
+        string[] names = new string[connStringSettings.Count];
         for (int i = 0; i < connStringSettings.Count; i++)
         {
-          ConnectionStringSettings c = connStringSettings[i];
-          conn[i] = c.Name;
+          ConnectionStringSettings settings = connStringSettings[i];
+          names[i] = settings.Name;
         }
-        return conn;
+        return names;
       }
     }
   }
