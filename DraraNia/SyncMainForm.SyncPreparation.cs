@@ -786,7 +786,7 @@ namespace DraraNia
             string key = "@FT_SyncUserID";
             if (serverSyncProvider is FTDbServerSyncProvider)
             {
-                object obj = ((FTDbServerSyncProvider)serverSyncProvider).Connection.DbClient;
+                object dbClient = ((FTDbServerSyncProvider)serverSyncProvider).Connection.DbClient;
             }
 
             syncAgent.SyncParameters.Add(key, subscriptionItem.UserID);
@@ -827,8 +827,8 @@ namespace DraraNia
                     btnStop.Enabled = true;
                     statusText.Text = Properties.Resources.progressSynchronizing + subscriptionItem.DisplayText;
 
-                    bool fixIndices = localProvider.OutlookSession.FixFolderName(subscriptionItem);
-                    if (fixIndices)
+                    bool folderNameFixed = localProvider.OutlookSession.FixFolderName(subscriptionItem);
+                    if (folderNameFixed)
                     {
                         FTListViewItem item = folderList.GetItem(subscriptionItem.FolderID);
                         item.Text = subscriptionItem.DisplayText;
