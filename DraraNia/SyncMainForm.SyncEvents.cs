@@ -130,8 +130,8 @@ namespace DraraNia
         {
             if (this.InvokeRequired)
             {
-                EventHandler<FTChangeTrackingEventArgs> args = new EventHandler<FTChangeTrackingEventArgs>(ChangeTracking_ChangeTrackingProgress);
-                this.Invoke(args, new object[] { sender, e });
+                EventHandler<FTChangeTrackingEventArgs> handler = new EventHandler<FTChangeTrackingEventArgs>(ChangeTracking_ChangeTrackingProgress);
+                this.Invoke(handler, new object[] { sender, e });
                 return;
             }
 
@@ -167,8 +167,8 @@ namespace DraraNia
 
             if (this.InvokeRequired)
             {
-                EventHandler<DoWorkEventArgs> args = new EventHandler<DoWorkEventArgs>(SyncAgent_DoWork);
-                this.Invoke(args, new object[] { sender, e });
+                EventHandler<DoWorkEventArgs> handler = new EventHandler<DoWorkEventArgs>(SyncAgent_DoWork);
+                this.Invoke(handler, new object[] { sender, e });
                 return;
             }
 
@@ -342,8 +342,8 @@ namespace DraraNia
         {
             if (this.InvokeRequired)
             {
-                EventHandler<RunWorkerCompletedEventArgs> args = new EventHandler<RunWorkerCompletedEventArgs>(SyncAgent_RunWorkerCompleted);
-                this.Invoke(args, new object[] { sender, e });
+                EventHandler<RunWorkerCompletedEventArgs> handler = new EventHandler<RunWorkerCompletedEventArgs>(SyncAgent_RunWorkerCompleted);
+                this.Invoke(handler, new object[] { sender, e });
                 return;
             }
 
@@ -570,8 +570,8 @@ namespace DraraNia
         {
             if (this.InvokeRequired)
             {
-                EventHandler<FTFolderProgressEventArgs> args = new EventHandler<FTFolderProgressEventArgs>(LocalProvider_ApplyingServerChanges);
-                this.Invoke(args, new object[] { sender, e });
+                EventHandler<FTFolderProgressEventArgs> handler = new EventHandler<FTFolderProgressEventArgs>(LocalProvider_ApplyingServerChanges);
+                this.Invoke(handler, new object[] { sender, e });
                 return;
             }
 
@@ -599,8 +599,8 @@ namespace DraraNia
         {
             if (this.InvokeRequired)
             {
-                EventHandler<FTFolderProgressEventArgs> args = new EventHandler<FTFolderProgressEventArgs>(LocalProvider_GettingOutlookItems);
-                this.Invoke(args, new object[] { sender, e });
+                EventHandler<FTFolderProgressEventArgs> handler = new EventHandler<FTFolderProgressEventArgs>(LocalProvider_GettingOutlookItems);
+                this.Invoke(handler, new object[] { sender, e });
                 return;
             }
 
@@ -625,8 +625,8 @@ namespace DraraNia
         {
             if (this.InvokeRequired)
             {
-                EventHandler<ChangesAppliedEventArgs> args = new EventHandler<ChangesAppliedEventArgs>(LocalProvider_ChangesApplied);
-                this.Invoke(args, new object[] { sender, e });
+                EventHandler<ChangesAppliedEventArgs> handler = new EventHandler<ChangesAppliedEventArgs>(LocalProvider_ChangesApplied);
+                this.Invoke(handler, new object[] { sender, e });
                 return;
             }
 
@@ -637,8 +637,8 @@ namespace DraraNia
         {
             if (this.InvokeRequired)
             {
-                EventHandler<SyncProgressEventArgs> args = new EventHandler<SyncProgressEventArgs>(RemoteProvider_SyncProgress);
-                this.Invoke(args, new object[] { sender, e });
+                EventHandler<SyncProgressEventArgs> handler = new EventHandler<SyncProgressEventArgs>(RemoteProvider_SyncProgress);
+                this.Invoke(handler, new object[] { sender, e });
                 return;
             }
 
