@@ -420,17 +420,17 @@ namespace DraraNia
 			}
 			else
 			{
-				ClassFileOperations fileLog = new ClassFileOperations();
+				ClassFileOperations fileOperations = new ClassFileOperations();
 
 				// It is called from diffinstance.
-				string para = String.Empty;
+				string extractedConfigPath = String.Empty;
 				if ((string)filePath != String.Empty)
-					para = fileLog.ProcessConfigFile((string)filePath);
+					extractedConfigPath = fileOperations.ProcessConfigFile((string)filePath);
 
-				JaldaRel.Subscriptions.FTSubscriptions subscriptions = LoadSubscriptions(System.IO.Path.Combine(para, "Subscriptions"));
+				JaldaRel.Subscriptions.FTSubscriptions subscriptions = LoadSubscriptions(System.IO.Path.Combine(extractedConfigPath, "Subscriptions"));
 
 				// Show the privacy folders dialog
-				using (FormPrivacyFolders formPrivacyFolders = new FormPrivacyFolders(para, subscriptions))
+				using (FormPrivacyFolders formPrivacyFolders = new FormPrivacyFolders(extractedConfigPath, subscriptions))
 				{
 					result = formPrivacyFolders.ShowDialog();
 				}
