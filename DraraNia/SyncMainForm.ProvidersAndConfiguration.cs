@@ -536,7 +536,7 @@ namespace DraraNia
 			try
 			{
 				// Registry value name
-				string updGentleValue = Application.ProductName;
+				string autoRunValueName = Application.ProductName;
 
 				// Registry run path
 				using (Microsoft.Win32.RegistryKey globAutoRun = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(autoRunRegistryPath))
@@ -544,17 +544,17 @@ namespace DraraNia
 				{
 					if (mnuStartWithWindows.Checked)
 					{
-						locAutoRun.DeleteValue(updGentleValue, false);
-						globAutoRun.DeleteValue(updGentleValue, false);
+						locAutoRun.DeleteValue(autoRunValueName, false);
+						globAutoRun.DeleteValue(autoRunValueName, false);
 						mnuStartWithWindows.Checked = false;
 					}
 					else
 					{
 						// Local registry path value 
-						string updRunPath = string.Format("\"{0}\" {1}", Application.ExecutablePath.ToLower(), "/AutoStart");
+						string autoRunCommand = string.Format("\"{0}\" {1}", Application.ExecutablePath.ToLower(), "/AutoStart");
 
 						// will add the application to local registry
-						globAutoRun.SetValue(updGentleValue, updRunPath);
+						globAutoRun.SetValue(autoRunValueName, autoRunCommand);
 
 						mnuStartWithWindows.Checked = true;
 					}
