@@ -589,10 +589,10 @@ namespace DraraNia
 				string password = null;
 				if (subscriptionItem != null)
 				{
-					string configFile = string.Format("UserCredentials_{0}.data", subscriptionItem.Name);
-					configFile = configFile.Replace(" ", string.Empty).Replace(":", string.Empty);
+					string credentialsFile = string.Format("UserCredentials_{0}.data", subscriptionItem.Name);
+					credentialsFile = credentialsFile.Replace(" ", string.Empty).Replace(":", string.Empty);
 
-					string subscriptionPassAuthFile = JaldaRel.Configuration.FTSettings.GetSubscriptionsPath(configFile);
+					string subscriptionPassAuthFile = JaldaRel.Configuration.FTSettings.GetSubscriptionsPath(credentialsFile);
 
 					using (Login login = new Login())
 					{
@@ -673,10 +673,10 @@ namespace DraraNia
 				string password = null;
 				if (subscription != null)
 				{
-					string configFile = string.Format("UserCredentials_{0}.data", subscription.Name);
-					configFile = configFile.Replace(" ", string.Empty).Replace(":", string.Empty);
+					string credentialsFile = string.Format("UserCredentials_{0}.data", subscription.Name);
+					credentialsFile = credentialsFile.Replace(" ", string.Empty).Replace(":", string.Empty);
 
-					string subscriptionPassAuthFile = JaldaRel.Configuration.FTSettings.GetSubscriptionsPath(configFile);
+					string subscriptionPassAuthFile = JaldaRel.Configuration.FTSettings.GetSubscriptionsPath(credentialsFile);
 
 					using (Login login = new Login())
 					{
