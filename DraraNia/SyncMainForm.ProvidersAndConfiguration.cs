@@ -166,8 +166,7 @@ namespace DraraNia
 				return null;
 			}
 
-			FTSubscriptionProviderServiceProxy subscriptionProviderProxy = new FTSubscriptionProviderServiceProxy(subscriptionProvider, subscription);
-			return subscriptionProviderProxy;
+			return new FTSubscriptionProviderServiceProxy(subscriptionProvider, subscription);
 		}
 
 		/// <summary>
@@ -412,8 +411,7 @@ namespace DraraNia
 						if (result == System.Windows.Forms.DialogResult.No)
 						{
 							// No privacy folders is selected.
-							string noFileURL = Properties.Resources.msgNoFileURL;
-							MessageBox.Show(noFileURL);
+							MessageBox.Show(Properties.Resources.msgNoFileURL);
 						}
 					}
 				}
