@@ -166,8 +166,7 @@ namespace DraraNia
 				return null;
 			}
 
-			FTSubscriptionProviderServiceProxy subscriptionProviderProxy = new FTSubscriptionProviderServiceProxy(subscriptionProvider, subscription);
-			return subscriptionProviderProxy;
+			return new FTSubscriptionProviderServiceProxy(subscriptionProvider, subscription);
 		}
 
 		/// <summary>
@@ -412,25 +411,24 @@ namespace DraraNia
 						if (result == System.Windows.Forms.DialogResult.No)
 						{
 							// No privacy folders is selected.
-							string noFileURL = Properties.Resources.msgNoFileURL;
-							MessageBox.Show(noFileURL);
+							MessageBox.Show(Properties.Resources.msgNoFileURL);
 						}
 					}
 				}
 			}
 			else
 			{
-				ClassFileOperations fileLog = new ClassFileOperations();
+				ClassFileOperations fileOperations = new ClassFileOperations();
 
 				// It is called from diffinstance.
-				string para = String.Empty;
+				string extractedConfigPath = String.Empty;
 				if ((string)filePath != String.Empty)
-					para = fileLog.ProcessConfigFile((string)filePath);
+					extractedConfigPath = fileOperations.ProcessConfigFile((string)filePath);
 
-				JaldaRel.Subscriptions.FTSubscriptions subscriptions = LoadSubscriptions(System.IO.Path.Combine(para, "Subscriptions"));
+				JaldaRel.Subscriptions.FTSubscriptions subscriptions = LoadSubscriptions(System.IO.Path.Combine(extractedConfigPath, "Subscriptions"));
 
 				// Show the privacy folders dialog
-				using (FormPrivacyFolders formPrivacyFolders = new FormPrivacyFolders(para, subscriptions))
+				using (FormPrivacyFolders formPrivacyFolders = new FormPrivacyFolders(extractedConfigPath, subscriptions))
 				{
 					result = formPrivacyFolders.ShowDialog();
 				}
@@ -536,7 +534,7 @@ namespace DraraNia
 			try
 			{
 				// Registry value name
-				string updGentleValue = Application.ProductName;
+				string autoRunValueName = Application.ProductName;
 
 				// Registry run path
 				using (Microsoft.Win32.RegistryKey globAutoRun = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(autoRunRegistryPath))
@@ -544,17 +542,17 @@ namespace DraraNia
 				{
 					if (mnuStartWithWindows.Checked)
 					{
-						locAutoRun.DeleteValue(updGentleValue, false);
-						globAutoRun.DeleteValue(updGentleValue, false);
+						locAutoRun.DeleteValue(autoRunValueName, false);
+						globAutoRun.DeleteValue(autoRunValueName, false);
 						mnuStartWithWindows.Checked = false;
 					}
 					else
 					{
 						// Local registry path value 
-						string updRunPath = string.Format("\"{0}\" {1}", Application.ExecutablePath.ToLower(), "/AutoStart");
+						string autoRunCommand = string.Format("\"{0}\" {1}", Application.ExecutablePath.ToLower(), "/AutoStart");
 
 						// will add the application to local registry
-						globAutoRun.SetValue(updGentleValue, updRunPath);
+						globAutoRun.SetValue(autoRunValueName, autoRunCommand);
 
 						mnuStartWithWindows.Checked = true;
 					}
@@ -589,10 +587,10 @@ namespace DraraNia
 				string password = null;
 				if (subscriptionItem != null)
 				{
-					string configFile = string.Format("UserCredentials_{0}.data", subscriptionItem.Name);
-					configFile = configFile.Replace(" ", string.Empty).Replace(":", string.Empty);
+					string credentialsFile = string.Format("UserCredentials_{0}.data", subscriptionItem.Name);
+					credentialsFile = credentialsFile.Replace(" ", string.Empty).Replace(":", string.Empty);
 
-					string subscriptionPassAuthFile = JaldaRel.Configuration.FTSettings.GetSubscriptionsPath(configFile);
+					string subscriptionPassAuthFile = JaldaRel.Configuration.FTSettings.GetSubscriptionsPath(credentialsFile);
 
 					using (Login login = new Login())
 					{
@@ -673,10 +671,10 @@ namespace DraraNia
 				string password = null;
 				if (subscription != null)
 				{
-					string configFile = string.Format("UserCredentials_{0}.data", subscription.Name);
-					configFile = configFile.Replace(" ", string.Empty).Replace(":", string.Empty);
+					string credentialsFile = string.Format("UserCredentials_{0}.data", subscription.Name);
+					credentialsFile = credentialsFile.Replace(" ", string.Empty).Replace(":", string.Empty);
 
-					string subscriptionPassAuthFile = JaldaRel.Configuration.FTSettings.GetSubscriptionsPath(configFile);
+					string subscriptionPassAuthFile = JaldaRel.Configuration.FTSettings.GetSubscriptionsPath(credentialsFile);
 
 					using (Login login = new Login())
 					{
