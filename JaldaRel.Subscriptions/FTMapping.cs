@@ -56,7 +56,7 @@ namespace JaldaRel.Subscriptions
                     this.Add(value);
                 else
                     base[index] = value;
-                Items[propName] = (FTMappingItem)value;
+                Items[propName] = value;
             }
         }
 
