@@ -192,18 +192,18 @@ namespace JaldaRel.Subscriptions
         {
             get
             {
-                DbType t = System.Data.DbType.String;
+                DbType dbType = System.Data.DbType.String;
 
                 try
                 {
                     if (type != null)
-                        t = (System.Data.DbType)System.Enum.Parse(typeof(System.Data.DbType), type.Name, true);
+                        dbType = (System.Data.DbType)System.Enum.Parse(typeof(System.Data.DbType), type.Name, true);
                 }
                 catch (System.Exception)
                 {
-                    t = System.Data.DbType.String;
+                    dbType = System.Data.DbType.String;
                 }
-                return t;
+                return dbType;
             }
         }
         #endregion
