@@ -331,10 +331,10 @@ namespace JaldaRel.Subscriptions
 
             foreach (KeyValuePair<string, string> par in parameters)
             {
-		XmlNode subNode2 = subNode.SelectSingleNode(string.Format("{0}", par.Key));
-                if (subNode2 != null)
+		XmlNode parameterNode = subNode.SelectSingleNode(string.Format("{0}", par.Key));
+                if (parameterNode != null)
                 {
-                    subNode2.InnerText = par.Value;
+                    parameterNode.InnerText = par.Value;
                     changed = true;
                 }
             }

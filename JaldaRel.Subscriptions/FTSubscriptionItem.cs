@@ -645,10 +645,10 @@ namespace JaldaRel.Subscriptions
 
             foreach (KeyValuePair<string, string> par in parameters)
             {
-		XmlNode subNode2 = itemNode.SelectSingleNode(string.Format("{0}", par.Key));
-                if (subNode2 != null)
+		XmlNode parameterNode = itemNode.SelectSingleNode(string.Format("{0}", par.Key));
+                if (parameterNode != null)
                 {
-                    subNode2.InnerText = par.Value;
+                    parameterNode.InnerText = par.Value;
                     changed = true;
                 }
             }
