@@ -331,7 +331,7 @@ namespace JaldaRel.Subscriptions
 
             foreach (KeyValuePair<string, string> par in parameters)
             {
-		XmlNode parameterNode = subNode.SelectSingleNode(string.Format("{0}", par.Key));
+		XmlNode parameterNode = subNode.SelectSingleNode(par.Key);
                 if (parameterNode != null)
                 {
                     parameterNode.InnerText = par.Value;

@@ -645,7 +645,7 @@ namespace JaldaRel.Subscriptions
 
             foreach (KeyValuePair<string, string> par in parameters)
             {
-		XmlNode parameterNode = itemNode.SelectSingleNode(string.Format("{0}", par.Key));
+		XmlNode parameterNode = itemNode.SelectSingleNode(par.Key);
                 if (parameterNode != null)
                 {
                     parameterNode.InnerText = par.Value;
