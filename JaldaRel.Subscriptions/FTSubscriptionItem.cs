@@ -251,8 +251,7 @@ namespace JaldaRel.Subscriptions
                 if (string.IsNullOrEmpty(pstName) || pstName.ToLower() == "{oldefaultstore}")
                     return folderName;
 
-                string str = @"\\{0}\{1}";
-                return string.Format(str, pstName, folderName);
+                return string.Format(@"\\{0}\{1}", pstName, folderName);
             }
 
         }
