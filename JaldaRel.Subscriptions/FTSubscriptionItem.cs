@@ -582,8 +582,8 @@ namespace JaldaRel.Subscriptions
                     {
                         if (System.Enum.IsDefined(f.Type, f.Value))
                         {
-                            object obj = System.Enum.Parse(f.Type, f.Value.ToString());
-                            int val = (int)obj;
+                            object enumValue = System.Enum.Parse(f.Type, f.Value.ToString());
+                            int val = (int)enumValue;
 
                             if (filter.Length > 0)
                                 filter.Append(" AND ");
