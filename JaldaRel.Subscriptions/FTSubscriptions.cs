@@ -319,14 +319,14 @@ namespace JaldaRel.Subscriptions
 
             FTSubscriptionAttachment attachment = new FTSubscriptionAttachment();
 
-            foreach (DataRow r in rows)
+            foreach (DataRow attachmentRow in rows)
             {
                 try
                 {
-                    attachment.TableName = Convert.ToString(r["table"]);
-                    attachment.MappingName = Convert.ToString(r["mapping"]);
+                    attachment.TableName = Convert.ToString(attachmentRow["table"]);
+                    attachment.MappingName = Convert.ToString(attachmentRow["mapping"]);
                     SyncDirection syncDirection = SyncDirection.DownloadOnly;
-                    string value = Convert.ToString(r["direction"]);
+                    string value = Convert.ToString(attachmentRow["direction"]);
                     if (Array.Exists(Enum.GetNames(typeof(SyncDirection)), n => n.Equals(value, StringComparison.OrdinalIgnoreCase)))
                     {
                         syncDirection = (SyncDirection)Enum.Parse(typeof(SyncDirection), value, true);
@@ -346,22 +346,22 @@ namespace JaldaRel.Subscriptions
         {
             DataRow[] rows = row.GetChildRows(filterName);
 
-            foreach (DataRow r in rows)
+            foreach (DataRow filterRow in rows)
             {
                 try
                 {
-                    string column = Convert.ToString(r["column"]);
+                    string column = Convert.ToString(filterRow["column"]);
                     if (String.IsNullOrEmpty(column))
                     {
                         continue;
                     }
 
-                    object fValue = r["value"];
+                    object filterValue = filterRow["value"];
                     string operation = null;
                     FTFilterOperator filterOperator = FTFilterOperator.Equals;
-                    if (r.Table.Columns.Contains("operation") && !r.IsNull("operation"))
+                    if (filterRow.Table.Columns.Contains("operation") && !filterRow.IsNull("operation"))
                     {
-                        operation = Convert.ToString(r["operation"]);
+                        operation = Convert.ToString(filterRow["operation"]);
                         if (Array.Exists(Enum.GetNames(typeof(FTFilterOperator)), n => n.Equals(operation, StringComparison.OrdinalIgnoreCase)))
                         {
                             filterOperator = (FTFilterOperator)Enum.Parse(typeof(FTFilterOperator), operation, true);
@@ -373,12 +373,12 @@ namespace JaldaRel.Subscriptions
                     }
 
                     string type = "System.String";
-                    if (r.Table.Columns.Contains("type") && !r.IsNull("type"))
+                    if (filterRow.Table.Columns.Contains("type") && !filterRow.IsNull("type"))
                     {
-                        type = Convert.ToString(r["type"]);
+                        type = Convert.ToString(filterRow["type"]);
                     }
 
-                    FTSubscriptionFilter filter = new FTSubscriptionFilter(column, type, filterOperator, fValue);
+                    FTSubscriptionFilter filter = new FTSubscriptionFilter(column, type, filterOperator, filterValue);
                     filters.Add(filter);
                 }
                 catch
