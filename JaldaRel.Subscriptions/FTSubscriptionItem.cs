@@ -251,8 +251,7 @@ namespace JaldaRel.Subscriptions
                 if (string.IsNullOrEmpty(pstName) || pstName.ToLower() == "{oldefaultstore}")
                     return folderName;
 
-                string str = @"\\{0}\{1}";
-                return string.Format(str, pstName, folderName);
+                return string.Format(@"\\{0}\{1}", pstName, folderName);
             }
 
         }
@@ -583,8 +582,8 @@ namespace JaldaRel.Subscriptions
                     {
                         if (System.Enum.IsDefined(f.Type, f.Value))
                         {
-                            object obj = System.Enum.Parse(f.Type, f.Value.ToString());
-                            int val = (int)obj;
+                            object enumValue = System.Enum.Parse(f.Type, f.Value.ToString());
+                            int val = (int)enumValue;
 
                             if (filter.Length > 0)
                                 filter.Append(" AND ");
@@ -645,10 +644,10 @@ namespace JaldaRel.Subscriptions
 
             foreach (KeyValuePair<string, string> par in parameters)
             {
-		XmlNode subNode2 = itemNode.SelectSingleNode(string.Format("{0}", par.Key));
-                if (subNode2 != null)
+		XmlNode parameterNode = itemNode.SelectSingleNode(par.Key);
+                if (parameterNode != null)
                 {
-                    subNode2.InnerText = par.Value;
+                    parameterNode.InnerText = par.Value;
                     changed = true;
                 }
             }
