@@ -763,7 +763,7 @@ namespace JaldaRel.Server.Synchronization
 
             sqlSelect = string.Format(sqlSelect, columnList, tableName);
 
-            DbCommand command = ((DbConnection)Connection).CreateCommand();
+            DbCommand command = Connection.CreateCommand();
             command.CommandType = CommandType.Text;
             command.CommandText = sqlSelect;
 
@@ -1014,7 +1014,7 @@ namespace JaldaRel.Server.Synchronization
         {
             var mapping = subscriptionItem.Mapping;
 
-            DbCommand insertCommand = ((DbConnection)Connection).CreateCommand();
+            DbCommand insertCommand = Connection.CreateCommand();
             StringBuilder stringBuilderX = new StringBuilder();
             StringBuilder stringBuilderV = new StringBuilder();
 
@@ -1211,7 +1211,7 @@ namespace JaldaRel.Server.Synchronization
 
             var mapping = subscriptionItem.Mapping;
 
-            DbCommand updateCommand = ((DbConnection)Connection).CreateCommand();
+            DbCommand updateCommand = Connection.CreateCommand();
             StringBuilder stringBuilder = new StringBuilder();
             DbParameter parameter = null;
 
