@@ -1507,7 +1507,7 @@ namespace JaldaRel.Server.Synchronization
             StringBuilder stringBuilder_Server;
             // Creo el Where clause para obtener los cambios en este servidor
             this.AddServerFilter(out stringBuilder_Server, new List<DbCommand> { selectNewAnchorCommand, cmdRowCount });
-            var clientFilter_ItemN = stringBuilder_Server.ToString();
+            var serverFilter = stringBuilder_Server.ToString();
             string filter = "";
             if (string.IsNullOrEmpty(qTrackingClient)) {
                 filter = string.Format("({0} = {1}) AND ({2} < {1} AND {1} <= {3})",
@@ -1611,16 +1611,16 @@ namespace JaldaRel.Server.Synchronization
             string filterClause_DeletedAfterLastSync_ItemN = filter;
 
             // Se arma el where con todas las columnas de tracking
-            if (!string.IsNullOrEmpty(clientFilter_ItemN)) {
-                clientFilter_ItemN += " AND ";
+            if (!string.IsNullOrEmpty(serverFilter)) {
+                serverFilter += " AND ";
             }
 
             stringBuilder_Tracking = new StringBuilder(
             string.Format("SELECT {0} AS Anchor FROM {1} WHERE ", qanchorUpdated, qTableName) +
-            string.Format("{2} ", qanchorUpdated, qTableName, clientFilter_ItemN + filterClause_InsertedAfterLastSync_ItemN) +
+            string.Format("{2} ", qanchorUpdated, qTableName, serverFilter + filterClause_InsertedAfterLastSync_ItemN) +
             "UNION " +
             string.Format("SELECT {0} AS Anchor FROM {1} WHERE ", qanchorUpdated, qTableName) +
-            string.Format("{2} ", qanchorUpdated, qTableName, clientFilter_ItemN + filterClause_UpdatedAfterLastSync_ItemN));
+            string.Format("{2} ", qanchorUpdated, qTableName, serverFilter + filterClause_UpdatedAfterLastSync_ItemN));
 
             if (!string.IsNullOrEmpty(qanchorDeleted)
             && !string.IsNullOrEmpty(qAnchorDeletedBy)) {
@@ -1632,8 +1632,8 @@ namespace JaldaRel.Server.Synchronization
             }
 
             string selectRowCountCommand = "SELECT COUNT(*) FROM ({0}) AS A";
-            var updCommand = stringBuilder_Tracking.ToString().Replace(ParameterName("sync_last_received_anchor"), ParameterName("FT_SessionLowerAnchor"));
-            selectRowCountCommand = string.Format(selectRowCountCommand, updCommand);
+            var sessionTrackingSelect = stringBuilder_Tracking.ToString().Replace(ParameterName("sync_last_received_anchor"), ParameterName("FT_SessionLowerAnchor"));
+            selectRowCountCommand = string.Format(selectRowCountCommand, sessionTrackingSelect);
             cmdRowCount.CommandText = selectRowCountCommand;
             if (initialized) {
                 var parameterSyncOriginatorId = cmdRowCount.CreateParameter();
@@ -1666,7 +1666,7 @@ namespace JaldaRel.Server.Synchronization
                 selectNewAnchorCommand.AddParameter(ParameterName("FT_MinTime"), DbType.DateTime, new DateTime(1753, 1, 1, 0, 0, 0));
             }
 
-            var selectNewAnchorCommand_CommandText = cmdRowCount.CommandText;
+            var rowCountCommandText = cmdRowCount.CommandText;
             var select_Anchor_Table = "SELECT {0} Anchor FROM ({1}) AS A ORDER BY Anchor ASC {2}";
             select_Anchor_Table = string.Format(select_Anchor_Table, rowCountString, stringBuilder_Tracking.ToString(), rowCountStringMySql);
 
@@ -1679,7 +1679,7 @@ namespace JaldaRel.Server.Synchronization
                 min_sync_new_received_anchor,
                 max_sync_new_received_anchor,
                 ParameterName("sync_batch_size"),
-                selectNewAnchorCommand_CommandText,
+                rowCountCommandText,
                 select_Anchor_Table);
                 selectNewAnchorCommand.CommandText = select_Anchor_Take;
             }
@@ -1692,7 +1692,7 @@ namespace JaldaRel.Server.Synchronization
                 min_sync_new_received_anchor,
                 max_sync_new_received_anchor,
                 ParameterName("sync_batch_size"),
-                selectNewAnchorCommand_CommandText,
+                rowCountCommandText,
                 select_Anchor_Table);
                 selectNewAnchorCommand.CommandText = select_Anchor_Take;
             }
