@@ -1319,17 +1319,17 @@ namespace JaldaRel.Server.Synchronization
 
             #endregion
 
-            StringBuilder stringBuilder2 = new StringBuilder("UPDATE ");
-            stringBuilder2.Append(QuoteTableName(TableName));
-            stringBuilder2.Append(" SET ").Append(stringBuilder.ToString());
-            stringBuilder2.Append(" WHERE ");
+            StringBuilder statementBuilder = new StringBuilder("UPDATE ");
+            statementBuilder.Append(QuoteTableName(TableName));
+            statementBuilder.Append(" SET ").Append(stringBuilder.ToString());
+            statementBuilder.Append(" WHERE ");
 
-            int num2 = 0;
+            int index = 0;
             foreach (string column in PrimaryKeyList.Keys) {
-                if (num2++ > 0) {
-                    stringBuilder2.Append(" AND ");
+                if (index++ > 0) {
+                    statementBuilder.Append(" AND ");
                 }
-                stringBuilder2.Append(GetFilterToken(column));
+                statementBuilder.Append(GetFilterToken(column));
 
                 parameter = updateCommand.CreateParameter();
                 parameter.ParameterName = ParameterName(column);
@@ -1341,10 +1341,10 @@ namespace JaldaRel.Server.Synchronization
             }
 
             updateCommand.CommandType = CommandType.Text;
-            updateCommand.CommandText = stringBuilder2.ToString();
+            updateCommand.CommandText = statementBuilder.ToString();
 
-            stringBuilder2.Length = 0;
-            stringBuilder2 = null;
+            statementBuilder.Length = 0;
+            statementBuilder = null;
 
             syncAdapter.UpdateCommand = updateCommand;
         }
