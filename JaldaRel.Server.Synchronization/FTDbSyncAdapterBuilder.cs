@@ -317,23 +317,20 @@ namespace JaldaRel.Server.Synchronization
 
         private string GetFilterToken(string columnName)
         {
-            string param = columnName;
             string tokenFormat = "({0} = {1})";
-            return string.Format(tokenFormat, commandBuilder.QuoteIdentifier(columnName), ParameterName(param));
+            return string.Format(tokenFormat, commandBuilder.QuoteIdentifier(columnName), ParameterName(columnName));
         }
 
         private string GetFilterToken(string columnName, string tableAlias)
         {
-            string param = columnName;
             string tokenFormat = "({0}{1}{2} = {3})";
-            return string.Format(tokenFormat, commandBuilder.QuoteIdentifier(tableAlias), commandBuilder.SchemaSeparator, commandBuilder.QuoteIdentifier(columnName), ParameterName(param));
+            return string.Format(tokenFormat, commandBuilder.QuoteIdentifier(tableAlias), commandBuilder.SchemaSeparator, commandBuilder.QuoteIdentifier(columnName), ParameterName(columnName));
         }
 
         private string GetUpdateToken(string columnName)
         {
-            string param = columnName;
             string tokenFormat = "{0} = {1}";
-            return string.Format(tokenFormat, commandBuilder.QuoteIdentifier(columnName), ParameterName(param));
+            return string.Format(tokenFormat, commandBuilder.QuoteIdentifier(columnName), ParameterName(columnName));
         }
 
         private string GetUpdateToken(string columnName, string parameterName)
