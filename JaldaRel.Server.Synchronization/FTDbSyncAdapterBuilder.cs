@@ -317,23 +317,20 @@ namespace JaldaRel.Server.Synchronization
 
         private string GetFilterToken(string columnName)
         {
-            string param = columnName;
             string tokenFormat = "({0} = {1})";
-            return string.Format(tokenFormat, commandBuilder.QuoteIdentifier(columnName), ParameterName(param));
+            return string.Format(tokenFormat, commandBuilder.QuoteIdentifier(columnName), ParameterName(columnName));
         }
 
         private string GetFilterToken(string columnName, string tableAlias)
         {
-            string param = columnName;
             string tokenFormat = "({0}{1}{2} = {3})";
-            return string.Format(tokenFormat, commandBuilder.QuoteIdentifier(tableAlias), commandBuilder.SchemaSeparator, commandBuilder.QuoteIdentifier(columnName), ParameterName(param));
+            return string.Format(tokenFormat, commandBuilder.QuoteIdentifier(tableAlias), commandBuilder.SchemaSeparator, commandBuilder.QuoteIdentifier(columnName), ParameterName(columnName));
         }
 
         private string GetUpdateToken(string columnName)
         {
-            string param = columnName;
             string tokenFormat = "{0} = {1}";
-            return string.Format(tokenFormat, commandBuilder.QuoteIdentifier(columnName), ParameterName(param));
+            return string.Format(tokenFormat, commandBuilder.QuoteIdentifier(columnName), ParameterName(columnName));
         }
 
         private string GetUpdateToken(string columnName, string parameterName)
@@ -763,7 +760,7 @@ namespace JaldaRel.Server.Synchronization
 
             sqlSelect = string.Format(sqlSelect, columnList, tableName);
 
-            DbCommand command = ((DbConnection)Connection).CreateCommand();
+            DbCommand command = Connection.CreateCommand();
             command.CommandType = CommandType.Text;
             command.CommandText = sqlSelect;
 
@@ -1014,7 +1011,7 @@ namespace JaldaRel.Server.Synchronization
         {
             var mapping = subscriptionItem.Mapping;
 
-            DbCommand insertCommand = ((DbConnection)Connection).CreateCommand();
+            DbCommand insertCommand = Connection.CreateCommand();
             StringBuilder stringBuilderX = new StringBuilder();
             StringBuilder stringBuilderV = new StringBuilder();
 
@@ -1211,7 +1208,7 @@ namespace JaldaRel.Server.Synchronization
 
             var mapping = subscriptionItem.Mapping;
 
-            DbCommand updateCommand = ((DbConnection)Connection).CreateCommand();
+            DbCommand updateCommand = Connection.CreateCommand();
             StringBuilder stringBuilder = new StringBuilder();
             DbParameter parameter = null;
 
@@ -1319,17 +1316,17 @@ namespace JaldaRel.Server.Synchronization
 
             #endregion
 
-            StringBuilder stringBuilder2 = new StringBuilder("UPDATE ");
-            stringBuilder2.Append(QuoteTableName(TableName));
-            stringBuilder2.Append(" SET ").Append(stringBuilder.ToString());
-            stringBuilder2.Append(" WHERE ");
+            StringBuilder statementBuilder = new StringBuilder("UPDATE ");
+            statementBuilder.Append(QuoteTableName(TableName));
+            statementBuilder.Append(" SET ").Append(stringBuilder.ToString());
+            statementBuilder.Append(" WHERE ");
 
-            int num2 = 0;
+            int index = 0;
             foreach (string column in PrimaryKeyList.Keys) {
-                if (num2++ > 0) {
-                    stringBuilder2.Append(" AND ");
+                if (index++ > 0) {
+                    statementBuilder.Append(" AND ");
                 }
-                stringBuilder2.Append(GetFilterToken(column));
+                statementBuilder.Append(GetFilterToken(column));
 
                 parameter = updateCommand.CreateParameter();
                 parameter.ParameterName = ParameterName(column);
@@ -1341,10 +1338,10 @@ namespace JaldaRel.Server.Synchronization
             }
 
             updateCommand.CommandType = CommandType.Text;
-            updateCommand.CommandText = stringBuilder2.ToString();
+            updateCommand.CommandText = statementBuilder.ToString();
 
-            stringBuilder2.Length = 0;
-            stringBuilder2 = null;
+            statementBuilder.Length = 0;
+            statementBuilder = null;
 
             syncAdapter.UpdateCommand = updateCommand;
         }
@@ -1507,7 +1504,7 @@ namespace JaldaRel.Server.Synchronization
             StringBuilder stringBuilder_Server;
             // Creo el Where clause para obtener los cambios en este servidor
             this.AddServerFilter(out stringBuilder_Server, new List<DbCommand> { selectNewAnchorCommand, cmdRowCount });
-            var clientFilter_ItemN = stringBuilder_Server.ToString();
+            var serverFilter = stringBuilder_Server.ToString();
             string filter = "";
             if (string.IsNullOrEmpty(qTrackingClient)) {
                 filter = string.Format("({0} = {1}) AND ({2} < {1} AND {1} <= {3})",
@@ -1611,16 +1608,16 @@ namespace JaldaRel.Server.Synchronization
             string filterClause_DeletedAfterLastSync_ItemN = filter;
 
             // Se arma el where con todas las columnas de tracking
-            if (!string.IsNullOrEmpty(clientFilter_ItemN)) {
-                clientFilter_ItemN += " AND ";
+            if (!string.IsNullOrEmpty(serverFilter)) {
+                serverFilter += " AND ";
             }
 
             stringBuilder_Tracking = new StringBuilder(
             string.Format("SELECT {0} AS Anchor FROM {1} WHERE ", qanchorUpdated, qTableName) +
-            string.Format("{2} ", qanchorUpdated, qTableName, clientFilter_ItemN + filterClause_InsertedAfterLastSync_ItemN) +
+            string.Format("{2} ", qanchorUpdated, qTableName, serverFilter + filterClause_InsertedAfterLastSync_ItemN) +
             "UNION " +
             string.Format("SELECT {0} AS Anchor FROM {1} WHERE ", qanchorUpdated, qTableName) +
-            string.Format("{2} ", qanchorUpdated, qTableName, clientFilter_ItemN + filterClause_UpdatedAfterLastSync_ItemN));
+            string.Format("{2} ", qanchorUpdated, qTableName, serverFilter + filterClause_UpdatedAfterLastSync_ItemN));
 
             if (!string.IsNullOrEmpty(qanchorDeleted)
             && !string.IsNullOrEmpty(qAnchorDeletedBy)) {
@@ -1632,8 +1629,8 @@ namespace JaldaRel.Server.Synchronization
             }
 
             string selectRowCountCommand = "SELECT COUNT(*) FROM ({0}) AS A";
-            var updCommand = stringBuilder_Tracking.ToString().Replace(ParameterName("sync_last_received_anchor"), ParameterName("FT_SessionLowerAnchor"));
-            selectRowCountCommand = string.Format(selectRowCountCommand, updCommand);
+            var sessionTrackingSelect = stringBuilder_Tracking.ToString().Replace(ParameterName("sync_last_received_anchor"), ParameterName("FT_SessionLowerAnchor"));
+            selectRowCountCommand = string.Format(selectRowCountCommand, sessionTrackingSelect);
             cmdRowCount.CommandText = selectRowCountCommand;
             if (initialized) {
                 var parameterSyncOriginatorId = cmdRowCount.CreateParameter();
@@ -1666,7 +1663,7 @@ namespace JaldaRel.Server.Synchronization
                 selectNewAnchorCommand.AddParameter(ParameterName("FT_MinTime"), DbType.DateTime, new DateTime(1753, 1, 1, 0, 0, 0));
             }
 
-            var selectNewAnchorCommand_CommandText = cmdRowCount.CommandText;
+            var rowCountCommandText = cmdRowCount.CommandText;
             var select_Anchor_Table = "SELECT {0} Anchor FROM ({1}) AS A ORDER BY Anchor ASC {2}";
             select_Anchor_Table = string.Format(select_Anchor_Table, rowCountString, stringBuilder_Tracking.ToString(), rowCountStringMySql);
 
@@ -1679,7 +1676,7 @@ namespace JaldaRel.Server.Synchronization
                 min_sync_new_received_anchor,
                 max_sync_new_received_anchor,
                 ParameterName("sync_batch_size"),
-                selectNewAnchorCommand_CommandText,
+                rowCountCommandText,
                 select_Anchor_Table);
                 selectNewAnchorCommand.CommandText = select_Anchor_Take;
             }
@@ -1692,7 +1689,7 @@ namespace JaldaRel.Server.Synchronization
                 min_sync_new_received_anchor,
                 max_sync_new_received_anchor,
                 ParameterName("sync_batch_size"),
-                selectNewAnchorCommand_CommandText,
+                rowCountCommandText,
                 select_Anchor_Table);
                 selectNewAnchorCommand.CommandText = select_Anchor_Take;
             }
