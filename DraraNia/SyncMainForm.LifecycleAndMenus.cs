@@ -1,6 +1,6 @@
 /*
- * The start of the main window and the members the other parts call or the designer wires and no
- * part held: the constructor, the form's lifecycle handlers (the start in the order the code needs:
+ * The constructor of the main window and the handlers the designer wires with their helpers: the
+ * form's lifecycle handlers (the start in the order the code needs:
  * configuration, local provider, local database check, sync agent and its events), the tray
  * animation, activation and exit, and the menu handlers.
  */
