@@ -532,7 +532,7 @@ namespace DraraNia
             canStartSynchronization = true;
             FTSubscriptions result = new FTSubscriptions();
 
-            FTFsSubscriptionProvider subscription = new FTFsSubscriptionProvider();
+            FTFsSubscriptionProvider subscriptionProvider = new FTFsSubscriptionProvider();
             try
             {
                 string[] subFiles;
@@ -542,7 +542,7 @@ namespace DraraNia
                         folder = FTSettings.GetSubscriptionsPath(null);
                     if (!Directory.Exists(folder))
                         Directory.CreateDirectory(folder);
-                    subFiles = subscription.ReadSubscriptionList(folder);
+                    subFiles = subscriptionProvider.ReadSubscriptionList(folder);
                     if (subFiles == null || subFiles.Length <= 0)
                         return result;
 
@@ -551,7 +551,7 @@ namespace DraraNia
                         try
                         {
                             //читаем данные
-                            byte[] subscriptionData = subscription.ReadSubscription(fileName);
+                            byte[] subscriptionData = subscriptionProvider.ReadSubscription(fileName);
                             if (subscriptionData == null || subscriptionData.Length == 0)
                                 continue;
 
@@ -586,9 +586,9 @@ namespace DraraNia
                     //Чиним имена папок если надо
                     using (FTSession session = new FTSession())
                     {
-                        foreach (FTSubscription subscriptionItem in result.Values)
+                        foreach (FTSubscription subscription in result.Values)
                         {
-                            foreach (FTSubscriptionItem subItem in subscriptionItem.SubItems)
+                            foreach (FTSubscriptionItem subItem in subscription.SubItems)
                             {
                                 try
                                 {
@@ -614,7 +614,7 @@ namespace DraraNia
             }
             finally
             {
-                subscription = null;
+                subscriptionProvider = null;
 
                 folderList.EndUpdate();
                 EnableSyncButton(result.Count > 0);
