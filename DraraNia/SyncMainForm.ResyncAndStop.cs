@@ -44,9 +44,9 @@ namespace DraraNia
 				foreach (FTSubscriptionItem subscriptionItem in subscription.SubItems)
 					localProvider.ResetFolder(subscriptionItem);
 
-				FTSyncParameters pars = new FTSyncParameters(0, FTSyncOption.FolderGroup);
-                pars.SubscriptionName = subscription.Name;
-				StartSynchronization(pars);
+				FTSyncParameters parameters = new FTSyncParameters(0, FTSyncOption.FolderGroup);
+                parameters.SubscriptionName = subscription.Name;
+				StartSynchronization(parameters);
 			}
 			else
 			{
