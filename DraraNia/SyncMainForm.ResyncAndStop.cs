@@ -54,9 +54,9 @@ namespace DraraNia
 			}
 		}
 
-		private void ExecutePendingReSynchonization(object subscription)
+		private void ExecutePendingReSynchonization(object args)
 		{
-			FTSubscriptionItem subItem = subscription as FTSubscriptionItem;
+			FTSubscriptionItem subItem = args as FTSubscriptionItem;
 
 			if (subItem == null)
 				return;
