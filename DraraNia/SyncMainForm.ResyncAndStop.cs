@@ -75,7 +75,7 @@ namespace DraraNia
 			{
 				//stop sync on the remote agent
 				if (syncAgent.RemoteProvider != null)
-					((IFTDbServerSyncProvider)(object)syncAgent.RemoteProvider).StopSynchronization();
+					((IFTDbServerSyncProvider)syncAgent.RemoteProvider).StopSynchronization();
 
 				//stop sync on the local agent
 				syncAgent.StopSynchronization();
