@@ -420,10 +420,10 @@ namespace DraraNia
                         if (!fileName.ToLower().EndsWith(".xml"))
                             fileName += ".xml";
 
-                        string strPath = FTSettings.GetMappingsPath(null);
-                        if (!Directory.Exists(strPath))
-                            Directory.CreateDirectory(strPath);
-                        string[] files = Directory.GetFiles(strPath, fileName, System.IO.SearchOption.AllDirectories);
+                        string mappingsPath = FTSettings.GetMappingsPath(null);
+                        if (!Directory.Exists(mappingsPath))
+                            Directory.CreateDirectory(mappingsPath);
+                        string[] files = Directory.GetFiles(mappingsPath, fileName, System.IO.SearchOption.AllDirectories);
 
                         if (files != null && files.Length > 0)
                         {
