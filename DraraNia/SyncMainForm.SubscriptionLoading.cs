@@ -644,7 +644,7 @@ namespace DraraNia
 
             try
             {
-                FTSubscriptions tmpSubscriptions = new FTSubscriptions();
+                FTSubscriptions unagreedSubscriptions = new FTSubscriptions();
 
                 foreach (FTSubscription item in subscriptions.Values)
                 {
@@ -659,7 +659,7 @@ namespace DraraNia
                             {
                                 try
                                 {
-                                    tmpSubscriptions.Add(item.Name, item);
+                                    unagreedSubscriptions.Add(item.Name, item);
                                 }
                                 catch { }
                             }
@@ -668,7 +668,7 @@ namespace DraraNia
                         {
                             try
                             {
-                                tmpSubscriptions.Add(item.Name, item);
+                                unagreedSubscriptions.Add(item.Name, item);
                             }
                             catch { }
                         }
@@ -677,18 +677,18 @@ namespace DraraNia
                     {
                         try
                         {
-                            tmpSubscriptions.Add(item.Name, item);
+                            unagreedSubscriptions.Add(item.Name, item);
                         }
                         catch { }
                     }
                 }
 
-                if (tmpSubscriptions.Count > 0)
+                if (unagreedSubscriptions.Count > 0)
                 {
-                    using (FormPrivacyFolders dlg = new FormPrivacyFolders(FTSettings.AppConfigurationFolder, tmpSubscriptions))
+                    using (FormPrivacyFolders dlg = new FormPrivacyFolders(FTSettings.AppConfigurationFolder, unagreedSubscriptions))
                     {
                         DialogResult result = dlg.ShowDialog(this);
-                        foreach (FTSubscription item in tmpSubscriptions.Values)
+                        foreach (FTSubscription item in unagreedSubscriptions.Values)
                         {
                             if (result != DialogResult.OK || !FormPrivacyFolders.IsAgreed(item.Name))
                             {
