@@ -44,9 +44,9 @@ namespace DraraNia
 				foreach (FTSubscriptionItem subscriptionItem in subscription.SubItems)
 					localProvider.ResetFolder(subscriptionItem);
 
-				FTSyncParameters pars = new FTSyncParameters(0, FTSyncOption.FolderGroup);
-                pars.SubscriptionName = subscription.Name;
-				StartSynchronization(pars);
+				FTSyncParameters parameters = new FTSyncParameters(0, FTSyncOption.FolderGroup);
+                parameters.SubscriptionName = subscription.Name;
+				StartSynchronization(parameters);
 			}
 			else
 			{
@@ -54,9 +54,9 @@ namespace DraraNia
 			}
 		}
 
-		private void ExecutePendingReSynchonization(object subscription)
+		private void ExecutePendingReSynchonization(object args)
 		{
-			FTSubscriptionItem subItem = subscription as FTSubscriptionItem;
+			FTSubscriptionItem subItem = args as FTSubscriptionItem;
 
 			if (subItem == null)
 				return;
@@ -75,7 +75,7 @@ namespace DraraNia
 			{
 				//stop sync on the remote agent
 				if (syncAgent.RemoteProvider != null)
-					((IFTDbServerSyncProvider)(object)syncAgent.RemoteProvider).StopSynchronization();
+					((IFTDbServerSyncProvider)syncAgent.RemoteProvider).StopSynchronization();
 
 				//stop sync on the local agent
 				syncAgent.StopSynchronization();

@@ -420,10 +420,10 @@ namespace DraraNia
                         if (!fileName.ToLower().EndsWith(".xml"))
                             fileName += ".xml";
 
-                        string strPath = FTSettings.GetMappingsPath(null);
-                        if (!Directory.Exists(strPath))
-                            Directory.CreateDirectory(strPath);
-                        string[] files = Directory.GetFiles(strPath, fileName, System.IO.SearchOption.AllDirectories);
+                        string mappingsPath = FTSettings.GetMappingsPath(null);
+                        if (!Directory.Exists(mappingsPath))
+                            Directory.CreateDirectory(mappingsPath);
+                        string[] files = Directory.GetFiles(mappingsPath, fileName, System.IO.SearchOption.AllDirectories);
 
                         if (files != null && files.Length > 0)
                         {
@@ -532,7 +532,7 @@ namespace DraraNia
             canStartSynchronization = true;
             FTSubscriptions result = new FTSubscriptions();
 
-            FTFsSubscriptionProvider subscription = new FTFsSubscriptionProvider();
+            FTFsSubscriptionProvider subscriptionProvider = new FTFsSubscriptionProvider();
             try
             {
                 string[] subFiles;
@@ -542,7 +542,7 @@ namespace DraraNia
                         folder = FTSettings.GetSubscriptionsPath(null);
                     if (!Directory.Exists(folder))
                         Directory.CreateDirectory(folder);
-                    subFiles = subscription.ReadSubscriptionList(folder);
+                    subFiles = subscriptionProvider.ReadSubscriptionList(folder);
                     if (subFiles == null || subFiles.Length <= 0)
                         return result;
 
@@ -551,7 +551,7 @@ namespace DraraNia
                         try
                         {
                             //читаем данные
-                            byte[] subscriptionData = subscription.ReadSubscription(fileName);
+                            byte[] subscriptionData = subscriptionProvider.ReadSubscription(fileName);
                             if (subscriptionData == null || subscriptionData.Length == 0)
                                 continue;
 
@@ -586,9 +586,9 @@ namespace DraraNia
                     //Чиним имена папок если надо
                     using (FTSession session = new FTSession())
                     {
-                        foreach (FTSubscription subscriptionItem in result.Values)
+                        foreach (FTSubscription subscription in result.Values)
                         {
-                            foreach (FTSubscriptionItem subItem in subscriptionItem.SubItems)
+                            foreach (FTSubscriptionItem subItem in subscription.SubItems)
                             {
                                 try
                                 {
@@ -614,7 +614,7 @@ namespace DraraNia
             }
             finally
             {
-                subscription = null;
+                subscriptionProvider = null;
 
                 folderList.EndUpdate();
                 EnableSyncButton(result.Count > 0);
@@ -644,7 +644,7 @@ namespace DraraNia
 
             try
             {
-                FTSubscriptions tmpSubscriptions = new FTSubscriptions();
+                FTSubscriptions unagreedSubscriptions = new FTSubscriptions();
 
                 foreach (FTSubscription item in subscriptions.Values)
                 {
@@ -659,7 +659,7 @@ namespace DraraNia
                             {
                                 try
                                 {
-                                    tmpSubscriptions.Add(item.Name, item);
+                                    unagreedSubscriptions.Add(item.Name, item);
                                 }
                                 catch { }
                             }
@@ -668,7 +668,7 @@ namespace DraraNia
                         {
                             try
                             {
-                                tmpSubscriptions.Add(item.Name, item);
+                                unagreedSubscriptions.Add(item.Name, item);
                             }
                             catch { }
                         }
@@ -677,18 +677,18 @@ namespace DraraNia
                     {
                         try
                         {
-                            tmpSubscriptions.Add(item.Name, item);
+                            unagreedSubscriptions.Add(item.Name, item);
                         }
                         catch { }
                     }
                 }
 
-                if (tmpSubscriptions.Count > 0)
+                if (unagreedSubscriptions.Count > 0)
                 {
-                    using (FormPrivacyFolders dlg = new FormPrivacyFolders(FTSettings.AppConfigurationFolder, tmpSubscriptions))
+                    using (FormPrivacyFolders dlg = new FormPrivacyFolders(FTSettings.AppConfigurationFolder, unagreedSubscriptions))
                     {
                         DialogResult result = dlg.ShowDialog(this);
-                        foreach (FTSubscription item in tmpSubscriptions.Values)
+                        foreach (FTSubscription item in unagreedSubscriptions.Values)
                         {
                             if (result != DialogResult.OK || !FormPrivacyFolders.IsAgreed(item.Name))
                             {
